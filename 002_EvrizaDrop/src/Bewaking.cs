@@ -230,7 +230,7 @@ public static class Bewaking
         }
         catch (Exception ex)
         {
-            Crashlog.Schrijf("bewaakte map", ex);
+            Crashlog.Schrijf("bewaakte map", ex, null);
             Telemetrie.Tel("fout_bewaking");
         }
         finally

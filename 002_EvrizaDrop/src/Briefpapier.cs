@@ -71,7 +71,7 @@ namespace Evriza.Drop
 
                 foreach (Overlay ov in set.Overlays)
                 {
-                    if (ov.Optie == PaginaOptie.Uit) continue;
+                    if (ov.Optie == PaginaOptie.Geen) continue;
                     if (!Bibliotheek.Bestaat(ov.Bestand))
                         return Mislukt(uit, Taal.F("letterhead '{0}' is no longer in the library", ov.Bestand), "briefpapier");
 

@@ -216,9 +216,9 @@ namespace Evriza.Drop
                 // A new set puts the letterhead under the content and removes white areas by
                 // default.
                 var set = new BriefpapierSet { Naam = naam, Achtergrond = true, WitVlakWeg = true };
-                // With a continuation sheet, page 1's overlay gets EnkeleF and page 2's gets
-                // VanafTwee; without one, page 1's overlay gets Altijd.
-                set.Overlays.Add(new Overlay { Bestand = blad, Optie = tweedeBlad ? PaginaOptie.EnkeleF : PaginaOptie.Altijd });
+                // With a continuation sheet, page 1's overlay gets Eerste and page 2's gets
+                // VanafTwee; without one, page 1's overlay gets Alle.
+                set.Overlays.Add(new Overlay { Bestand = blad, Optie = tweedeBlad ? PaginaOptie.Eerste : PaginaOptie.Alle });
                 if (tweedeBlad)
                 {
                     string vervolg = Bibliotheek.Opnemen(Pagina(pdf, 2, Taal.F("{0} - continuation sheet", naam)));

@@ -32,7 +32,7 @@ public static class Functies
             if (Geforceerd.HasValue) return Geforceerd.Value;
 
             var s = Licentie.StandLokaal();
-            if (s == Licentiestand.Pro) return true;
+            if (s == Licentiestand.Betaald) return true;
             // Een abonnement: betaalt het, dan is het Pro.
             if (Distributie.Store) return StoreAbonnement.Actief;
             return s == Licentiestand.Demo;
@@ -47,7 +47,7 @@ public static class Functies
             // Same order of checks as Pro, but it ignores Geforceerd, so a forced test run still
             // reports the real kind.
             var s = Licentie.StandLokaal();
-            if (s == Licentiestand.Pro) return "betaald";
+            if (s == Licentiestand.Betaald) return "betaald";
             if (Distributie.Store && StoreAbonnement.Actief) return "abonnement";
             if (s == Licentiestand.Demo) return "proef";
             return "gratis";

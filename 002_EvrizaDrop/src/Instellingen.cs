@@ -166,7 +166,7 @@ public sealed class Instellingen
                     case "dockbestemming": i.DockBestemming = waarde == "mail" ? Bestemming.Mail : waarde == "printen" ? Bestemming.Printen : Bestemming.Map; break;
                     // Bewaar writes "mail" for the non-Outlook case; any value other than
                     // "outlook" reads back as MailtoLink.
-                    case "mailprogramma": i.Mailprogramma = waarde == "outlook" ? Uitvoer.Mailprogramma.Outlook : Uitvoer.Mailprogramma.MailtoLink; break;
+                    case "mailprogramma": i.Mailprogramma = waarde == "outlook" ? Uitvoer.Mailprogramma.Outlook : Uitvoer.Mailprogramma.AppleMail; break;
                     // Keys that match no case are tried as numbered folder keys; anything else is
                     // ignored.
                     default: LeesBewaakt(bewaakt, sleutel, waarde); break;

@@ -89,10 +89,10 @@ public sealed class VoorkeurVenster : Window
             // reach the saved result.
             Resultaat.BewaakteMappen = _mappen.ConvertAll(m => m.Kopie());
             // This mapping must match the item order of _dock: 0 Save, 1 Email, 2 Print; any other
-            // index, including -1, is saved as Opslaan.
+            // index, including -1, is saved as Map.
             Resultaat.DockBestemming = _dock.SelectedIndex == 1 ? Bestemming.Mail
                                      : _dock.SelectedIndex == 2 ? Bestemming.Printen
-                                     : Bestemming.Opslaan;
+                                     : Bestemming.Map;
             // Math.Max guards against SelectedIndex -1, which would otherwise index Taal.Keuzes
             // out of range; it falls back to the first entry.
             string kies = Taal.Keuzes[Math.Max(0, _taal.SelectedIndex)];

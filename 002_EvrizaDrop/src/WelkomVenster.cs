@@ -41,7 +41,7 @@ namespace Evriza.Drop
         /// </summary>
         private static string Model(string reststijd)
         {
-            if (Functies.Pro && Licentie.StandLokaal() == Licentie.Soort.Echt) return Taal.T("Your license is active: everything works.");
+            if (Functies.Pro && Licentie.StandLokaal() == Licentiestand.Betaald) return Taal.T("Your license is active: everything works.");
             // Als de proefperiode loopt, dan zeggen we hoe lang nog - dat is van belang.
             return reststijd.Length > 0
                 ? Taal.F("The trial is running: {0} After that, the free version keeps working: one letterhead set with one sheet on all pages, one signature, and saving.", reststijd)

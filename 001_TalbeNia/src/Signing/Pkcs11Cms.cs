@@ -12,6 +12,7 @@ using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Utilities.Collections;
 using Org.BouncyCastle.X509;
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
+using AttributeTable = Org.BouncyCastle.Asn1.Cms.AttributeTable;
 
 namespace TalbeNia.Signing;
 
@@ -144,6 +145,9 @@ public static class Pkcs11Cms
         private readonly byte[] _bytes;
         public KaartResultaat(byte[] bytes) => _bytes = bytes;
         public byte[] Collect() => _bytes;
+        public int Collect(byte[] buf, int off) { _bytes.CopyTo(buf, off); return _bytes.Length; }
+        public int Collect(Span<byte> output) { _bytes.CopyTo(output); return _bytes.Length; }
+        public int GetMaxResultLength() => _bytes.Length;
     }
 }
 
