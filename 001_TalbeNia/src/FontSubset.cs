@@ -18,20 +18,8 @@ internal static class FontSubset
             uint container = U32(bron, 0);
             // Only TrueType outline containers are accepted; CFF-based fonts are left untouched.
             if (container != 0x00010000 && container != 0x74727565 /*'true' (macOS)*/) return null; // alleen glyf-lettertypen
-            int teller = U16(bron, 4);
-            var tabellen = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-            for (int i = 0; i < teller; i++)
-            {
-                int rij = 12 + i * 16;
-                string naam = System.Text.Encoding.ASCII.GetString(bron, rij, 4);
-                long offset = U32(bron, rij + 8), lengte = U32(bron, rij + 12);
-                // The check is done in long arithmetic, so a huge offset or length cannot wrap
-                // past the bound.
-                if (offset + lengte > bron.Length) return null;
-                var kopie = new byte[lengte];
-                Buffer.BlockCopy(bron, (int)offset, kopie, 0, (int)lengte);
-                tabellen[naam] = kopie;
-            }
+            var tabellen = Tabellen(bron, 0);
+            if (tabellen == null) return null;
             foreach (string vereist in new[] { "head", "hhea", "maxp", "hmtx", "loca", "glyf" })
                 if (!tabellen.ContainsKey(vereist)) return null;
 
@@ -140,6 +128,26 @@ internal static class FontSubset
             return FontCompactie.SchrijfSfnt(tabellenN);
         }
         catch (Exception) { regio = null; return null; }
+    }
+
+    /// <summary>Kopieën van de tabellen van het lettertype waarvan de kop op <paramref name="begin"/> staat (0, of een gezicht in een collectie, waarvan de tabeloffsets ook vanaf het begin van het bestand tellen); null bij een tabel buiten de data.</summary>
+    internal static Dictionary<string, byte[]> Tabellen(byte[] bron, long begin)
+    {
+        int teller = U16(bron, (int)begin + 4);
+        var tabellen = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+        for (int i = 0; i < teller; i++)
+        {
+            int rij = (int)begin + 12 + i * 16;
+            string naam = System.Text.Encoding.ASCII.GetString(bron, rij, 4);
+            long offset = U32(bron, rij + 8), lengte = U32(bron, rij + 12);
+            // The check is done in long arithmetic, so a huge offset or length cannot wrap
+            // past the bound.
+            if (offset + lengte > bron.Length) return null;
+            var kopie = new byte[lengte];
+            Buffer.BlockCopy(bron, (int)offset, kopie, 0, (int)lengte);
+            tabellen[naam] = kopie;
+        }
+        return tabellen;
     }
 
     /// <summary>Ruwe bytes van glyph <paramref name="index"/> uit 'glyf'/'loca'; null bij een lege glyph of een ongeldig bereik.</summary>

@@ -476,9 +476,7 @@ namespace TalbeNia
                         // Inline image data is binary and may contain any byte; the scan jumps to
                         // the first "EI" preceded by whitespace. Example: "...\nEI" lands just
                         // past the I.
-                        while (pos + 2 < data.Length && (!IsDekWit(data[pos]) || data[pos + 1] != 'E' || data[pos + 2] != 'I'))
-                            pos++;
-                        pos = Math.Min(data.Length, pos + 3);
+                        pos = TextExtract.ContentTokenizer.NaInlineBeeld(data, pos);
                         break;
                 }
                 // Operands are consumed by every operator, recognised or not, so stale numbers
@@ -2650,7 +2648,7 @@ namespace TalbeNia
             }
             try
             {
-                _sel.Doc.SetEncryption(ownerPassword, userPassword, strength, permissions);
+                _sel.Doc.SetEncryption(userPassword, ownerPassword, strength, permissions);
                 return 1;
             }
             catch (Exception)

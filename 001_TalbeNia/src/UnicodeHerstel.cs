@@ -153,7 +153,7 @@ namespace TalbeNia
  return true;
  }
 
- class Paar { public int Unicode, Gid; public double Breedte; }
+ internal class Paar { public int Unicode, Gid; public double Breedte; }
 
  sealed class FontBeeld
  {
@@ -427,9 +427,10 @@ namespace TalbeNia
  }
  }
 
- sealed class Systeemfont
+ internal sealed class Systeemfont
  {
  public string Pad, Naam = "";
+ public long Begin; // begin van het gezicht in het bestand (0, of in een collectie)
  long _gsubOffset = -1, _cmapOffset = -1, _nameOffset = -1;
  int _gsubLengte, _cmapLengte, _nameLengte, _eenheden = 1000;
  int[] _voortgang;
@@ -462,7 +463,7 @@ namespace TalbeNia
  byte[] kop = Lees(fs, offset, 12); if (kop == null) return null;
  int lijst = U16(kop, 4);
  byte[] dl = Lees(fs, offset + 12, 16 * lijst); if (dl == null) return null;
- var f = new Systeemfont { Pad = pad };
+ var f = new Systeemfont { Pad = pad, Begin = offset };
  long head = -1, hhea = -1, maxp = -1, hmtx = -1; int hmtxLengte = 0;
  for (int i = 0; i < lijst; i++)
  {
@@ -661,15 +662,22 @@ namespace TalbeNia
  return uit;
  }
 
- static string LeesNaam(byte[] tabel)
+ /// <summary>De ruwe name-tabel van dit gezicht; null als die ontbreekt of niet te lezen is.</summary>
+ public byte[] NaamTabel()
+ {
+ try { using (var fs = new FileStream(Pad, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) return Lees(fs, _nameOffset, _nameLengte); }
+ catch (Exception) { return null; }
+ }
+
+ internal static string LeesNaam(byte[] tabel, int id = 4)
  {
  if (tabel == null) return null;
  int aantal = U16(tabel, 2), o = U16(tabel, 4);
  for (int i = 0; i < aantal; i++)
  {
   int r = 6 + 12 * i;
-  // Only Windows-platform full-name records are read, as UTF-16BE.
-  if (U16(tabel, r) == 3 && U16(tabel, r + 6) == 4)
+  // Only Windows-platform records of name id id (4 is the full name) are read, as UTF-16BE.
+  if (U16(tabel, r) == 3 && U16(tabel, r + 6) == id)
   {
   int l = U16(tabel, r + 8), p = U16(tabel, r + 10);
   if (o + p + l <= tabel.Length) return System.Text.Encoding.BigEndianUnicode.GetString(tabel, o + p, l);
@@ -692,7 +700,7 @@ namespace TalbeNia
  static long U32(byte[] b, int p) { return ((long)b[p] << 24) | ((long)b[p + 1] << 16) | ((long)b[p + 2] << 8) | b[p + 3]; }
  }
 
- static class Systeemfonts
+ internal static class Systeemfonts
  {
  static List<Systeemfont> _alle;
  static readonly object Slot = new object();
@@ -737,10 +745,11 @@ namespace TalbeNia
  }
  catch (Exception) { }
  lijst.Add("/Library/Fonts"); lijst.Add("/System/Library/Fonts");
+ lijst.Add("/usr/share/fonts"); lijst.Add("/usr/local/share/fonts");
  try
  {
   string thuis = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-  if (!string.IsNullOrEmpty(thuis) && thuis.StartsWith("/", StringComparison.Ordinal)) lijst.Add(Path.Combine(thuis, "Library", "Fonts"));
+  if (!string.IsNullOrEmpty(thuis) && thuis.StartsWith("/", StringComparison.Ordinal)) { lijst.Add(Path.Combine(thuis, "Library", "Fonts")); lijst.Add(Path.Combine(thuis, ".local", "share", "fonts")); }
  }
  catch (Exception) { }
 

@@ -10,6 +10,10 @@ namespace Evriza.Drop {
 			return h;
 		}
 
+		// EVRIZA_DROP_LICENTIESERVER zet het adres van de licentieserver, bv. een stand-in op deze machine.
+		static string Basis => (System.Environment.GetEnvironmentVariable("EVRIZA_DROP_LICENTIESERVER") is { Length: > 0 } adres
+			? adres.TrimEnd('/') : "https://licenties.example") + "/wp-json/cloud/v1/";
+
 		public static string Gebruikersnaam() {
 			string u = System.Environment.UserName;
 			if (!string.IsNullOrEmpty(u)) return u;
@@ -56,7 +60,7 @@ namespace Evriza.Drop {
 			// The version is sent only when the stored license was recorded for this same,
 			// non-empty version.
 			bool metVersie = opslag != null && (opslag.VersieVoor ?? "") == huidigeVersie && huidigeVersie.Length > 0;
-			string antwoord = Haal("https://licenties.example/wp-json/cloud/v1/check" +
+			string antwoord = Haal(Basis + "check" +
 				"?key=" + Url(t) + "&username=" + Url(Gebruikersnaam()) + "&origin=" + Url(Herkomst()) + "&geheim=0" +
 				(metVersie ? "&version=" + Url(huidigeVersie) : "") + "&app=drop-macos");
 			Serverantwoord oordeel = Duid(antwoord);
@@ -93,7 +97,7 @@ namespace Evriza.Drop {
 			reden = "";
 			string t = Normaliseer(toets);
 			if (t.Length == 0) { reden = "vorm"; return Serverantwoord.Nee; }
-			string lichaam = Haal("https://licenties.example/wp-json/cloud/v1/register-or-check-seat" +
+			string lichaam = Haal(Basis + "register-or-check-seat" +
 				"?key=" + Url(t) + "&username=" + Url(Gebruikersnaam()) + "&origin=" + Url(Herkomst()) + "&geheim=0&app=drop-macos");
 			if (lichaam == null) return Serverantwoord.WeetNiet;
 			if (Bevat(lichaam, "\"ok\":true")) return Serverantwoord.Ja;
@@ -114,14 +118,14 @@ namespace Evriza.Drop {
 			if (opslag != null && !string.IsNullOrEmpty(opslag.Token) && !string.IsNullOrEmpty(opslag.TokenHandtekening)) {
 				token = "&token=" + Url(opslag.Token) + "&signature=" + Url(opslag.TokenHandtekening);
 			}
-			Haal("https://licenties.example/wp-json/cloud/v1/release-seat" +
+			Haal(Basis + "release-seat" +
 				"?key=" + Url(t) + "&username=" + Url(Gebruikersnaam()) + "&origin=" + Url(Herkomst()) + token);
 		}
 
 		public static string VersieStand(string versie, out string boodschap, out string nieuwste) {
 			boodschap = "";
 			nieuwste = "";
-			string lichaam = Haal("https://licenties.example/wp-json/cloud/v1/versie" +
+			string lichaam = Haal(Basis + "versie" +
 				"?versie=" + Url(versie) + "&app=drop-macos");
 			if (lichaam == null) return "";
 			// An answer meant for another app is ignored and gives an empty status.
@@ -135,7 +139,7 @@ namespace Evriza.Drop {
 			if (toetsjes == null || toetsjes.Count == 0) return null;
 			// At most the first four tokens are sent and checked; any beyond four are left out.
 			var telling = toetsjes.GetRange(0, System.Math.Min(4, toetsjes.Count));
-			string body = Haal("https://licenties.example/wp-json/cloud/v1/demo-status" +
+			string body = Haal(Basis + "demo-status" +
 				"?token=" + Url(string.Join(",", telling)) + "&install=" + Url(install) +
 				"&editie=creator" +
 				"&dagen=" + dagen);

@@ -214,7 +214,7 @@ namespace Evriza.Drop
 
         // --- het schrijven van een blad -------------------------------------
 
-        private sealed class Pen
+        internal sealed class Pen
         {
             public PDFLibrary D;
             public int Vet, Tekst;
@@ -249,7 +249,7 @@ namespace Evriza.Drop
             catch (Exception) { return false; }
         }
 
-        private static void Letter(Pen p, int vet, double pt, double grijs, double r, double b, double spatie)
+        internal static void Letter(Pen p, int vet, double pt, double grijs, double r, double b, double spatie)
         {
             p.D.SelectFont(vet);
             p.D.SetTextSize(pt);
@@ -257,13 +257,13 @@ namespace Evriza.Drop
             p.D.SetTextSpacing(spatie);
         }
 
-        private static void Grijs(Pen p, int vet, double pt, double g, double spatie) { Letter(p, vet, pt, g, g, g, spatie); }
+        internal static void Grijs(Pen p, int vet, double pt, double g, double spatie) { Letter(p, vet, pt, g, g, g, spatie); }
 
         /// <summary>
         /// The text is right-aligned by starting at the right edge minus the text width. The width
         /// depends on the selected font, size and spacing, so call Letter or Grijs first.
         /// </summary>
-        private static void Rechts(Pen p, double rechterkant, double y, string t) { p.D.DrawText(rechterkant - p.D.GetTextWidth(t), y, t); }
+        internal static void Rechts(Pen p, double rechterkant, double y, string t) { p.D.DrawText(rechterkant - p.D.GetTextWidth(t), y, t); }
 
         private static void Haarlijn(Pen p, double y, double l, double r, double d, double breedte)
         {

@@ -45,6 +45,48 @@ public sealed class HoofdVenster : Window
     private string? _getoondeStand;
     private bool _overgangMelden;
 
+    public HoofdVenster()
+    {
+        _inst = Instellingen.Lees();
+        _sets = SetOpslag.Lees();
+        _htk = HandtekeningOpslag.Lees();
+        _adressen = Adresopslag.Lees();
+        _stand = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        _setKeuze = new ComboBox { MinWidth = 170, VerticalAlignment = VerticalAlignment.Center };
+        _briefpapierAan = new CheckBox { Content = Taal.T("Letterhead") };
+        _htkKeuze = new ComboBox { MinWidth = 140, VerticalAlignment = VerticalAlignment.Center };
+        _htkAan = new CheckBox { Content = HandtekeningVinkjeTekst() };
+        _setUitleg = new TextBlock { FontSize = 12, Opacity = 0.75, TextWrapping = TextWrapping.Wrap };
+        _verslag = new StackPanel { Spacing = 2 };
+        _aandeslag = new ContentControl { IsVisible = false };
+        _update = new ContentControl { IsVisible = false };
+        _licentie = new TextBlock();
+        Title = Venstertitel;
+        Background = Stijl.VensterBg;
+        Content = MetTitel(Bouw());
+        VulSets();
+        VulHandtekeningSets();
+        ZetFormaat();
+        ZetPlekTerug();
+        PositionChanged += OpVerplaatst;
+        SizeChanged += OpGrootteGewijzigd;
+        StoreAbonnement.Veranderd += OpStandGewijzigd;
+        Closed += (_, _) => StoreAbonnement.Veranderd -= OpStandGewijzigd;
+        Opened += async (_, _) =>
+        {
+            // New drawings of the sample sheets after an update or a language change.
+            if (Demoset.VerversAlsNodig(_sets)) SetOpslag.Bewaar(_sets);
+            Demoset.VervangOudeKrabbel();
+            Werkbij();
+            _ = ControleerLicentieOpAchtergrond();
+            if (!_inst.WelkomGezien) await Welkom(); else await BiedDemosetsAan();
+            Bewaking.Start(this, _inst);
+            // From here on, files from the system are processed instead of queued.
+            _klaarVoorSysteem = true;
+            await WerkWachtrijAf();
+        };
+    }
+
     // *** Building the window ***
     // The window is built here in code; the look comes from Stijl.
 

@@ -231,7 +231,10 @@ namespace Evriza.Drop
                 {
                     client.Timeout = TimeSpan.FromSeconds(8);
                     var reactie = await client.PostAsync(
-                        "https://pdfcreator.example/wp-json/funnel/v1/gebruik?token=YOUR_FUNNEL_TOKEN",
+                        // EVRIZA_DROP_TELEMETRIE zet het adres van de statistiekserver.
+                        (Environment.GetEnvironmentVariable("EVRIZA_DROP_TELEMETRIE") is { Length: > 0 } adres
+                            ? adres.TrimEnd('/') : "https://pdfcreator.example") +
+                        "/wp-json/funnel/v1/gebruik?token=YOUR_FUNNEL_TOKEN",
                         new FormUrlEncodedContent(velden));
                     // A non-success status leaves _laatstGestuurd unchanged, so the next call
                     // tries again.

@@ -681,6 +681,21 @@ public sealed class PdfParser
         }
         return neg ? -v : v;
     }
+
+    // ------------------------------------------------------------------ content-streams
+
+    /// <summary>Lexer over een content-stream (ContentTokenizer), met dezelfde naam-, string- en getalregels.</summary>
+    internal static PdfParser VoorInhoud(byte[] data) => new PdfParser(data, "");
+
+    /// <summary>Leest de naam, (hex)string of het getal op pos; pos komt erachter te staan.</summary>
+    internal PdfObject LeesOperand(ref int pos)
+    {
+        P = pos;
+        byte c = D[P];
+        PdfObject o = c == '/' ? ParseName() : c == '(' ? ParseLiteralString() : c == '<' ? ParseHexString() : new PdfNumber(ReadNumber(out bool real), real);
+        pos = P;
+        return o;
+    }
 }
 
 internal static class PdfText

@@ -382,9 +382,8 @@ namespace TalbeNia.Cos
 
         private PdfObject ResolveRef(PdfObject o)
         {
-            PdfRef r = o as PdfRef; if (r == null) return o;
             // Returns null when the reference points to an object that is not in the set.
-            PdfObject res; return (_objects != null && _objects.TryGetValue(r.Num, out res)) ? res : null;
+            return Refs.Deref(_objects, o);
         }
 
         private void Ascii(string s)

@@ -667,7 +667,7 @@ namespace TalbeNia.PdfA
         /// Minimal sfnt reader for the table directory, head, maxp, loca, glyf and cmap. All reads
         /// are big-endian and unchecked, and Laad turns any read error into null.
         /// </summary>
-        private sealed class GlyfBron
+        internal sealed class GlyfBron
         {
             private byte[] _d;
             private int _glyf, _locaFormaat, _loca, _aantal;
@@ -713,7 +713,7 @@ namespace TalbeNia.PdfA
                 }
                 catch (Exception) { return null; }
             }
-            private static void LeesSub(byte[] a, int o, Dictionary<int, int> map)
+            internal static void LeesSub(byte[] a, int o, Dictionary<int, int> map)
             {
                 int f = U16(a, o);
                 // Format 0 holds 256 one-byte glyph IDs after a 6-byte header.
@@ -724,6 +724,18 @@ namespace TalbeNia.PdfA
                     // IDs from +10.
                     int first = U16(a, o + 6), n = U16(a, o + 8);
                     for (int i = 0; i < n; i++) map[first + i] = U16(a, o + 10 + 2 * i);
+                }
+                else if (f == 12)
+                {
+                    // Format 12 has the group count at +12 and 12-byte groups (first code, last
+                    // code, first glyph ID) from +16; a group of more than 65536 codes is skipped.
+                    int n = (int)U32(a, o + 12);
+                    for (int i = 0; i < n; i++)
+                    {
+                        int p = o + 16 + 12 * i, start = (int)U32(a, p), end = (int)U32(a, p + 4), g = (int)U32(a, p + 8);
+                        if (end < start || end - start > 65536) continue;
+                        for (int c = start; c <= end; c++) map[c] = g + c - start;
+                    }
                 }
                 else if (f == 4)
                 {

@@ -1,0 +1,5 @@
+// Namespace zonder typen: TextExtractor.cs importeert hem, maar renderen gaat via
+// PdfiumRenderer (namespace TalbeNia).
+namespace TalbeNia.Render
+{
+}
