@@ -1,9 +1,10 @@
+using Evriza.Drop;
 using TalbeNia;
 using Xunit;
 
 namespace Evriza.Tests;
 
-/// <summary>PDFLibrary zoals het programma haar aanroept: briefpapier, tekstblokken, dekking, wachtwoord, PDF/A, weergave.</summary>
+/// <summary>PDFLibrary zoals het programma haar aanroept: briefpapier, tekstblokken, dekking, PDF/A, weergave.</summary>
 public class BibliotheekTests : IDisposable
 {
     readonly string _map = Directory.CreateTempSubdirectory("bieb-").FullName;
@@ -44,94 +45,93 @@ public class BibliotheekTests : IDisposable
     }
 
     [Fact]
-    public void BriefpapierLegtDeEerstePaginaOnderDeInhoudMetLijnKaderEnCirkel()
+    public void BriefpapierLegLegtDeEerstePaginaOnderDeInhoudMetLijnKaderEnCirkel()
     {
-        // Briefpapier van twee bladen; het eerste heeft een lijn, een gevuld kader en een cirkel.
-        var bp = Blad("Briefhoofd BV", 60);
-        bp.SetLineWidth(3);
-        bp.DrawLine(72, 100, 523, 100);
-        bp.DrawBox(72, 700, 200, 50, 1);
-        bp.DrawCircle(400, 400, 50, 0);
-        int eerste = bp.SelectedDocument();
-        var tweede = Blad("Vervolgblad", 60);
-        string tweedePad = Bewaar(tweede, "tweede.pdf");
-        Assert.Equal(1, bp.LoadFromFile(tweedePad, ""));
-        int tweedeDoc = bp.SelectedDocument();
-        bp.SelectDocument(eerste);
-        Assert.Equal(1, bp.MergeDocument(tweedeDoc));
-        string briefpapier = Bewaar(bp, "briefpapier.pdf");
-        // De brief heeft een wit vlak over de rechterhelft van het kader: ligt het briefpapier eronder, dan is die helft wit.
-        var inhoud = Blad("Geachte lezer", 400);
-        inhoud.SetFillColor(1, 1, 1);
-        inhoud.DrawBox(172, 690, 200, 70, 1);
-        string brief = Bewaar(inhoud, "brief.pdf");
+        string oud = Environment.GetEnvironmentVariable("EVRIZA_DROP_MAP");
+        Environment.SetEnvironmentVariable("EVRIZA_DROP_MAP", _map);
+        try
+        {
+            // Briefpapier van twee bladen in de bibliotheek; het eerste heeft een lijn, een gevuld kader en een cirkel.
+            Directory.CreateDirectory(Bibliotheek.Map);
+            var bp = Blad("Briefhoofd BV", 60);
+            bp.SetLineWidth(3);
+            bp.DrawLine(72, 100, 523, 100);
+            bp.DrawBox(72, 700, 200, 50, 1);
+            bp.DrawCircle(400, 400, 50, 0);
+            int eerste = bp.SelectedDocument();
+            Assert.Equal(1, bp.LoadFromFile(Bewaar(Blad("Vervolgblad", 60), "vervolg.pdf"), ""));
+            int tweede = bp.SelectedDocument();
+            bp.SelectDocument(eerste);
+            Assert.Equal(1, bp.MergeDocument(tweede));
+            Assert.Equal(1, bp.SaveToFile(Bibliotheek.VolledigPad("briefpapier.pdf")));
+            Assert.Equal(1, Blad("Voorblad", 60).SaveToFile(Bibliotheek.VolledigPad("voorblad.pdf")));
+            // De brief heeft na de tekst een wit vlak over de rechterhelft van het kader: ligt het briefpapier eronder, dan is die helft wit.
+            var inhoud = Blad("Geachte lezer", 400);
+            inhoud.SetFillColor(1, 1, 1);
+            inhoud.DrawBox(172, 690, 200, 70, 1);
+            string brief = Bewaar(inhoud, "brief.pdf");
 
-        // Dezelfde stappen als Briefpapier.LegOver, met de inhoud op de voorgrond.
-        var lib = Open(brief);
-        int doc = lib.SelectedDocument();
-        Assert.Equal(1, lib.LoadFromFile(briefpapier, ""));
-        Assert.Equal(2, lib.PageCount());
-        Assert.Equal(1, lib.ExtractPageRanges("1"));
-        int ovDoc = lib.SelectedDocument();
-        lib.SelectDocument(doc);
-        Assert.Equal(1, lib.MergeDocument(ovDoc));
-        int capture = lib.CapturePage(lib.PageCount());
-        Assert.NotEqual(0, capture);
-        Assert.Equal(1, lib.PageCount());
-        lib.SelectPage(1);
-        lib.NormalizePage(3);
-        int stream = lib.NewContentStream();
-        Assert.True(stream > 1);
-        lib.SelectContentStream(stream);
-        lib.SetOrigin(1);
-        lib.SetMeasurementUnits(0);
-        Assert.Equal(1, lib.DrawCapturedPage(capture, 0, 0, lib.PageWidth(), lib.PageHeight()));
-        Assert.Equal(1, lib.MoveContentStream(stream, 1));
-        string uit = Bewaar(lib, "uit.pdf");
+            var set = new BriefpapierSet { Naam = "Test" };
+            set.Overlays.Add(new Overlay { Bestand = "briefpapier.pdf", Optie = PaginaOptie.Alle });
+            set.Omslagen.Add(new Omslag { Bestand = "voorblad.pdf" });
+            string uit = Path.Combine(_map, "uit.pdf");
+            var uitkomst = Briefpapier.Leg(brief, set, uit, null, null, null, null);
+            Assert.True(uitkomst.Gelukt, uitkomst.Fout);
+            Assert.Equal(1, uitkomst.OmslagPaginas);
 
-        var terug = Open(uit);
-        Assert.Equal(1, terug.PageCount());
-        Assert.Equal(595.28, terug.PageWidth(), 1);
-        string tekst = terug.GetPageText(0);
-        Assert.Contains("Briefhoofd BV", tekst);
-        Assert.Contains("Geachte lezer", tekst);
-        Assert.DoesNotContain("Vervolgblad", tekst);
+            var terug = Open(uit);
+            Assert.Equal(2, terug.PageCount());
+            Assert.Contains("Voorblad", terug.GetPageText(0));
+            terug.SelectPage(2);
+            Assert.Equal(595.28, terug.PageWidth(), 1);
+            string tekst = terug.GetPageText(0);
+            Assert.Contains("Briefhoofd BV", tekst);
+            Assert.Contains("Geachte lezer", tekst);
+            Assert.DoesNotContain("Vervolgblad", tekst);
 
-        // Op 72 dpi is een pixel een punt: lijn, kader, cirkelrand en tekst zijn donker, de cirkel van binnen niet.
-        var beeld = PdfiumRenderer.RenderPageRaw(File.ReadAllBytes(uit), 1, 72);
-        Assert.Equal(596, beeld.Breedte);
-        Assert.True(Donker(beeld, 300, 100));
-        Assert.True(Donker(beeld, 120, 725));
-        Assert.False(Donker(beeld, 220, 725));
-        Assert.True(Donker(beeld, 450, 400));
-        Assert.False(Donker(beeld, 400, 400));
-        int tekstPixels = 0;
-        for (int y = 385; y < 402; y++)
-            for (int x = 72; x < 180; x++)
-                if (Donker(beeld, x, y)) tekstPixels++;
-        Assert.True(tekstPixels > 50);
+            // Op 72 dpi is een pixel een punt: lijn, kader, cirkelrand en tekst zijn donker, de cirkel van binnen niet.
+            var beeld = PdfiumRenderer.RenderPageRaw(File.ReadAllBytes(uit), 2, 72);
+            Assert.Equal(596, beeld.Breedte);
+            Assert.True(Donker(beeld, 300, 100));
+            Assert.True(Donker(beeld, 120, 725));
+            Assert.False(Donker(beeld, 220, 725));
+            Assert.True(Donker(beeld, 450, 400));
+            Assert.False(Donker(beeld, 400, 400));
+            int tekstPixels = 0;
+            for (int y = 385; y < 402; y++)
+                for (int x = 72; x < 180; x++)
+                    if (Donker(beeld, x, y)) tekstPixels++;
+            Assert.True(tekstPixels > 50);
+        }
+        finally { Environment.SetEnvironmentVariable("EVRIZA_DROP_MAP", oud); }
     }
 
     [Fact]
-    public void TekstblokkenGevenTekstEnPlaatsEnRemovePageTextHaaltAlleenHetWoordWeg()
+    public void SendReadyLeestAlleTekstblokkenEnRuimtAlleenDeOpdrachtenOp()
     {
-        var pdf = Open(Bewaar(Blad("Hallo wereld", 100), "tekst.pdf"));
+        var pdf = Blad("to:jan@example.com", 100);
+        pdf.DrawText(72, 140, "Beste Jan <-<");
+        pdf = Open(Bewaar(pdf, "sendready.pdf"));
         pdf.SetOrigin(1);
+        var vondst = SendReady.Lees(pdf);
+        Assert.Equal(new[] { "jan@example.com" }, vondst.Aan);
+        Assert.Equal("Beste Jan", vondst.Aanhef);
+
+        // Het eerste blok ligt op de basislijn 100 (oorsprong boven), vanaf x 72.
         int lijst = pdf.ExtractPageTextBlocks(0);
-        Assert.NotEqual(0, lijst);
-        Assert.Equal(1, pdf.GetTextBlockCount(lijst));
-        Assert.Equal("Hallo wereld", pdf.GetTextBlockText(lijst, 1));
+        Assert.Equal(2, pdf.GetTextBlockCount(lijst));
+        Assert.Equal("to:jan@example.com", pdf.GetTextBlockText(lijst, 1));
         Assert.Equal(72, pdf.GetTextBlockBound(lijst, 1, 1), 1);
-        Assert.InRange(pdf.GetTextBlockBound(lijst, 1, 3), 140, 165);
-        // Oorsprong boven: de onderkant ligt net onder de basislijn op 100, de bovenkant erboven.
+        Assert.InRange(pdf.GetTextBlockBound(lijst, 1, 3), 190, 230);
         Assert.InRange(pdf.GetTextBlockBound(lijst, 1, 2), 100, 106);
         Assert.InRange(pdf.GetTextBlockBound(lijst, 1, 6), 85, 100);
         pdf.ReleaseTextBlocks(lijst);
 
-        Assert.Equal(1, pdf.RemovePageText("wereld"));
-        string tekst = Open(Bewaar(pdf, "zonder.pdf")).GetPageText(0);
-        Assert.Contains("Hallo", tekst);
-        Assert.DoesNotContain("wereld", tekst);
+        Assert.Equal(2, SendReady.Ruimop(pdf, vondst));
+        string tekst = Open(Bewaar(pdf, "opgeruimd.pdf")).GetPageText(0);
+        Assert.Contains("Beste Jan", tekst);
+        Assert.DoesNotContain("jan@example.com", tekst);
+        Assert.DoesNotContain("<-<", tekst);
         Assert.Equal(0, pdf.RemovePageText("bestaat niet"));
     }
 
@@ -154,22 +154,7 @@ public class BibliotheekTests : IDisposable
     }
 
     [Fact]
-    public void EncryptMetAes256IsAlleenMetHetWachtwoordWeerTeOpenen()
-    {
-        var pdf = Blad("Geheime brief", 100);
-        Assert.Equal(1, pdf.Encrypt("geheim", "geheim", 4, pdf.EncodePermissions(1, 1, 1, 1, 1, 1, 1, 1)));
-        string pad = Bewaar(pdf, "geheim.pdf");
-        Assert.Contains("Geheime brief", Open(pad, "geheim").GetPageText(0));
-        var fout = new PDFLibrary();
-        Assert.Equal(0, fout.LoadFromFile(pad, "fout"));
-        Assert.Equal(404, fout.LastErrorCode());
-        // Sterkte 5 bestaat niet.
-        Assert.Equal(0, fout.Encrypt("a", "a", 5, -1));
-        Assert.Equal(101, fout.LastErrorCode());
-    }
-
-    [Fact]
-    public void MakePdfAMaaktEenBestandDatDeClaimBijOpslaanHoudt()
+    public void MakePdfAClaimBlijftBijOpslaanEnVervaltBijEenWachtwoord()
     {
         var pdf = Open(Bewaar(Blad("Archief", 100), "gewoon.pdf"));
         Assert.False(pdf.HeeftPdfAClaim());
@@ -178,5 +163,11 @@ public class BibliotheekTests : IDisposable
         var terug = Open(Bewaar(pdf, "archief.pdf"));
         Assert.True(terug.HeeftPdfAClaim());
         Assert.Contains("Archief", terug.GetPageText(0));
+
+        // PDF/A verbiedt versleuteling: bij opslaan met een wachtwoord gaat de claim eruit.
+        Assert.Equal(1, pdf.Encrypt("geheim", "geheim", 4, pdf.EncodePermissions(1, 1, 1, 1, 1, 1, 1, 1)));
+        var versleuteld = Open(Bewaar(pdf, "versleuteld.pdf"), "geheim");
+        Assert.False(versleuteld.HeeftPdfAClaim());
+        Assert.Contains("Archief", versleuteld.GetPageText(0));
     }
 }

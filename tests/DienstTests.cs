@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Evriza.Drop;
@@ -74,6 +75,36 @@ public class DienstTests
         Assert.Equal(0, proces.ExitCode);
         Assert.Contains("actief=False", uit);
         Assert.Contains("aanbod: Evriza Drag & Drop Pro (yearly) | € 29,99 per year | intro: The first 7 days free", uit);
+    }
+
+    [Fact]
+    public void Abonnement_AlsDeWinkelHetActiefZegt_IsHetStorekanaalPro()
+    {
+        using var omgeving = new Omgeving();
+        // Het kanaal volgt uit het App Store-bonnetje in de bundel, dat hier niet is: de test zet
+        // de al bepaalde waarde zelf op Store en daarna terug.
+        var kanaal = typeof(Distributie).GetField("_kanaal", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var waarde = kanaal.GetType().GetField("_value", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        _ = Distributie.Naam;
+        var oud = waarde.GetValue(kanaal);
+        waarde.SetValue(kanaal, Kanaal.Store);
+        try
+        {
+            StoreAbonnement.Ververs();
+            Assert.False(StoreAbonnement.Actief);
+            Assert.False(Functies.Pro);
+            fbsk_toets_zet_actief(1);
+            StoreAbonnement.Ververs();
+            Assert.True(StoreAbonnement.Actief);
+            Assert.True(Functies.Pro);
+            Assert.Equal("abonnement", Functies.Soort);
+        }
+        finally
+        {
+            fbsk_toets_zet_actief(0);
+            StoreAbonnement.Ververs();
+            waarde.SetValue(kanaal, oud);
+        }
     }
 
     [Fact]

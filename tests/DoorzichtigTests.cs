@@ -1,3 +1,7 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Evriza.Drop;
 using SkiaSharp;
 using Xunit;
@@ -86,24 +90,33 @@ public class DoorzichtigTests
         finally { Directory.Delete(map, true); }
     }
 
-    [Fact]
-    public void Webcam_StandIn_GeeftBeeldenTotStop()
+    [AvaloniaFact]
+    public async Task WebcamVenster_ToontDeCameraEnNeemtEenFoto()
     {
-        var camera = Assert.Single(Webcam.Apparaten());
-        Assert.NotNull(Webcam.Start("geen-camera"));
-        Assert.Null(Webcam.Start(camera.Id));
+        var oud = Environment.GetEnvironmentVariable("EVRIZA_DROP_MAP");
+        var map = Directory.CreateTempSubdirectory("webcam-").FullName;
+        Environment.SetEnvironmentVariable("EVRIZA_DROP_MAP", map);
         try
         {
-            SKBitmap beeld = null;
-            for (var i = 0; i < 100 && beeld == null; i++)
-            {
-                beeld = Webcam.Beeld();
-                if (beeld == null) Thread.Sleep(20);
-            }
-            using (beeld)
-                Assert.Equal((1280, 720), (beeld!.Width, beeld.Height));
+            var venster = new WebcamVenster(Instellingen.Lees());
+            venster.Show();
+            var alles = venster.GetLogicalDescendants().ToList();
+            // "Default Camera" en de camera van de stand-in.
+            Assert.Equal(2, alles.OfType<ComboBox>().Single().ItemCount);
+            var maak = alles.OfType<Button>().Single(b => (string)b.Content == Taal.T("Take Photo"));
+            // De knop gaat aan zodra het eerste beeld er is.
+            for (var i = 0; i < 100 && !maak.IsEnabled; i++) await Task.Delay(20);
+            Assert.True(maak.IsEnabled);
+            maak.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            using var foto = venster.Resultaat;
+            Assert.Equal((1280, 720), (foto!.Width, foto.Height));
+            // Dicht is de camera uit.
+            Assert.Null(Webcam.Beeld());
         }
-        finally { Webcam.Stop(); }
-        Assert.Null(Webcam.Beeld());
+        finally
+        {
+            Environment.SetEnvironmentVariable("EVRIZA_DROP_MAP", oud);
+            Directory.Delete(map, true);
+        }
     }
 }

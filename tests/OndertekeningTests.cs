@@ -1,6 +1,12 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using Evriza.Drop;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Cms;
@@ -15,7 +21,8 @@ namespace Evriza.Tests;
 public class OndertekeningTests : IDisposable, IClassFixture<OndertekeningTests.Kaart>
 {
     const string Pin = "1234";
-    readonly string _map = Directory.CreateTempSubdirectory("ondert-").FullName;
+    // Niet onder /tmp: dat houdt het programma voor de map van het afdrukmenu.
+    readonly string _map = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cache", "ondert-" + Guid.NewGuid().ToString("N"))).FullName;
     readonly string _vingerafdruk;
     readonly Dictionary<string, string> _oud = new();
 
@@ -38,13 +45,13 @@ public class OndertekeningTests : IDisposable, IClassFixture<OndertekeningTests.
         Zet("EVRIZA_PKCS11", "/usr/lib/softhsm/libsofthsm2.so");
         Zet("EVRIZA_FEATURE8", "1");
         Zet("EVRIZA_DROP_MAP", _map + "/profiel");
-        Zet("EVRIZA_TSA", null);
     }
 
     public void Dispose()
     {
         foreach (var kv in _oud) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
         TimestampClient.TerugvalZonderTijdstempel = false;
+        Directory.Delete(_map, true);
     }
 
     [Fact]
@@ -90,7 +97,7 @@ public class OndertekeningTests : IDisposable, IClassFixture<OndertekeningTests.
     [Fact]
     public void ZonderTijdstempelserverWordtZonderTijdstempelOndertekend()
     {
-        Zet("EVRIZA_TSA", $"http://127.0.0.1:{VrijePoort()}/");
+        // EVRIZA_TSA wijst naar een gesloten poort (Opzet).
         var set = Set(_vingerafdruk);
         Ondertekening.Vooraf(set, out var cert);
         string pdf = Pdf("los");
@@ -119,6 +126,51 @@ public class OndertekeningTests : IDisposable, IClassFixture<OndertekeningTests.
         Assert.True(r.Afgebroken);
         Assert.Equal(3, vrager.Gevraagd);
         Assert.Equal(voor, File.ReadAllBytes(pdf));
+    }
+
+    [AvaloniaFact]
+    public void EenRondeVanHetHoofdvensterMetEenOndertekenendeSetOndertekentHetResultaat()
+    {
+        Functies.Geforceerd = true;
+        try
+        {
+            string brief = Pdf("brief");
+            Assert.Equal(0, (int)typeof(HoofdVenster).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--briefpapier", Pdf("huisstijl"), "Getekend" } }));
+            var sets = SetOpslag.Lees();
+            sets[0].Ondertekenen = true; sets[0].Vingerafdruk = _vingerafdruk; sets[0].Reden = "Akkoord";
+            SetOpslag.Bewaar(sets);
+            var opslag = LicentieOpslag.Lees();
+            opslag.VersieGekeken = DateTime.UtcNow; opslag.VersieVoor = Licentie.Versie;
+            opslag.Bewaar();
+            Licentie.Vergeet();
+
+            var venster = new HoofdVenster();
+            venster.Show();
+            try
+            {
+                // Bij het openen meldt het venster dat de proef voorbij is (de gratis versie): wegklikken.
+                for (int i = 0; i < 50; i++) { Dispatcher.UIThread.RunJobs(); foreach (var w in venster.OwnedWindows.ToList()) w.Close(); Thread.Sleep(10); }
+                var bestand = venster.StorageProvider.TryGetFileFromPathAsync(brief).GetAwaiter().GetResult();
+                Assert.NotNull(bestand);
+                var ronde = venster.OntvangVanSysteem(new[] { bestand });
+                var tot = DateTime.UtcNow.AddSeconds(60);
+                while (!ronde.IsCompleted && DateTime.UtcNow < tot)
+                {
+                    Dispatcher.UIThread.RunJobs();
+                    // Het pincodevenster van de ronde: de pincode intikken en ondertekenen.
+                    if (venster.OwnedWindows.OfType<PinVenster>().FirstOrDefault() is PinVenster pin)
+                    {
+                        pin.GetLogicalDescendants().OfType<TextBox>().Single().Text = Pin;
+                        pin.GetLogicalDescendants().OfType<Button>().Single(b => b.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    }
+                    Thread.Sleep(10);
+                }
+                Assert.True(ronde.IsCompletedSuccessfully);
+            }
+            finally { venster.Close(); }
+            Assert.Single(LeesHandtekening(Path.Combine(_map, "brief - Getekend.pdf")).GetSignerInfos().GetSigners());
+        }
+        finally { Functies.Geforceerd = null; }
     }
 
     sealed class VasteVrager : IPinVrager

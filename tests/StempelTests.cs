@@ -15,7 +15,12 @@ public class StempelTests : IDisposable
     public StempelTests()
     {
         Environment.SetEnvironmentVariable("EVRIZA_DROP_MAP", Path.Combine(_map, "profiel"));
-        // Een handtekening van 200 x 80 pixels in de bieb.
+        ZetHandtekening();
+    }
+
+    // Een handtekening van 200 x 80 pixels als sig.png in de bieb.
+    internal static void ZetHandtekening()
+    {
         Directory.CreateDirectory(Handtekeningbieb.Map);
         using var beeld = new SKBitmap(200, 80);
         using (var doek = new SKCanvas(beeld)) doek.Clear(SKColors.DarkBlue);
@@ -57,7 +62,7 @@ public class StempelTests : IDisposable
         => Briefpapier.Leg(bron, new BriefpapierSet { Naam = "leeg" }, Path.Combine(_map, "uit.pdf"), set, opslag, null, null);
 
     // De beelden (x, y onder, breedte) die een pagina tekent, in PDF-punten.
-    static List<(double x, double y, double b)> Beelden(string pad, int pagina)
+    internal static List<(double x, double y, double b)> Beelden(string pad, int pagina)
     {
         var doc = PdfDocument.LoadFile(pad, "");
         string inhoud = System.Text.Encoding.Latin1.GetString(doc.PageContentBytes(doc.Pages[pagina - 1].Dict));
@@ -69,7 +74,7 @@ public class StempelTests : IDisposable
 
     static double Getal(string s) => double.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
 
-    static string Tekst(string pad)
+    internal static string Tekst(string pad)
     {
         var pdf = new PDFLibrary();
         Assert.Equal(1, pdf.LoadFromFile(pad, ""));

@@ -177,9 +177,9 @@ namespace Evriza.Drop
             // A letterhead that cannot be loaded is skipped silently; Leg still counts it in
             // Bladen.
             if (doel.LoadFromFile(overlayPad, "") != 1) return;
-            int ovDoc = doel.SelectedDocument();
             // Only the first page of the letterhead file is used, even when it has more pages.
             if (doel.PageCount() > 1) doel.ExtractPageRanges("1");   // alleen de eerste pagina
+            int ovDoc = doel.SelectedDocument();
             doel.SelectDocument(doelDoc);
             // The letterhead page is appended to the target document, and CapturePage then takes
             // it out again as a reusable drawing, so the page count returns to what it was.

@@ -186,7 +186,7 @@ public static class GratisToets
             try
             {
                 var aantal = pdf.GetTextBlockCount(blokken);
-                for (var i = 0; i < aantal; i++)
+                for (var i = 1; i <= aantal; i++)
                     if ((pdf.GetTextBlockText(blokken, i) ?? "").Contains(">#>")) return true;
             }
             finally

@@ -81,7 +81,7 @@ namespace Evriza.Drop
 				try
 				{
 					int tellen = pdf.GetTextBlockCount(blokken);
-					for (int i = 0; i < tellen; i++)
+					for (int i = 1; i <= tellen; i++)
 					{
 						string tekst = pdf.GetTextBlockText(blokken, i) ?? "";
 						// The pressed form is used for finding keywords, the original for cutting

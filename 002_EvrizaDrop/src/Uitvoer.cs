@@ -134,7 +134,7 @@ namespace Evriza.Drop
                     ? Taal.T("Sent to the printer.") : Taal.F("Sent to printer “{0}”.", printer) };
             if (code == -1 && fout.Length == 0) return Mislukt(Taal.T("The printing system (CUPS) isn't available on this Mac."));
             // lp meldt zelf wat er mis is, bijvoorbeeld een onbekende printer of geen standaardprinter.
-            return Mislukt(Taal.F("Printing didn't work: {0}", fout.StartsWith("lp: ") ? fout.Substring(4) : fout));
+            return Mislukt(Taal.F("Printing didn't work: {0}", fout.Replace("lp: ", "").Replace("Error - ", "")));
         }
 
         /// <summary>
