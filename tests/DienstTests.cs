@@ -13,12 +13,6 @@ public class DienstTests
     [DllImport("libEvrizaStoreKit")]
     private static extern void fbsk_toets_zet_actief(int ja);
 
-    private static string Wortel()
-    {
-        var map = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(map, "stubs"))) map = Path.GetDirectoryName(map.TrimEnd('/'))!;
-        return map;
-    }
 
     /// <summary>Een python-stand-in op een vrije poort van 127.0.0.1; Dispose stopt hem.</summary>
     private sealed class StandIn : IDisposable
@@ -29,7 +23,7 @@ public class DienstTests
         public StandIn(string script, params string[] args)
         {
             var info = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-            info.ArgumentList.Add(Path.Combine(Wortel(), "stubs", script));
+            info.ArgumentList.Add(Hulp.Stubs(script));
             info.ArgumentList.Add("0");
             foreach (var a in args) info.ArgumentList.Add(a);
             _proces = Process.Start(info)!;

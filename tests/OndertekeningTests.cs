@@ -33,7 +33,7 @@ public class OndertekeningTests : IDisposable, IClassFixture<OndertekeningTests.
         public Kaart()
         {
             string map = Directory.CreateTempSubdirectory("kaart-").FullName;
-            Vingerafdruk = Voer(Stubs("softhsm/maak-token.sh"), map + " " + Pin).Trim();
+            Vingerafdruk = Voer(Hulp.Stubs("softhsm/maak-token.sh"), map + " " + Pin).Trim();
             setenv("SOFTHSM2_CONF", map + "/softhsm2.conf", 1);
         }
         [System.Runtime.InteropServices.DllImport("libc")] static extern int setenv(string naam, string waarde, int over);
@@ -67,7 +67,7 @@ public class OndertekeningTests : IDisposable, IClassFixture<OndertekeningTests.
     public void OndertekentElkBestandMetTijdstempelDatTegenHetCertificaatKlopt()
     {
         int poort = VrijePoort();
-        using var tsa = Process.Start(new ProcessStartInfo("python3", $"{Stubs("tsa/tsa.py")} {poort} {_map}/tsa") { RedirectStandardOutput = true });
+        using var tsa = Process.Start(new ProcessStartInfo("python3", $"{Hulp.Stubs("tsa/tsa.py")} {poort} {_map}/tsa") { RedirectStandardOutput = true });
         try
         {
             Assert.Equal("ready", tsa.StandardOutput.ReadLine());
@@ -135,7 +135,7 @@ public class OndertekeningTests : IDisposable, IClassFixture<OndertekeningTests.
         try
         {
             string brief = Pdf("brief");
-            Assert.Equal(0, (int)typeof(HoofdVenster).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--briefpapier", Pdf("huisstijl"), "Getekend" } }));
+            Assert.Equal(0, Hulp.Start("--briefpapier", Pdf("huisstijl"), "Getekend"));
             var sets = SetOpslag.Lees();
             sets[0].Ondertekenen = true; sets[0].Vingerafdruk = _vingerafdruk; sets[0].Reden = "Akkoord";
             SetOpslag.Bewaar(sets);
@@ -219,12 +219,6 @@ public class OndertekeningTests : IDisposable, IClassFixture<OndertekeningTests.
         Environment.SetEnvironmentVariable(naam, waarde);
     }
 
-    static string Stubs(string pad)
-    {
-        var map = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(map.FullName, "stubs"))) map = map.Parent;
-        return Path.Combine(map.FullName, "stubs", pad);
-    }
 
     static string Voer(string programma, string argumenten)
     {

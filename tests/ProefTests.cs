@@ -28,13 +28,12 @@ public class ProefTests : IDisposable
         try { Directory.Delete(_map, true); } catch (Exception) { }
     }
 
-    static int Start(params string[] args) => (int)typeof(Briefpapier).Assembly.EntryPoint!.Invoke(null, new object[] { args })!;
 
     [Fact]
     public void ProefdocumentSchrijftDeBriefMetBeideCodes()
     {
         string map = Path.Combine(_map, "uit");
-        Assert.Equal(0, Start("--proefdocument", map));
+        Assert.Equal(0, Hulp.Start("--proefdocument", map));
 
         string brief = Path.Combine(map, Proefdocument.Bestandsnaam);
         var pdf = new PDFLibrary();
@@ -49,7 +48,7 @@ public class ProefTests : IDisposable
     [Fact]
     public void ProefopstellingZetSetRegelEnTagsInDeOpslag()
     {
-        Assert.Equal(0, Start("--proefopstelling", Path.Combine(_map, "uit")));
+        Assert.Equal(0, Hulp.Start("--proefopstelling", Path.Combine(_map, "uit")));
 
         var opslag = HandtekeningOpslag.Lees();
         var set = Assert.Single(opslag.Sets);
@@ -63,7 +62,7 @@ public class ProefTests : IDisposable
     [Fact]
     public void GratisToetsSlaagt()
     {
-        Assert.Equal(0, Start("--gratis-toets"));
+        Assert.Equal(0, Hulp.Start("--gratis-toets"));
     }
 
     [Fact]

@@ -28,9 +28,6 @@ public class ProgrammaTests : IDisposable
         Directory.Delete(_map, true);
     }
 
-    // Program.Main zoals het programma gestart wordt.
-    private static int Start(params string[] args)
-        => (int)typeof(HoofdVenster).Assembly.EntryPoint!.Invoke(null, new object[] { args })!;
 
     // Een PDF met één pagina per tekst.
     private string Pdf(string naam, params string[] paginas)
@@ -62,7 +59,7 @@ public class ProgrammaTests : IDisposable
     [Fact]
     public void Briefpapier_TweePaginas_GeeftSetMetTweeBladenEnKiestDie()
     {
-        Assert.Equal(0, Start("--briefpapier", Pdf("huisstijl.pdf", "KOPBLAD", "VERVOLGBLAD"), "Huisstijl"));
+        Assert.Equal(0, Hulp.Start("--briefpapier", Pdf("huisstijl.pdf", "KOPBLAD", "VERVOLGBLAD"), "Huisstijl"));
 
         var set = Assert.Single(SetOpslag.Lees());
         Assert.Equal("Huisstijl", set.Naam);
@@ -76,10 +73,10 @@ public class ProgrammaTests : IDisposable
     [Fact]
     public void Verwerk_SchrijftNaastHetOrigineelMetBriefpapierEnTekst()
     {
-        Start("--briefpapier", Pdf("huisstijl.pdf", "KOPBLAD", "VERVOLGBLAD"), "Huisstijl");
+        Hulp.Start("--briefpapier", Pdf("huisstijl.pdf", "KOPBLAD", "VERVOLGBLAD"), "Huisstijl");
         string brief = Pdf("brief.pdf", "Geachte heer", "Tweede pagina");
 
-        Assert.Equal(0, Start("--verwerk", brief));
+        Assert.Equal(0, Hulp.Start("--verwerk", brief));
 
         string uit = Path.Combine(_map, "brief - Huisstijl.pdf");
         Assert.True(File.Exists(uit));
@@ -93,18 +90,18 @@ public class ProgrammaTests : IDisposable
     [Fact]
     public void Verwerk_ZonderSets_GeeftEen()
     {
-        Assert.Equal(1, Start("--verwerk", Pdf("brief.pdf", "Geachte heer")));
+        Assert.Equal(1, Hulp.Start("--verwerk", Pdf("brief.pdf", "Geachte heer")));
         Assert.False(File.Exists(Path.Combine(_map, "brief - Huisstijl.pdf")));
     }
 
     [Fact]
     public void Verwerk_KapotBestand_KrijgtFoutcodeDieInHetLogboekStaat()
     {
-        Start("--briefpapier", Pdf("huisstijl.pdf", "KOPBLAD"), "Huisstijl");
+        Hulp.Start("--briefpapier", Pdf("huisstijl.pdf", "KOPBLAD"), "Huisstijl");
         string kapot = Path.Combine(_map, "kapot.pdf");
         File.WriteAllText(kapot, "%PDF-1.4 dit is geen pdf");
 
-        Assert.Equal(1, Start("--verwerk", kapot));
+        Assert.Equal(1, Hulp.Start("--verwerk", kapot));
 
         string code = Logboek.LaatsteFoutcode;
         Assert.Matches("^F-[A-Z0-9]{4}$", code);
@@ -143,7 +140,7 @@ public class ProgrammaTests : IDisposable
     [AvaloniaFact]
     public void Venster_OpentMetDrieVakkenEnDeGekozenBriefpapierset()
     {
-        Start("--briefpapier", Pdf("huisstijl.pdf", "KOPBLAD", "VERVOLGBLAD"), "Huisstijl");
+        Hulp.Start("--briefpapier", Pdf("huisstijl.pdf", "KOPBLAD", "VERVOLGBLAD"), "Huisstijl");
         // Het versieantwoord is vers, dus het venster vraagt de licentieserver niets.
         var opslag = LicentieOpslag.Lees();
         opslag.VersieGekeken = DateTime.UtcNow;

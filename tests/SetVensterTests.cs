@@ -21,7 +21,7 @@ public sealed class SetVensterTests : IDisposable
     {
         Zet("EVRIZA_DROP_MAP", Path.Combine(_map, "profiel"));
         Zet("EVRIZA_STUBS_MAP", Path.Combine(_map, "stubs"));
-        Zet("PATH", Stubs() + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Zet("PATH", Hulp.Stubs("bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Directory.CreateDirectory(Bibliotheek.Map);
         foreach (var naam in new[] { "eerste.pdf", "vervolg.pdf" })
             File.WriteAllText(Bibliotheek.VolledigPad(naam), "%PDF-1.4\n%%EOF\n");
@@ -151,12 +151,6 @@ public sealed class SetVensterTests : IDisposable
         Klik(kiezer, null, Taal.T("Use"));
     }
 
-    private static string Stubs()
-    {
-        var map = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(map.FullName, "stubs"))) map = map.Parent;
-        return Path.Combine(map.FullName, "stubs", "bin");
-    }
 
     private void Zet(string naam, string waarde)
     {

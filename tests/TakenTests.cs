@@ -25,13 +25,12 @@ public sealed class TakenTests : IDisposable
         try { Directory.Delete(_map, true); } catch (IOException) { }
     }
 
-    static int Start(params string[] args) => (int)typeof(HoofdVenster).Assembly.EntryPoint!.Invoke(null, new object[] { args })!;
 
     [Fact]
     public void Crashlog_EenOnopgevangenTaakfoutKomtMetFoutcodeInCrashlogEnLogboek()
     {
         // Program.Main haakt het crashlog aan, voor elke opdrachtregel en het venster.
-        Assert.Equal(0, Start("--taal-zet", "auto"));
+        Assert.Equal(0, Hulp.Start("--taal-zet", "auto"));
         LaatEenTaakVallen();
         GC.Collect();
         GC.WaitForPendingFinalizers();
@@ -54,7 +53,7 @@ public sealed class TakenTests : IDisposable
     [Fact]
     public void Reset_WistSetsInstellingenEnMappenMaarHoudtLicentieProefankerEnCrashlog()
     {
-        Assert.Equal(0, Start("--briefpapier", Pdf("papier.pdf", "Briefhoofd"), "Kantoor"));
+        Assert.Equal(0, Hulp.Start("--briefpapier", Pdf("papier.pdf", "Briefhoofd"), "Kantoor"));
         StempelTests.ZetHandtekening();
         Licentie.Gegevens().Bewaar();
         Proefanker.EersteGebruik("0a1b2c3d4e5f6071");
@@ -76,9 +75,9 @@ public sealed class TakenTests : IDisposable
         Assert.Equal(1, bron.LoadFromFile(Pdf("archief.pdf", "Jaarverslag"), ""));
         Assert.True(bron.MakePdfA(2, "B").Gelukt);
         Assert.Equal(1, bron.SaveToFile(Path.Combine(_map, "archief.pdf")));
-        Assert.Equal(0, Start("--briefpapier", Pdf("papier.pdf", "Briefhoofd"), "Kantoor"));
+        Assert.Equal(0, Hulp.Start("--briefpapier", Pdf("papier.pdf", "Briefhoofd"), "Kantoor"));
 
-        Assert.Equal(0, Start("--verwerk", Path.Combine(_map, "archief.pdf")));
+        Assert.Equal(0, Hulp.Start("--verwerk", Path.Combine(_map, "archief.pdf")));
 
         var uit = new PDFLibrary();
         Assert.Equal(1, uit.LoadFromFile(Path.Combine(_map, "archief - Kantoor.pdf"), ""));
@@ -106,7 +105,7 @@ public sealed class TakenTests : IDisposable
         var oud = Console.Out;
         var uit = new StringWriter();
         Console.SetOut(uit);
-        try { Assert.Equal(1, Start("--bon-toets", bon)); }
+        try { Assert.Equal(1, Hulp.Start("--bon-toets", bon)); }
         finally { Console.SetOut(oud); }
         Assert.Contains("stand:      Ongeldig (keten loopt niet naar Apple Root CA", uit.ToString());
     }

@@ -24,7 +24,7 @@ public sealed class UitvoerTests : IDisposable
     public UitvoerTests()
     {
         Directory.CreateDirectory(_map);
-        Zet("PATH", Stubs() + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Zet("PATH", Hulp.Stubs("bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Zet("EVRIZA_STUBS_MAP", Path.Combine(_map, "stubs"));
         Zet("EVRIZA_DROP_MAP", Path.Combine(_map, "profiel"));
     }
@@ -167,7 +167,7 @@ public sealed class UitvoerTests : IDisposable
     {
         string docx = Path.Combine(_map, "brief.docx");
         MaakDocx(docx, "Tekst");
-        Zet("PATH", Stubs());   // geen LibreOffice te vinden
+        Zet("PATH", Hulp.Stubs("bin"));   // geen LibreOffice te vinden
         var (code, uit) = Draai("--briefpapier", docx);
         Assert.Equal(1, code);
         Assert.Contains("omzetten mislukt: “brief.docx” couldn't be converted to PDF: LibreOffice isn't installed.", uit);
@@ -227,7 +227,7 @@ public sealed class UitvoerTests : IDisposable
         var oud = Console.Out;
         var uit = new StringWriter();
         Console.SetOut(uit);
-        try { return ((int)typeof(HoofdVenster).Assembly.EntryPoint!.Invoke(null, new object[] { args })!, uit.ToString()); }
+        try { return (Hulp.Start(args), uit.ToString()); }
         finally { Console.SetOut(oud); }
     }
 
@@ -257,12 +257,6 @@ public sealed class UitvoerTests : IDisposable
         Schrijf("word/document.xml", "<?xml version=\"1.0\" encoding=\"UTF-8\"?><w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>" + tekst + "</w:t></w:r></w:p></w:body></w:document>");
     }
 
-    private static string Stubs()
-    {
-        var map = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(map.FullName, "stubs"))) map = map.Parent;
-        return Path.Combine(map.FullName, "stubs", "bin");
-    }
 
     private void Zet(string naam, string waarde)
     {
@@ -282,7 +276,7 @@ internal static class Vakken
         lib.SelectFont(lib.AddStandardFont(4));
         lib.DrawText(72, 780, "Briefhoofd");
         Assert.Equal(1, lib.SaveToFile(papier));
-        Assert.Equal(0, (int)typeof(HoofdVenster).Assembly.EntryPoint!.Invoke(null, new object[] { new[] { "--briefpapier", papier, "Kantoor" } })!);
+        Assert.Equal(0, Hulp.Start("--briefpapier", papier, "Kantoor"));
         var inst = Instellingen.Lees();
         inst.WelkomGezien = true;
         inst.Bewaar();

@@ -25,7 +25,7 @@ public sealed class VensterTests : IDisposable
     {
         Zet("EVRIZA_DROP_MAP", Path.Combine(_map, "profiel"));
         Zet("EVRIZA_STUBS_MAP", Path.Combine(_map, "stubs"));
-        Zet("PATH", Stubs() + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Zet("PATH", Hulp.Stubs("bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Zet("XDG_DESKTOP_DIR", Path.Combine(_map, "bureaublad"));
         Licentie.Vergeet();
         StempelTests.ZetHandtekening();
@@ -317,7 +317,7 @@ public sealed class VensterTests : IDisposable
             Klik(Dialoog<Window>(hoofd), "No");
             Assert.Equal("nl", Instellingen.Lees().Taalkeuze);
 
-            Assert.Equal(0, (int)typeof(HoofdVenster).Assembly.EntryPoint!.Invoke(null, new object[] { new[] { "--taal-zet", "auto" } })!);
+            Assert.Equal(0, Hulp.Start("--taal-zet", "auto"));
             LaadTaal();
             Assert.Equal("nl", Taal.Code);
             Assert.Equal("Bewaar", Taal.T("Save"));
@@ -540,12 +540,6 @@ public sealed class VensterTests : IDisposable
         return pad;
     }
 
-    static string Stubs()
-    {
-        var map = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(map.FullName, "stubs"))) map = map.Parent;
-        return Path.Combine(map.FullName, "stubs", "bin");
-    }
 
     void Zet(string naam, string waarde)
     {

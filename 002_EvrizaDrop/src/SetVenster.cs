@@ -318,15 +318,7 @@ public sealed class SetVenster : Window
         var o = s.Overlays[n];
         // Zonder Pro telt alleen het eerste blad van de set die telt.
         bool vast = !pro && (n > 0 || !Functies.SetTelt(s, _sets));
-        var blad = new Button { Name = "Blad", Content = o.Bestand.Length == 0 ? Taal.T("Choose a sheet…") : o.Bestand };
-        blad.Click += async (_, _) =>
-        {
-            var b = await KiesBlad(o.Bestand);
-            if (b == null) return;
-            o.Bestand = b;
-            Gewijzigd();
-            ToonSet();
-        };
+        var blad = BladKnop("Blad", o.Bestand.Length == 0 ? Taal.T("Choose a sheet…") : o.Bestand, o.Bestand, x => o.Bestand = x);
         var optie = new ComboBox
         {
             Name = "Optie", ItemsSource = Opties.Select(BriefpapierSet.OptieNaam).ToList(),
@@ -373,15 +365,7 @@ public sealed class SetVenster : Window
     private Control OmslagRegel(BriefpapierSet s, int n, bool pro)
     {
         var o = s.Omslagen[n];
-        var blad = new Button { Name = "Omslag", Content = o.Bestand };
-        blad.Click += async (_, _) =>
-        {
-            var b = await KiesBlad(o.Bestand);
-            if (b == null) return;
-            o.Bestand = b;
-            Gewijzigd();
-            ToonSet();
-        };
+        var blad = BladKnop("Omslag", o.Bestand, o.Bestand, x => o.Bestand = x);
         var waar = new ComboBox
         {
             SelectedIndex = o.Achterin ? 1 : 0, IsEnabled = pro,
@@ -501,6 +485,21 @@ public sealed class SetVenster : Window
     }
 
     /// <summary>Kiest een blad uit de bibliotheek; null als er niets gekozen is.</summary>
+    // Een knop met het blad; een klik kiest via de BladKiezer een ander en toont de set opnieuw.
+    private Button BladKnop(string naam, string tekst, string huidig, Action<string> zet)
+    {
+        var knop = new Button { Name = naam, Content = tekst };
+        knop.Click += async (_, _) =>
+        {
+            var b = await KiesBlad(huidig);
+            if (b == null) return;
+            zet(b);
+            Gewijzigd();
+            ToonSet();
+        };
+        return knop;
+    }
+
     private async Task<string?> KiesBlad(string huidig)
     {
         var kiezer = new BladKiezer(Taal.T("Letterhead Library"), huidig, naam => Bibliotheek.InGebruikDoor(naam, _sets));
