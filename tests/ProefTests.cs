@@ -33,7 +33,11 @@ public class ProefTests : IDisposable
     public void ProefdocumentSchrijftDeBriefMetBeideCodes()
     {
         string map = Path.Combine(_map, "uit");
-        Assert.Equal(0, Hulp.Start("--proefdocument", map));
+        // De datum volgt de taal van het programma, niet die van het systeem.
+        var systeem = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Equal(0, Hulp.Start("--proefdocument", map)); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = systeem; }
 
         string brief = Path.Combine(map, Proefdocument.Bestandsnaam);
         var pdf = new PDFLibrary();
@@ -43,6 +47,7 @@ public class ProefTests : IDisposable
         Assert.Contains("Sanne Verlinde", tekst);
         Assert.Contains(">#>handtekening-8%", tekst);
         Assert.Contains(">#>paraaf-7%", tekst);
+        Assert.Contains(DateTime.Today.ToString("D", Taal.Cultuur), tekst);
     }
 
     [Fact]

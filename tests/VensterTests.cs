@@ -51,14 +51,19 @@ public sealed class VensterTests : IDisposable
         string met = Pdf("met", "Met vriendelijke groet"), zonder = Pdf("zonder", "Geachte heer");
         var venster = new AutoTekenVenster(null, Instellingen.Lees());
         venster.Show();
-        Kiezer.Zet(venster, met, zonder);
+        Kiezer.Zet(venster, zonder, met);
 
         Klik(venster, "Choose…");
         Pomp(() => Tekst(venster, Taal.F("{0} file(s) chosen", 2)));
         Klik(venster, "Check First");
         var lijst = Alles<ListBox>(venster).Single();
         Pomp(() => lijst.ItemCount == 2);
-        Assert.Equal(new[] { "•  met.pdf  p1  “Met vriendelijke groet”", Taal.F("–  {0} — nothing found", "zonder.pdf") }, lijst.Items.Cast<string>());
+        Assert.Equal(new[] { Taal.F("–  {0} — nothing found", "zonder.pdf"), "•  met.pdf  p1  “Met vriendelijke groet”" }, lijst.Items.Cast<string>());
+        // Elke regel toont zijn eigen treffer; een regel zonder treffer de hint.
+        lijst.SelectedIndex = 1;
+        Assert.Contains(Alles<TextBlock>(venster), t => t.Text?.StartsWith("Page 1\n“Met vriendelijke groet”") == true);
+        lijst.SelectedIndex = 0;
+        Assert.True(Tekst(venster, Taal.T("Choose a match to see where the signature goes")));
         Assert.False(File.Exists(Path.Combine(_map, "met - signed.pdf")));
 
         Klik(venster, "Process");
@@ -165,6 +170,8 @@ public sealed class VensterTests : IDisposable
 
         Klik(proef, "Go to Signature Sets →");
         Dialoog<HandtekeningSetVenster>(venster).Close();
+        // Bewaren bij sluiten maakt de naam veilig; de keuze gaat mee.
+        Assert.Equal(HandtekeningOpslag.Lees().Sets.Single().Naam, Instellingen.Lees().GekozenHandtekeningSet);
         venster.Close();
     }
 

@@ -38,7 +38,8 @@ public sealed class AutoTekenVenster : Window
     };
     private readonly List<string> _bestanden = new();
     private string _mapPad = "";
-    private List<Treffer> _gevonden = new();
+    // De treffer bij elke regel van de lijst, op het nummer van die regel.
+    private Dictionary<int, Treffer> _gevonden = new();
 
     public AutoTekenVenster(HandtekeningOpslag b, Instellingen c)
     {
@@ -400,6 +401,7 @@ public sealed class AutoTekenVenster : Window
 
         var regels = new List<string>();
         var alle = new List<Treffer>();
+        var perRegel = new Dictionary<int, Treffer>();
         int gezet = 0, gelukt = 0;
 
         // Het lezen en stempelen is het trage deel; dat blokkeert het venster niet.
@@ -415,8 +417,7 @@ public sealed class AutoTekenVenster : Window
                 var tekens = new List<Treffer>();
                 tekens.AddRange(Stempelen.ZoekRegels(doc, _opslag.Regels));
                 tekens.AddRange(Stempelen.ZoekTags(doc, _opslag));
-                // Matches from every file are collected, in both modes, so the preview on the
-                // right can look them up after the run.
+                // Matches from every file are collected, in both modes, for the counts after the run.
                 foreach (var t in tekens) alle.Add(t);
                 if (tekens.Count == 0) { regels.Add(Taal.F("–  {0} — nothing found", Path.GetFileName(f))); continue; }
 
@@ -424,14 +425,20 @@ public sealed class AutoTekenVenster : Window
                 {
                     // In het overzicht staan de onbekende codes ook, zodat een typefout te zien is.
                     foreach (var t in tekens)
+                    {
+                        perRegel[regels.Count] = t;
                         regels.Add(t.Onbekend
                             ? Taal.F("⚠  {0}  p{1}  “{2}”  — there is no tag “{3}”", Path.GetFileName(f), t.Pagina, Kort(t.Tekst), t.Bestand)
                             : Taal.F("•  {0}  p{1}  “{2}”", Path.GetFileName(f), t.Pagina, Kort(t.Tekst)));
+                    }
                     continue;
                 }
                 foreach (var t in tekens)
                     if (t.Onbekend)
+                    {
+                        perRegel[regels.Count] = t;
                         regels.Add(Taal.F("⚠  {0}  p{1}  “{2}” — there is no tag “{3}”; this code stays in the document", Path.GetFileName(f), t.Pagina, Kort(t.Tekst), t.Bestand));
+                    }
 
                 // TagTekstWeg decides whether the tag text is taken out when stamping. Unknown
                 // codes are reported above and stay in the document.
@@ -452,7 +459,7 @@ public sealed class AutoTekenVenster : Window
 
         // These lists were filled on the worker thread. They are only read here, after the await,
         // back on the UI thread.
-        _gevonden = alle;
+        _gevonden = perRegel;
         _treffers.ItemsSource = regels;
         if (echt)
         {
@@ -490,11 +497,9 @@ public sealed class AutoTekenVenster : Window
 
     private void ToonTreffer()
     {
-        // The bounds check makes a cleared selection (-1), or a line with no matching entry in
-        // _gevonden, show the hint text instead of throwing.
-        int i = _treffers.SelectedIndex;
-        if (i < 0 || i >= _gevonden.Count) { _voorbeeld.Text = KiesTreffer; return; }
-        var t = _gevonden[i];
+        // A cleared selection (-1), or a line with no match of its own in _gevonden, shows the
+        // hint text.
+        if (!_gevonden.TryGetValue(_treffers.SelectedIndex, out var t)) { _voorbeeld.Text = KiesTreffer; return; }
         // An unknown code has no signature placed, so only its text and the missing tag name are
         // shown.
         if (t.Onbekend)

@@ -366,6 +366,8 @@ public sealed class HandtekeningSetVenster : Window
         // unique; the list selects by name and ZoekSet looks sets up by name.
         if (bestaat != null && !ReferenceEquals(bestaat, _huidig)) nieuwe = VrijeNaam(nieuwe);
 
+        // De gekozen set blijft gekozen onder zijn nieuwe naam.
+        if (_inst.GekozenHandtekeningSet == _huidig.Naam) { _inst.GekozenHandtekeningSet = nieuwe; _inst.Bewaar(); }
         _huidig.Naam = nieuwe;
         _bezigMetVullen = true;
         _naam.Text = nieuwe;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using TalbeNia;
 
@@ -126,7 +125,7 @@ namespace Evriza.Drop
                 if (n == 1)
                 {
                     Demoset.Grijs(p, p.Tekst, 10, 0.35, 0);
-                    Demoset.Rechts(p, RECHTS, y, DateTime.Today.ToString("D", CultureInfo.CurrentCulture));
+                    Demoset.Rechts(p, RECHTS, y, DateTime.Today.ToString("D", Taal.Cultuur));
                     Demoset.Grijs(p, p.Tekst, 10.5, 0.13, 0);
                     p.D.DrawText(LINKS, y + 40, Taal.T("Dear reader,"));
                     y += 64;
