@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Compression;
 using Evriza.Drop;
 using TalbeNia;
@@ -34,10 +35,10 @@ public class ProefTests : IDisposable
     {
         string map = Path.Combine(_map, "uit");
         // De datum volgt de taal van het programma, niet die van het systeem.
-        var systeem = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        var systeem = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try { Assert.Equal(0, Hulp.Start("--proefdocument", map)); }
-        finally { System.Globalization.CultureInfo.CurrentCulture = systeem; }
+        finally { CultureInfo.CurrentCulture = systeem; }
 
         string brief = Path.Combine(map, Proefdocument.Bestandsnaam);
         var pdf = new PDFLibrary();
