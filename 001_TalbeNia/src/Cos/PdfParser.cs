@@ -388,6 +388,7 @@ public sealed class PdfParser
             {
                 P = numStart;
                 PdfObject val = ParseIndirectHere(out int num, out int gen);
+                if (_crypto != null && num != _encryptObjNum) DecryptObject(val, num, gen);
                 R.Objects[num] = val;
                 R.Gens[num] = gen;
                 i = P - 1;
