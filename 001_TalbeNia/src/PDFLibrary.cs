@@ -795,6 +795,7 @@ namespace TalbeNia
                 draw.Active = null;
                 return 1;
             }
+            EnsureWrapped(page, draw);
             PdfArray contents = ContentsArray(page);
             if (index > contents.Count)
                 return 0;
@@ -2450,7 +2451,7 @@ namespace TalbeNia
                 return 0;
             PdfObject item = kids[index];
             kids.Items.RemoveAt(index);
-            kids.Items.Insert(newPosition - 1, item);
+            kids.Items.Insert(Math.Min(newPosition - 1, kids.Items.Count), item);
             doc.InvalidatePages();
             return 1;
         }
