@@ -386,15 +386,21 @@ namespace TalbeNia.PdfA
         /// </summary>
         private bool VerbodenActie(PdfDict a)
         {
+            return VerbodenActie(a, new HashSet<PdfDict>());
+        }
+        private bool VerbodenActie(PdfDict a, HashSet<PdfDict> gezien)
+        {
             string s = a.NameValue("S");
             if (s != null && VerbodenActies.Contains(s)) return true;
             // Among Named actions, only next, previous, first and last page are allowed.
             if (s == "Named") { string ne = a.NameValue("N"); if (ne != "NextPage" && ne != "PrevPage" && ne != "FirstPage" && ne != "LastPage") return true; }
+            // An action already visited in this chain is not followed again, so a cycle ends.
+            if (!gezien.Add(a)) return false;
             PdfObject v = _doc.Resolve(a.Get("Next"));
-            PdfDict d = v as PdfDict; if (d != null && VerbodenActie(d)) a.Remove("Next");
+            PdfDict d = v as PdfDict; if (d != null && VerbodenActie(d, gezien)) a.Remove("Next");
             PdfArray ar = v as PdfArray;
             // Runs backwards so removals do not shift entries not yet checked.
-            if (ar != null) for (int i = ar.Count - 1; i >= 0; i--) { PdfDict x = _doc.ResolveDict(ar[i]); if (x != null && VerbodenActie(x)) ar.Items.RemoveAt(i); }
+            if (ar != null) for (int i = ar.Count - 1; i >= 0; i--) { PdfDict x = _doc.ResolveDict(ar[i]); if (x != null && VerbodenActie(x, gezien)) ar.Items.RemoveAt(i); }
             return false;
         }
         private void Paginas()
