@@ -90,8 +90,8 @@ namespace TalbeNia
             {
                 if (_initialized) { fout = null; return true; }
                 if (_loadError != null) { fout = _loadError; return false; }
-                // Only the arm64 subfolders are searched for the architecture-specific layouts.
-                string bouw = "arm64";
+                // The subfolders of the process architecture are searched for the architecture-specific layouts.
+                string bouw = RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
                 string manifest = Path.GetDirectoryName(typeof(PdfiumRenderer).Assembly.Location);
                 if (string.IsNullOrEmpty(manifest)) manifest = AppContext.BaseDirectory ?? ".";
                 // kandidaatpaden voor de bibliotheek
