@@ -12,6 +12,7 @@ namespace TalbeNia.Signing
     {
         Pkcs11Sessie _sessie;
         readonly Pkcs11Certificaat _cert;
+        readonly string _pkcs11Pad;
 
         public bool Ontgrendeld { get { return _sessie != null && _sessie.Ingelogd; } }
 
@@ -54,6 +55,7 @@ namespace TalbeNia.Signing
         {
             if (cert == null) throw new Pkcs11Exception("Geen certificaat gekozen", 0);
             _cert = cert;
+            _pkcs11Pad = pkcs11Pad;
             _sessie = Pkcs11Sessie.Open(cert, pkcs11Pad);
         }
 
@@ -99,7 +101,7 @@ namespace TalbeNia.Signing
         void Hersessie()
         {
             try { _sessie.Dispose(); } catch (Exception) { }
-            _sessie = Pkcs11Sessie.Open(_cert, null);
+            _sessie = Pkcs11Sessie.Open(_cert, _pkcs11Pad);
         }
 
         public byte[] Onderteken(byte[] pdf, SignOptions options = null)
