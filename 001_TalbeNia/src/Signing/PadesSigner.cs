@@ -74,12 +74,16 @@ public static class PadesSigner
         int acroNum;
         PdfObject? acroObj = catalog.Get("AcroForm");
         // An existing AcroForm is updated in place only when the catalog holds it by reference.
-        // Otherwise a new indirect dictionary is created and linked from the catalog.
+        // Otherwise the direct dictionary, or a new one if there is none, is stored as an
+        // indirect object and linked from the catalog.
         if (acro != null && acroObj is PdfRef r) acroNum = r.Num;
         else
         {
-            acro = new PdfDict();
-            acro.Set("Fields", new PdfArray());
+            if (acro == null)
+            {
+                acro = new PdfDict();
+                acro.Set("Fields", new PdfArray());
+            }
             acroNum = doc.AddObject(acro);
             catalog.Set("AcroForm", new PdfRef(acroNum, 0));
         }
@@ -365,6 +369,7 @@ public static class PadesSigner
     /// <summary>PDF-datum (D:...) met UTC-verschil.</summary>
     private static string PdfDatum(DateTime dt)
     {
+        if (dt.Kind == DateTimeKind.Utc) dt = dt.ToLocalTime();
         // The offset is taken for dt itself, so daylight saving time at that moment applies. It is
         // written as sign, hours, apostrophe, minutes, apostrophe.
         TimeSpan off = TimeZoneInfo.Local.GetUtcOffset(dt);
