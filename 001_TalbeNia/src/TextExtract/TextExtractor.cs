@@ -282,6 +282,8 @@ namespace TalbeNia.TextExtract
                 // laatste deel-grens sluit het fragment af
                 pieceX.Add(x);
             }
+            // The text matrix advances past the shown text so the next run starts where this one ends.
+            _tm = Mul(Translate(x, 0), _tm);
             // Strings that decode to nothing (for example CID codes with no ToUnicode) produce no
             // run at all.
             if (text.Length == 0) return;
