@@ -154,7 +154,7 @@ namespace Evriza.Drop
                     }
                     catch (Exception e)
                     {
-                        Weg(tijdelijk);
+                        if (!Distributie.Sandbox) Weg(tijdelijk);
                         return Mislukt(uit, Taal.F("the original cannot be replaced: {0}", e.Message), "schrijven");
                     }
                 }
