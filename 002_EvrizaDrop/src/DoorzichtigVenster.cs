@@ -164,20 +164,20 @@ public sealed class DoorzichtigVenster : Window
         aan.Click += (_, _) => Bijsnijden();
         var draaiLinks = new Button { Content = "↶" };
         ToolTip.SetTip(draaiLinks, Taal.T("Rotate left"));
-        // The rotated or mirrored image is made from the cleaned result, and Zet makes it the new
-        // original. The next clean-up therefore runs on the already cleaned image.
-        draaiLinks.Click += (_, _) => Vervang(Doorzichtig.Draai(_resultaat!, 270));
+        // The rotated or mirrored image is made from the original photo, and Zet makes it the new
+        // original. The next clean-up therefore runs on the uncleaned photo.
+        draaiLinks.Click += (_, _) => Vervang(Doorzichtig.Draai(_origineel!, 270));
         var draaiRechts = new Button { Content = "↷" };
         ToolTip.SetTip(draaiRechts, Taal.T("Rotate right"));
-        draaiRechts.Click += (_, _) => Vervang(Doorzichtig.Draai(_resultaat!, 90));
+        draaiRechts.Click += (_, _) => Vervang(Doorzichtig.Draai(_origineel!, 90));
         var spiegel = new Button { Content = "⇄" };
         ToolTip.SetTip(spiegel, Taal.T("Mirror"));
-        spiegel.Click += (_, _) => Vervang(Doorzichtig.Spiegel(_resultaat!));
+        spiegel.Click += (_, _) => Vervang(Doorzichtig.Spiegel(_origineel!));
         var overslaan = new Button { Content = Taal.T("Skip >>") };
         overslaan.Click += (_, _) => ZetStap(3);
         var randWeg = new Button { Content = Taal.T("Trim Border Automatically") };
-        // When trimming yields nothing, the current result is passed on unchanged instead of null.
-        randWeg.Click += (_, _) => Vervang(Doorzichtig.SnijBij(_resultaat!, 6) ?? _resultaat);
+        // When trimming yields nothing, null is passed on and Vervang leaves everything as it is.
+        randWeg.Click += (_, _) => Vervang(Doorzichtig.SnijBij(_resultaat!, 6));
 
         var stapTwee = new StackPanel
         {
@@ -531,12 +531,12 @@ public sealed class DoorzichtigVenster : Window
                 var bron = _origineel;
                 var foto = await Task.Run(() => Doorzichtig.Maak(bron, inst));
                 // Zet may have installed a different photo while Maak ran. The outdated result is
-                // then thrown away rather than shown. No rerun is needed here, because the Zet for
-                // the new photo already started its own Opschonen.
+                // then thrown away rather than shown, and the loop runs again for the new photo.
                 if (!ReferenceEquals(bron, _origineel))  // een nieuwe foto is intussen binnengekomen
                 {
                     foto?.Dispose();
-                    return;
+                    _nogEenKeer = true;
+                    continue;
                 }
                 // The previous result is disposed only after the new one is ready, so _resultaat
                 // is never left pointing at a disposed bitmap while Toon may use it.
