@@ -25,6 +25,7 @@ public sealed class HandtekeningSetVenster : Window
     private Button? _nieuwKnop;
     private Button? _kopieKnop;
     private Control? _setsPro;
+    private Border? _beheer;
     private readonly Border _nietMee = new() { IsVisible = false };
     private readonly TextBox _naam = new();
     private readonly StackPanel _regels = new() { Spacing = 6 };
@@ -188,6 +189,7 @@ public sealed class HandtekeningSetVenster : Window
 
     private void ToonBeheer()
     {
+        if (_beheer != null) { _inhoud.Content = _beheer; return; }
         // Linkerkant: de lijst met sets en de knoppen eronder
         var links = new DockPanel { Width = 240 };
 
@@ -289,7 +291,7 @@ public sealed class HandtekeningSetVenster : Window
         var basis = new StackPanel { Spacing = 10, Margin = new Thickness(16) };
         basis.Children.Add(new TextBlock { Text = Taal.T("Manage Signature Sets"), FontSize = 17, FontWeight = FontWeight.SemiBold });
         basis.Children.Add(deel);
-        _inhoud.Content = new Border
+        _inhoud.Content = _beheer = new Border
         {
             Child = basis, BorderThickness = new Thickness(1),
             BorderBrush = Stijl.Kader, CornerRadius = new CornerRadius(8),
