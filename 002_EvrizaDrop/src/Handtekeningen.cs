@@ -191,6 +191,9 @@ namespace Evriza.Drop
         /// <summary>Of deze opslag alleen dient om tags op te ruimen.</summary>
         public bool AlleenOpruimen;
 
+        // Set when reading the file failed, so that an incomplete store does not overwrite it.
+        private bool nietGelezen;
+
         private static string Bestand
         {
             get { return Path.Combine(Instellingen.Map, "handtekeningen.conf"); }
@@ -317,6 +320,7 @@ namespace Evriza.Drop
             }
             catch (Exception)
             {
+                opslag.nietGelezen = true;
             }
             return opslag;
         }
@@ -340,6 +344,8 @@ namespace Evriza.Drop
         {
             try
             {
+                // A store whose file could not be read is never written back over that file.
+                if (nietGelezen) { return; }
                 Directory.CreateDirectory(Instellingen.Map);
                 List<string> regels = new List<string>();
                 // The header line starts with '#', so Lees skips it.
