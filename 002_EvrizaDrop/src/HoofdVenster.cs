@@ -529,8 +529,7 @@ public sealed class HoofdVenster : Window
         int idx = _htk!.Sets.FindIndex(s => s.Naam == (_inst.GekozenHandtekeningSet ?? "")) + 1;   // 0 = none
         if (idx > 0 && !Functies.HtkSetTelt(_htk.Sets[idx - 1], _htk.Sets)) idx = 1;   // first set
         _htkKeuze.SelectedIndex = idx > 0 ? idx : 0;
-        // A remembered set being shown switches signatures on, even if they were off.
-        if (idx > 0) _inst.HandtekeningAan = true;   // a chosen set goes together with signatures being switched on
+        // A remembered set being shown leaves the on/off choice as the user made it.
         _htkAan.IsChecked = _inst.HandtekeningAan;
         _bezigMetVullen = false;
         PasBreedteAan();
@@ -1723,7 +1722,7 @@ public sealed class HoofdVenster : Window
 
         // Set only at the very end; VerwerkUitBewaking first puts an empty list here, so a round
         // that stops early (signing problem) returns that empty list instead of an older round.
-        LaatsteRonde = uitkomsten;   // for the watch
+        if (vast != null) LaatsteRonde = uitkomsten;   // for the watch
 
         // Then whatever came in meanwhile.
         await WerkWachtrijAf();
