@@ -250,7 +250,7 @@ namespace Evriza.Drop
             };
 
             _reeks.Text = _p.Reeks ?? "";
-            // Taken over only when focus leaves the box, not on every keystroke.
+            // Taken over when focus leaves the box or on Save, not on every keystroke.
             _reeks.LostFocus += (_, _) => _p.Reeks = _reeks.Text ?? "";
 
             _grootte.Value = _p.Grootte;
@@ -320,6 +320,7 @@ namespace Evriza.Drop
             {
                 // Returns the working copy. Closing the window any other way leaves Resultaat
                 // null.
+                _p.Reeks = _reeks.Text ?? "";
                 Resultaat = _p;
                 Close();
             };
