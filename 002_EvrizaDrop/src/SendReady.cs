@@ -143,7 +143,7 @@ namespace Evriza.Drop
 		private static void LeesAdressen(string tekst, string origineel, Vondst vondst)
 		{
 			int[] kaart;
-			string gekaart = PersMetKaart(origineel, out kaart);
+			PersMetKaart(origineel, out kaart);
 
 			// The pressed text is lower case, so these lower-case keywords match any casing in the
 			// document.
@@ -161,15 +161,15 @@ namespace Evriza.Drop
 						continue;
 					}
 
-					string rest = tekst.Substring(plek + soort.Length);
-					string adres = LeesAdres(rest);
+					string rest = origineel.Substring(kaart[plek + soort.Length - 1] + 1).TrimStart();
+					string adres = LeesAdres(rest.ToLowerInvariant());
 					if (adres.Length > 0)
 					{
 						if (soort == "to:")
 						{
 							// De set komt uit de vorm met hoofdletters, zodat de setnaam
 							// zijn schrijfwijze houdt.
-							string set = LeesSet(plek + soort.Length <= gekaart.Length ? gekaart.Substring(plek + soort.Length) : rest, adres);
+							string set = LeesSet(rest, adres);
 							if (set.Length > 0 && vondst.Set.Length == 0) vondst.Set = set;
 							Voegtoe(vondst.Aan, adres);
 							vondst.Weghalen.Add(Letterlijk(origineel, kaart[plek], soort.Length + adres.Length + (set.Length > 0 ? set.Length + 1 : 0)));
