@@ -235,6 +235,8 @@ public sealed class SendReadyVenster : Window
             if (e.Property == TextBox.TextProperty)
             {
                 VulSets();
+                NeemWachtwoordOver();
+                Werkbij();
             }
         };
         panel.Children.Add(_zoek);
