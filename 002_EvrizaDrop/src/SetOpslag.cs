@@ -10,6 +10,9 @@ public static class SetOpslag
 {
     private static string Bestand => System.IO.Path.Combine(Instellingen.Map, "sets.conf");
 
+    // Set when reading the file failed, so that a list lacking its sets never overwrites it.
+    private static bool _nietGelezen;
+
     public static List<BriefpapierSet> Lees()
     {
         var lijst = new List<BriefpapierSet>();
@@ -56,8 +59,11 @@ public static class SetOpslag
         }
         catch (System.Exception ex)
         {
-            // Any read error is swallowed; the sets read up to that point are still returned.
+            // A read error returns no partial list, and from then on Bewaar refuses to write over
+            // the file it could not read.
             _ = ex; 
+            lijst.Clear();
+            _nietGelezen = true;
         }
 
         // Sets without a name cannot be chosen by a tag, so they are removed after reading.
@@ -94,6 +100,7 @@ public static class SetOpslag
     {
         try
         {
+            if (_nietGelezen) throw new IOException("sets.conf kon niet gelezen worden en wordt niet overschreven");
             Directory.CreateDirectory(Instellingen.Map);
             var regels = new List<string> { "# Evriza Drag & Drop - briefpapiersets", "" };
             foreach (var s in lijst)
@@ -122,6 +129,7 @@ public static class SetOpslag
         catch (System.Exception ex)
         {
             _ = ex;
+            throw;
         }
     }
 }
