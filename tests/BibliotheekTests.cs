@@ -1,5 +1,6 @@
 using Evriza.Drop;
 using TalbeNia;
+using TalbeNia.Cos;
 using Xunit;
 
 namespace Evriza.Tests;
@@ -133,6 +134,14 @@ public class BibliotheekTests : IDisposable
         Assert.DoesNotContain("jan@example.com", tekst);
         Assert.DoesNotContain("<-<", tekst);
         Assert.Equal(0, pdf.RemovePageText("bestaat niet"));
+
+        // Een opdracht met meer woorden in hetzelfde blok: adres en set houden op bij de spatie.
+        var zin = Blad("to: piet@example.com:Kantoor graag tekenen", 100);
+        zin.DrawText(72, 140, "cc: kees@example.com bedankt");
+        var zinVondst = SendReady.Lees(Open(Bewaar(zin, "zin.pdf")));
+        Assert.Equal(new[] { "piet@example.com" }, zinVondst.Aan);
+        Assert.Equal("Kantoor", zinVondst.Set);
+        Assert.Equal(new[] { "kees@example.com" }, zinVondst.Cc);
     }
 
     [Fact]
@@ -169,5 +178,17 @@ public class BibliotheekTests : IDisposable
         var versleuteld = Open(Bewaar(pdf, "versleuteld.pdf"), "geheim");
         Assert.False(versleuteld.HeeftPdfAClaim());
         Assert.Contains("Archief", versleuteld.GetPageText(0));
+
+        // Een openingsactie waarvan Next naar zichzelf terugwijst: de omzetting loopt gewoon af.
+        var doc = PdfDocument.LoadFile(Bewaar(Blad("Kring", 100), "kring.pdf"), "");
+        var actie = new PdfDict();
+        actie.Set("S", new PdfName("Named"));
+        actie.Set("N", new PdfName("NextPage"));
+        int nummer = doc.AddObject(actie);
+        actie.Set("Next", new PdfRef(nummer, 0));
+        doc.Catalog.Set("OpenAction", new PdfRef(nummer, 0));
+        File.WriteAllBytes(Path.Combine(_map, "kring.pdf"), doc.Save(false));
+        var kring = Open(Path.Combine(_map, "kring.pdf")).MakePdfA(2, "B");
+        Assert.True(kring.Gelukt, kring.Verslag());
     }
 }

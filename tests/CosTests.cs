@@ -43,7 +43,7 @@ public class CosTests
         byte[] objStm = Zlib(Latin1(kop.ToString() + lijf));
 
         var offsets = new long[7];
-        string inhoud = "BT /F1 12 Tf 72 700 Td (Hallo) Tj ET";
+        string inhoud = "BT /F1 12 Tf 72 700 Td (Hallo) Tj ( wereld) Tj ET";
         offsets[4] = pdf.Position;
         Schrijf("4 0 obj\n<< /Length " + inhoud.Length + " >>\nstream\n" + inhoud + "\nendstream\nendobj\n");
         offsets[5] = pdf.Position;
@@ -89,6 +89,9 @@ public class CosTests
     {
         PdfDocument doc = PdfDocument.Load(PdfMetObjectStream(), "");
         ControleerPagina(doc);
+        // Twee Tj zonder verplaatsing ertussen: de tweede tekst begint waar de eerste ophoudt.
+        var runs = TalbeNia.TextExtract.TextExtractor.Extract(doc, doc.Pages[0]);
+        Assert.Equal(runs[0].XEnd, runs[1].XStart, 3);
         PdfDict info = doc.EnsureInfo();
         info.Set("Title", new PdfString("Offerte € – 日本"));
         info.Set("Subject", new PdfString("Zoë € –"));

@@ -59,9 +59,18 @@ public sealed class MacTests : IDisposable
         lib.DrawText(72, 720, "Geachte heer");
         Assert.Equal(1, lib.SaveToFile(brief));
         string doel = Path.Combine(_map, "brief - Kantoor.pdf");
+        // Een onthouden handtekeningset, maar handtekeningen staan uit: er komt er geen op.
+        StempelTests.ZetHandtekening();
+        var opslag = new HandtekeningOpslag();
+        opslag.Sets.Add(new HandtekeningSet { Naam = "Paraaf", Plaatsingen = { new Plaatsing { Bestand = "sig.png", Grootte = 10 } } });
+        opslag.Bewaar();
+        var inst = Instellingen.Lees();
+        (inst.GekozenHandtekeningSet, inst.HandtekeningAan) = ("Paraaf", false);
+        inst.Bewaar();
         var hoofd = Vakken.Hoofdvenster(_map);
         await Vakken.Laat(hoofd, "Save", brief, () => File.Exists(doel));
         Assert.True(File.Exists(doel));
+        Assert.Single(StempelTests.Beelden(doel, 1));   // alleen het briefpapier
         hoofd.Close();
     }
 }

@@ -101,10 +101,21 @@ public class OndertekeningTests : IDisposable, IClassFixture<OndertekeningTests.
         var set = Set(_vingerafdruk);
         Ondertekening.Vooraf(set, out var cert);
         string pdf = Pdf("los");
+        // Een formulier dat de catalogus direct bevat: het bestaande veld blijft erin staan.
+        var doc = PdfDocument.LoadFile(pdf, "");
+        var veld = new PdfDict();
+        veld.Set("FT", new PdfName("Tx"));
+        veld.Set("T", new PdfString("Naam"));
+        var formulier = new PdfDict();
+        formulier.Set("Fields", new PdfArray(new PdfRef(doc.AddObject(veld), 0)));
+        doc.Catalog.Set("AcroForm", formulier);
+        File.WriteAllBytes(pdf, doc.Save(false));
 
         var r = Ondertekening.Onderteken(new List<string> { pdf }, set, cert, new VasteVrager(Pin));
 
         Assert.Equal(1, r.Ondertekend);
+        var terug = PdfDocument.LoadFile(pdf, "");
+        Assert.Equal(2, ((PdfArray)terug.Resolve(terug.ResolveDict(terug.Catalog.Get("AcroForm")).Get("Fields"))).Count);
         Assert.NotEqual("", r.Melding);
         var signer = LeesHandtekening(pdf).GetSignerInfos().GetSigners().Cast<SignerInformation>().Single();
         Assert.Null(signer.UnsignedAttributes?[PkcsObjectIdentifiers.IdAASignatureTimeStampToken]);

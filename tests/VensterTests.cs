@@ -150,6 +150,16 @@ public sealed class VensterTests : IDisposable
 
         var plaatsing = HandtekeningOpslag.Lees().Sets.Single().Plaatsingen.Single();
         Assert.Equal(("sig.png", PaginaOptie.Laatste, 28), (plaatsing.Bestand, plaatsing.Optie, plaatsing.Grootte));
+
+        // Vanuit het beheer naar de uitleg en nog een voorbeeldset (Pro): het beheer komt weer in beeld.
+        Functies.Geforceerd = true;
+        venster = new HandtekeningSetVenster(null, Instellingen.Lees());
+        venster.Show();
+        Klik(venster, "Explanation and sample set");
+        Klik(venster, "Create the Sample Set");
+        Pomp(() => Tekst(venster, Taal.T("Manage Signature Sets")));
+        Assert.Equal(2, HandtekeningOpslag.Lees().Sets.Count);
+        venster.Close();
     }
 
     [AvaloniaFact]
