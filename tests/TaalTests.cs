@@ -57,10 +57,10 @@ public class TaalTests
     static IEnumerable<string> BronTeksten()
     {
         var map = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(map.FullName, "002_EvrizaDrop", "src"))) map = map.Parent;
+        while (!Directory.Exists(Path.Combine(map.FullName, "EvrizaDrop", "src"))) map = map.Parent;
         var letterlijk = @"""(?:[^""\\]|\\.)*""";
         var aanroep = new Regex(@"Taal\.[TF]\(\s*(?:[\w.]+\(\)\s*\?\s*)?(" + letterlijk + @"(?:\s*\+\s*" + letterlijk + @")*)(?:\s*:\s*(" + letterlijk + "))?");
-        foreach (var bestand in Directory.GetFiles(Path.Combine(map.FullName, "002_EvrizaDrop", "src"), "*.cs"))
+        foreach (var bestand in Directory.GetFiles(Path.Combine(map.FullName, "EvrizaDrop", "src"), "*.cs"))
             foreach (Match m in aanroep.Matches(File.ReadAllText(bestand)))
                 for (int g = 1; g <= 2; g++)
                     if (m.Groups[g].Success)
