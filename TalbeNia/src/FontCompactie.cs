@@ -20,22 +20,22 @@ public static class FontCompactie
         head[8] = head[9] = head[10] = head[11] = 0; // checkSumAdjustment
 
         int n = tabellen.Count;
-        int te = 0;
-        while (1 << (te + 1) <= n) te++;
-        int map = (1 << te) * 16;
-        int schrijf = 12 + n * 16;
-        int lengte = schrijf;
+        int selector = 0;
+        while (1 << (selector + 1) <= n) selector++;
+        int zoekbereik = (1 << selector) * 16;
+        int kopLengte = 12 + n * 16;
+        int lengte = kopLengte;
         // Every table is padded to a multiple of four bytes, e.g. 13 bytes take 16.
         foreach (byte[] data in tabellen.Values) lengte += (data.Length + 3) & ~3;
 
         byte[] sfnt = new byte[lengte];
         W32(sfnt, 0, 0x00010000);
         W16(sfnt, 4, n);
-        W16(sfnt, 6, map);
-        W16(sfnt, 8, te);
-        W16(sfnt, 10, n * 16 - map);
+        W16(sfnt, 6, zoekbereik);
+        W16(sfnt, 8, selector);
+        W16(sfnt, 10, n * 16 - zoekbereik);
 
-        int offset = schrijf;
+        int offset = kopLengte;
         int index = 0;
         int headRecord = -1;
         // The SortedDictionary yields tags in ordinal order, which gives the sorted table

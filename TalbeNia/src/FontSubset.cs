@@ -8,10 +8,10 @@ using System.Linq;
 /// <summary>Trimt een ingebed glyf-lettertype (TrueType) terug tot alleen de gebruikte glyphen, compoundcomponenten meegenomen. Conservatief: voor lettertypen waarvan OS/2 het subsetten verbiedt, lettertypen zonder 'head'/'hhea'/'maxp'/'loca'/'glyf'/'hmtx' en verminkte tabellen levert het null, zodat het oorspronkelijke embed ongemoeid blijft.</summary>
 internal static class FontSubset
 {
-    /// <summary>Bouwt een getrimde sfnt voor een glyf-(TrueType-)lettertype. <paramref name="teBehoud"/> beeldt codes af op de te behouden originele glyphs; de nieuwe 'cmap' beeldt dezelfde codes af op de nieuwe glyphindexen. <paramref name="regio"/> krijgt een subsetprefix van zes hoofdletters, afgeleid uit de behouden glyphen.</summary>
-    public static byte[] Maak(byte[] bron, IDictionary<int, int> teBehoud, out string regio)
+    /// <summary>Bouwt een getrimde sfnt voor een glyf-(TrueType-)lettertype. <paramref name="teBehoud"/> beeldt codes af op de te behouden originele glyphs; de nieuwe 'cmap' beeldt dezelfde codes af op de nieuwe glyphindexen. <paramref name="prefix"/> krijgt een subsetprefix van zes hoofdletters, afgeleid uit de behouden glyphen.</summary>
+    public static byte[] Maak(byte[] bron, IDictionary<int, int> teBehoud, out string prefix)
     {
-        regio = null;
+        prefix = null;
         try
         {
             if (bron == null || bron.Length < 12) return null;
@@ -123,11 +123,11 @@ internal static class FontSubset
                 // becoming 'A'.
                 if (seed == 0) seed = 2166136261u;
             }
-            regio = new string(letters);
+            prefix = new string(letters);
 
             return FontCompactie.SchrijfSfnt(tabellenN);
         }
-        catch (Exception) { regio = null; return null; }
+        catch (Exception) { prefix = null; return null; }
     }
 
     /// <summary>Kopieën van de tabellen van het lettertype waarvan de kop op <paramref name="begin"/> staat (0, of een gezicht in een collectie, waarvan de tabeloffsets ook vanaf het begin van het bestand tellen); null bij een tabel buiten de data.</summary>

@@ -140,8 +140,7 @@ internal sealed class TrueTypeFont
     /// spaties en leestekens. Null als het er niet is; de aanroeper kiest dan een standaardlettertype.</summary>
     public static byte[] FindByName(string fontName)
     {
-        string pad;
-        return Zoek(Sleutel(fontName), Sleutel(fontName), null, false, out pad);
+        return Zoek(Sleutel(fontName), Sleutel(fontName), null, false, out _);
     }
 
     /// <summary>Het geïnstalleerde lettertype voor een niet-ingebed PDF-lettertype: eerst op de naam

@@ -220,8 +220,8 @@ namespace TalbeNia
   }
   }
  }
- var katten = new HashSet<int>(breed.Keys); foreach (int c2 in Bestaand.Keys) katten.Add(c2);
- foreach (int c in katten)
+ var codes = new HashSet<int>(breed.Keys); foreach (int c2 in Bestaand.Keys) codes.Add(c2);
+ foreach (int c in codes)
  {
   int g = c;
   // With a CIDToGIDMap stream each CID maps to a big-endian 16-bit glyph index at offset 2*CID,
@@ -377,7 +377,7 @@ namespace TalbeNia
  {
  if (bytes == null || bytes.Length == 0) return;
  List<TextExtract.CsToken> t = TextExtract.ContentTokenizer.Tokenize(bytes);
- PdfDict eftd = null;
+ PdfDict font = null;
  int begin = 0;
  for (int i = 0; i < t.Count; i++)
  {
@@ -390,11 +390,11 @@ namespace TalbeNia
    // The font name is the first operand before Tf; unresolved names clear the current font so
    // later text is not counted.
    if (i - begin >= 2 && t[begin].Type == TextExtract.CsToken.Kind.Name && res != null)
-   { PdfDict fr = _doc.ResolveDict(res.Get("Font")); eftd = fr != null ? _doc.ResolveDict(fr.Get(t[begin].Text)) : null; }
+   { PdfDict fr = _doc.ResolveDict(res.Get("Font")); font = fr != null ? _doc.ResolveDict(fr.Get(t[begin].Text)) : null; }
    break;
   }
   case "Tj": case "'": case "\"": case "TJ":
-  if (eftd != null) { for (int j = begin; j < i; j++) if (t[j].Type == TextExtract.CsToken.Kind.String) Noteer(eftd, t[j].Str); }
+  if (font != null) { for (int j = begin; j < i; j++) if (t[j].Type == TextExtract.CsToken.Kind.String) Noteer(font, t[j].Str); }
   break;
   case "Do":
   {
@@ -461,11 +461,11 @@ namespace TalbeNia
  static Systeemfont Gezicht(FileStream fs, string pad, long offset)
  {
  byte[] kop = Lees(fs, offset, 12); if (kop == null) return null;
- int lijst = U16(kop, 4);
- byte[] dl = Lees(fs, offset + 12, 16 * lijst); if (dl == null) return null;
+ int aantalTabellen = U16(kop, 4);
+ byte[] dl = Lees(fs, offset + 12, 16 * aantalTabellen); if (dl == null) return null;
  var f = new Systeemfont { Pad = pad, Begin = offset };
  long head = -1, hhea = -1, maxp = -1, hmtx = -1; int hmtxLengte = 0;
- for (int i = 0; i < lijst; i++)
+ for (int i = 0; i < aantalTabellen; i++)
  {
   string naam = System.Text.Encoding.ASCII.GetString(dl, 16 * i, 4);
   long p = U32(dl, 16 * i + 8); int l = (int)U32(dl, 16 * i + 12);
@@ -505,11 +505,11 @@ namespace TalbeNia
  var kand = new HashSet<string>(StringComparer.Ordinal);
  List<int[]> lijst;
  if (_ligaturen.TryGetValue(gid, out lijst))
-  foreach (int[] paar in lijst)
+  foreach (int[] delen in lijst)
   {
   var sb = new StringBuilder();
   // A component equal to the glyph itself would loop, so that candidate is dropped.
-  foreach (int g in paar) { string d = g == gid ? null : TekstVoorGid(g, diep + 1); if (d == null) { sb = null; break; } sb.Append(d); }
+  foreach (int g in delen) { string d = g == gid ? null : TekstVoorGid(g, diep + 1); if (d == null) { sb = null; break; } sb.Append(d); }
   if (sb != null) kand.Add(sb.ToString());
   }
  List<int> enkel;
@@ -526,56 +526,56 @@ namespace TalbeNia
  _cmap = new Dictionary<int, int>(); _omgekeerd = new Dictionary<int, int>();
  try
  {
-  byte[] kap; using (var fs = new FileStream(Pad, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+  byte[] cmapTabel; using (var fs = new FileStream(Pad, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
   {
-  kap = Lees(fs, _cmapOffset, _cmapLengte);
+  cmapTabel = Lees(fs, _cmapOffset, _cmapLengte);
   if (_nameOffset >= 0) Naam = LeesNaam(Lees(fs, _nameOffset, _nameLengte)) ?? "";
   }
-  if (kap == null) return;
-  int n = U16(kap, 2), sub = -1, prio = -1;
+  if (cmapTabel == null) return;
+  int n = U16(cmapTabel, 2), sub = -1, prio = -1;
   for (int i = 0; i < n; i++)
   {
-  int pid = U16(kap, 4 + 8 * i), eid = U16(kap, 6 + 8 * i);
+  int pid = U16(cmapTabel, 4 + 8 * i), eid = U16(cmapTabel, 6 + 8 * i);
   // Priority: Windows full Unicode, then Unicode full-repertoire, then Windows BMP, then any
   // Unicode platform.
   int p = pid == 3 && eid == 10 ? 4 : pid == 0 && (eid == 4 || eid == 6) ? 3 : pid == 3 && eid == 1 ? 2 : pid == 0 ? 1 : -1;
-  if (p > prio) { prio = p; sub = (int)U32(kap, 8 + 8 * i); }
+  if (p > prio) { prio = p; sub = (int)U32(cmapTabel, 8 + 8 * i); }
   }
   if (sub < 0) return;
-  int fmt = U16(kap, sub);
+  int fmt = U16(cmapTabel, sub);
   if (fmt == 4)
   {
-  int s4 = U16(kap, sub + 6) / 2, eind = sub + 14, start = eind + 2 * s4 + 2, delta = start + 2 * s4, ro = delta + 2 * s4;
+  int s4 = U16(cmapTabel, sub + 6) / 2, eind = sub + 14, start = eind + 2 * s4 + 2, delta = start + 2 * s4, ro = delta + 2 * s4;
   for (int i = 0; i < s4; i++)
   {
-  int e = U16(kap, eind + 2 * i), s = U16(kap, start + 2 * i);
-  int d = S16(kap, delta + 2 * i), o = U16(kap, ro + 2 * i);
+  int e = U16(cmapTabel, eind + 2 * i), s = U16(cmapTabel, start + 2 * i);
+  int d = S16(cmapTabel, delta + 2 * i), o = U16(cmapTabel, ro + 2 * i);
   for (int c = s; c <= e && c != 0xFFFF; c++)
   {
   int gid;
   // With no range offset the glyph is code plus delta modulo 65536; otherwise it comes from the
   // glyph array, and 0 stays 0.
   if (o == 0) gid = (c + d) & 0xFFFF;
-  else { int ad = ro + 2 * i + o + 2 * (c - s); gid = ad + 1 < kap.Length ? U16(kap, ad) : 0; if (gid != 0) gid = (gid + d) & 0xFFFF; }
+  else { int ad = ro + 2 * i + o + 2 * (c - s); gid = ad + 1 < cmapTabel.Length ? U16(cmapTabel, ad) : 0; if (gid != 0) gid = (gid + d) & 0xFFFF; }
   if (gid > 0) _cmap[c] = gid;
   }
   }
   }
   else if (fmt == 12)
   {
-  int groepen = (int)U32(kap, sub + 12);
+  int groepen = (int)U32(cmapTabel, sub + 12);
   for (int i = 0; i < groepen; i++)
   {
   int o = sub + 16 + 12 * i;
-  long van = U32(kap, o), tot = U32(kap, o + 4), gid = U32(kap, o + 8);
+  long van = U32(cmapTabel, o), tot = U32(cmapTabel, o + 4), gid = U32(cmapTabel, o + 8);
   if (tot - van > 65536) continue; // ontaarde groep
   for (long c = van; c <= tot; c++) _cmap[(int)c] = (int)(gid + c - van);
   }
   }
   else if (fmt == 6)
   {
-  int eerste = U16(kap, sub + 6), tel = U16(kap, sub + 8);
-  for (int i = 0; i < tel; i++) { int gid = U16(kap, sub + 10 + 2 * i); if (gid > 0) _cmap[eerste + i] = gid; }
+  int eerste = U16(cmapTabel, sub + 6), tel = U16(cmapTabel, sub + 8);
+  for (int i = 0; i < tel; i++) { int gid = U16(cmapTabel, sub + 10 + 2 * i); if (gid > 0) _cmap[eerste + i] = gid; }
   }
   // omgekeerde lijst neemt de laagste code; tekens uit het privégebied tellen niet mee
   foreach (KeyValuePair<int, int> kv in _cmap) if (kv.Key < 0xE000 || kv.Key > 0xF8FF)
@@ -627,10 +627,10 @@ namespace TalbeNia
   if (aantal < 1 || aantal > 16) continue;
   // The first component is the covered glyph; the rest follow, so a count of 3 stores two extra
   // glyphs.
-  var paar = new int[aantal]; paar[0] = dk[i];
-  for (int k = 1; k < aantal; k++) paar[k] = U16(gs, lig + 4 + 2 * (k - 1));
+  var delen = new int[aantal]; delen[0] = dk[i];
+  for (int k = 1; k < aantal; k++) delen[k] = U16(gs, lig + 4 + 2 * (k - 1));
   List<int[]> bestaand; if (!_ligaturen.TryGetValue(glyf, out bestaand)) _ligaturen[glyf] = bestaand = new List<int[]>();
-  bestaand.Add(paar);
+  bestaand.Add(delen);
   }
  }
  }
@@ -773,19 +773,19 @@ namespace TalbeNia
   { hebben++; if (p.Gid >= f.Glyphs || Math.Abs(f.Breedte(p.Gid) - p.Breedte) > 8) geen++; }
   // Known glyph widths may disagree by more than 8 units for at most one in ten.
   if (hebben > 0 && geen * 10 > hebben) continue;
-  int treffers = 0; double som = 0; geen = 0;
+  int treffers = 0; double ergsteVerschil = 0; geen = 0;
   foreach (Paar p in paren)
   {
   int g = f.GidVoor(p.Unicode);
   if (g <= 0 || (p.Gid >= 0 && g != p.Gid)) { geen++; continue; }
   double v = Math.Abs(f.Breedte(g) - p.Breedte);
   if (v > 8) { geen++; continue; }
-  treffers++; som = Math.Max(som, v);
+  treffers++; ergsteVerschil = Math.Max(ergsteVerschil, v);
   }
   // A font needs at least six matching characters, and at most one in ten of all pairs may miss or
   // differ in width by more than 8 units.
   if (treffers < 6 || geen * 10 > paren.Count) continue;
-  kand.Add(new KeyValuePair<Systeemfont, double>(f, som));
+  kand.Add(new KeyValuePair<Systeemfont, double>(f, ergsteVerschil));
  }
  kand.Sort((x, y) => x.Value.CompareTo(y.Value));
  var beste = new List<Systeemfont>();

@@ -135,17 +135,17 @@ namespace TalbeNia.PdfA
         {
             string naam = Basis(font), laag = naam.ToLowerInvariant();
             int flags = fd != null ? fd.IntValue("Flags", 0) : 0;
-            double hek = 0;
-            if (fd != null) { PdfNumber n = _doc.Resolve(fd.Get("ItalicAngle")) as PdfNumber; if (n != null) hek = n.Value; }
+            double hoek = 0;
+            if (fd != null) { PdfNumber n = _doc.Resolve(fd.Get("ItalicAngle")) as PdfNumber; if (n != null) hoek = n.Value; }
             // Bold comes from the name or flag bit 19 (1 << 18). Italic comes from the name, flag
             // bit 7 (64), or an ItalicAngle beyond 0.01.
             bool vet = laag.Contains("bold") || laag.Contains("heavy") || (flags & (1 << 18)) != 0;
-            bool eforlone = laag.Contains("italic") || laag.Contains("oblique") || (flags & 64) != 0 || Math.Abs(hek) > 0.01;
+            bool cursief = laag.Contains("italic") || laag.Contains("oblique") || (flags & 64) != 0 || Math.Abs(hoek) > 0.01;
             string bron;
-            byte[] reeks = TrueTypeFont.FindByPdfName(naam, vet, eforlone, out bron);
-            if (reeks != null)
+            byte[] programma = TrueTypeFont.FindByPdfName(naam, vet, cursief, out bron);
+            if (programma != null)
             {
-                TrueTypeFont ttf; try { ttf = TrueTypeFont.Load(reeks); } catch (Exception) { ttf = null; }
+                TrueTypeFont ttf; try { ttf = TrueTypeFont.Load(programma); } catch (Exception) { ttf = null; }
                 // A CFF-flavoured or unloadable installed font falls through to the built-in
                 // families.
                 if (ttf != null && !ttf.IsCff)
@@ -160,7 +160,7 @@ namespace TalbeNia.PdfA
                     if (!_ttfs.ContainsKey(sl)) _ttfs[sl] = ttf;
                     // Bit values 2 and 1 of the loaded font's Flags are passed as serif and fixed
                     // pitch.
-                    VervangMet(font, _ttfs[sl], sl, naam, vet, eforlone, (ttf.Flags & 2) != 0, (ttf.Flags & 1) != 0, "van deze pc (" + Path.GetFileName(bron) + ")");
+                    VervangMet(font, _ttfs[sl], sl, naam, vet, cursief, (ttf.Flags & 2) != 0, (ttf.Flags & 1) != 0, "van deze pc (" + Path.GetFileName(bron) + ")");
                     return;
                 }
             }
@@ -177,14 +177,14 @@ namespace TalbeNia.PdfA
             // family is blocked instead of being drawn with a regular built-in file.
             if (laag.Contains("narrow") || laag.Contains("black") || laag.Contains("light") || laag.Contains("condensed"))
             { Blokkeer("pdfa_err_font_variant", "font " + naam + " is niet ingebed en staat niet op deze pc; de variant (smal/zwaar/licht) heeft geen metrisch gelijke vervanger", naam); return; }
-            string slot = IngebouwdeBronnen.LiberationBestand(soort, vet, eforlone);
+            string slot = IngebouwdeBronnen.LiberationBestand(soort, vet, cursief);
             TrueTypeFont t2;
             // Each built-in program is loaded once per slot and then reused.
             if (!_ttfs.TryGetValue(slot, out t2)) { t2 = TrueTypeFont.Load(IngebouwdeBronnen.Lees(slot)); _ttfs[slot] = t2; }
-            VervangMet(font, t2, slot, naam, vet, eforlone, soort == "Serif", soort == "Mono", "als " + t2.PostScriptName);
+            VervangMet(font, t2, slot, naam, vet, cursief, soort == "Serif", soort == "Mono", "als " + t2.PostScriptName);
         }
         // Inbedden
-        private void VervangMet(PdfDict font, TrueTypeFont ttf, string slot, string naam, bool vet, bool eforlone, bool serif, bool mono, string bron)
+        private void VervangMet(PdfDict font, TrueTypeFont ttf, string slot, string naam, bool vet, bool cursief, bool serif, bool mono, string bron)
         {
             // Rewrites the font as a TrueType font embedding ttf, with widths taken from ttf so
             // they agree with the program.
@@ -197,26 +197,26 @@ namespace TalbeNia.PdfA
             if (ed != null) { if (ed.NameValue("BaseEncoding") == "MacRomanEncoding") basis = "MacRomanEncoding"; dif = _doc.Resolve(ed.Get("Differences")) as PdfArray; }
             int[] codeTabel = new int[256];
             for (int c = 0; c < 256; c++) codeTabel[c] = basis == "MacRomanEncoding" ? AglNamen.MacRoman(c) : AglNamen.WinAnsi(c);
-            PdfArray unieknaam = null;
+            PdfArray nieuweVerschillen = null;
             if (dif != null)
             {
                 // Rebuilds Differences: names without a known Unicode value, or at positions
                 // outside 0-255, become .notdef.
-                unieknaam = new PdfArray();
+                nieuweVerschillen = new PdfArray();
                 int c = 0;
-                List<string> misse = new List<string>();
+                List<string> ontbrekend = new List<string>();
                 foreach (PdfObject o in dif.Items)
                 {
                     PdfObject oo = _doc.Resolve(o);
-                    if (oo is PdfNumber) { c = ((PdfNumber)oo).Int; unieknaam.Add(new PdfNumber(c)); continue; }
+                    if (oo is PdfNumber) { c = ((PdfNumber)oo).Int; nieuweVerschillen.Add(new PdfNumber(c)); continue; }
                     PdfName n = oo as PdfName; if (n == null) continue;
                     int u = AglNamen.Unicode(n.Value);
-                    if (u >= 0 && c >= 0 && c < 256) { codeTabel[c] = u; unieknaam.Add(n); if (!ttf.HasGlyph(u) && !misse.Contains(n.Value)) misse.Add(n.Value); }
-                    else { unieknaam.Add(new PdfName(".notdef")); if (n.Value != ".notdef" && !misse.Contains(n.Value)) misse.Add(n.Value); }
+                    if (u >= 0 && c >= 0 && c < 256) { codeTabel[c] = u; nieuweVerschillen.Add(n); if (!ttf.HasGlyph(u) && !ontbrekend.Contains(n.Value)) ontbrekend.Add(n.Value); }
+                    else { nieuweVerschillen.Add(new PdfName(".notdef")); if (n.Value != ".notdef" && !ontbrekend.Contains(n.Value)) ontbrekend.Add(n.Value); }
                     c++;
                 }
                 // Each missing glyph name is reported once, as a change note only.
-                if (misse.Count > 0) Wijz("font " + naam + ": vervanger " + ttf.PostScriptName + " heeft geen glyph voor " + string.Join(", ", misse.ToArray()) + " (alleen zichtbaar als die tekens gebruikt worden)");
+                if (ontbrekend.Count > 0) Wijz("font " + naam + ": vervanger " + ttf.PostScriptName + " heeft geen glyph voor " + string.Join(", ", ontbrekend.ToArray()) + " (alleen zichtbaar als die tekens gebruikt worden)");
             }
             // FirstChar defaults to 32 and LastChar to 255, clamped to 0-255, and an inverted
             // range resets to 32-255. FirstChar 32 with LastChar 126 gives 95 widths.
@@ -246,13 +246,13 @@ namespace TalbeNia.PdfA
             // << 0) and force bold (1 << 18) are added as requested.
             int flags = 1 << 5;
             if (serif) flags |= 1 << 1;
-            if (eforlone) flags |= 1 << 6;
+            if (cursief) flags |= 1 << 6;
             if (mono) flags |= 1 << 0;
             if (vet) flags |= 1 << 18;
             fd.Set("Flags", new PdfNumber(flags));
             fd.Set("FontBBox", new PdfArray(new double[] { ttf.FontBBox[0], ttf.FontBBox[1], ttf.FontBBox[2], ttf.FontBBox[3] }));
             // An italic request on an upright program gets an angle of -12.
-            fd.Set("ItalicAngle", new PdfNumber(eforlone && ttf.ItalicAngle == 0 ? -12 : ttf.ItalicAngle));
+            fd.Set("ItalicAngle", new PdfNumber(cursief && ttf.ItalicAngle == 0 ? -12 : ttf.ItalicAngle));
             fd.Set("Ascent", new PdfNumber(Math.Round(ttf.Ascent)));
             fd.Set("Descent", new PdfNumber(Math.Round(ttf.Descent)));
             fd.Set("CapHeight", new PdfNumber(Math.Round(ttf.CapHeight)));
@@ -267,9 +267,9 @@ namespace TalbeNia.PdfA
             font.Set("FirstChar", new PdfNumber(eerste)); font.Set("LastChar", new PdfNumber(laatste));
             font.Set("Widths", new PdfRef(_doc.AddObject(w), 0));
             font.Set("FontDescriptor", new PdfRef(_doc.AddObject(fd), 0));
-            if (unieknaam != null)
+            if (nieuweVerschillen != null)
             {
-                PdfDict encD = new PdfDict(); encD.Set("Type", new PdfName("Encoding")); encD.Set("BaseEncoding", new PdfName(basis)); encD.Set("Differences", unieknaam);
+                PdfDict encD = new PdfDict(); encD.Set("Type", new PdfName("Encoding")); encD.Set("BaseEncoding", new PdfName(basis)); encD.Set("Differences", nieuweVerschillen);
                 font.Set("Encoding", encD);
             }
             else font.Set("Encoding", new PdfName(basis));
@@ -279,7 +279,7 @@ namespace TalbeNia.PdfA
         /// Brings advance widths in an embedded CID TrueType program in line with /W and DW. The
         /// rewritten program is stored as a new stream.
         /// </summary>
-        private void BreedtesCid(PdfDict font, PdfDict compact, PdfDict fd)
+        private void BreedtesCid(PdfDict font, PdfDict desc, PdfDict fd)
         {
             PdfStream ff = _doc.Resolve(fd.Get("FontFile2")) as PdfStream;
             if (ff == null) return;
@@ -289,19 +289,19 @@ namespace TalbeNia.PdfA
             try { ttf = TrueTypeFont.Load(dec); } catch (Exception) { return; }
             // CFF programs and fonts without glyphs are left alone.
             if (ttf.IsCff || ttf.GlyphCount == 0) return;
-            int[] cidTaal = null;
-            PdfStream cid = _doc.Resolve(compact.Get("CIDToGIDMap")) as PdfStream;
+            int[] cidNaarGid = null;
+            PdfStream cid = _doc.Resolve(desc.Get("CIDToGIDMap")) as PdfStream;
             if (cid != null)
             {
                 // Two bytes per CID, big-endian, with an odd trailing byte dropped.
-                try { byte[] d = cid.GetDecoded(_doc.Resolve); cidTaal = new int[d.Length / 2]; for (int i = 0; i < cidTaal.Length; i++) cidTaal[i] = d[2 * i] << 8 | d[2 * i + 1]; }
+                try { byte[] d = cid.GetDecoded(_doc.Resolve); cidNaarGid = new int[d.Length / 2]; for (int i = 0; i < cidNaarGid.Length; i++) cidNaarGid[i] = d[2 * i] << 8 | d[2 * i + 1]; }
                 catch (Exception) { return; }
             }
             double standaard = 1000;
-            PdfNumber dw = _doc.Resolve(compact.Get("DW")) as PdfNumber;
+            PdfNumber dw = _doc.Resolve(desc.Get("DW")) as PdfNumber;
             if (dw != null) standaard = dw.Value;
             Dictionary<int, double> elk = new Dictionary<int, double>();
-            PdfArray w = _doc.Resolve(compact.Get("W")) as PdfArray;
+            PdfArray w = _doc.Resolve(desc.Get("W")) as PdfArray;
             // /W mixes "c [w1 w2 ...]" and "c1 c2 w" forms. [1 [500 600] 10 20 250] gives CID 1 =
             // 500, CID 2 = 600 and CIDs 10-20 = 250. A non-number where a start is expected is
             // skipped.
@@ -328,10 +328,10 @@ namespace TalbeNia.PdfA
             Dictionary<int, List<double>> gebr = new Dictionary<int, List<double>>();
             // Without a CIDToGIDMap stream, CID equals GID and only CIDs below the glyph count are
             // checked.
-            int n = cidTaal != null ? cidTaal.Length : ttf.GlyphCount;
+            int n = cidNaarGid != null ? cidNaarGid.Length : ttf.GlyphCount;
             for (int cId = 0; cId < n; cId++)
             {
-                int gid = cidTaal != null ? cidTaal[cId] : cId;
+                int gid = cidNaarGid != null ? cidNaarGid[cId] : cId;
                 if (gid < 0 || gid >= ttf.GlyphCount) continue;
                 double ww;
                 if (!elk.TryGetValue(cId, out ww)) ww = standaard;

@@ -121,20 +121,20 @@ namespace TalbeNia.PdfA
                 if (names.Has("JavaScript")) { names.Remove("JavaScript"); Wijz("JavaScript weggehaald"); }
                 if (names.Has("EmbeddedFiles"))
                 {
-                    PdfDict bb = _doc.ResolveDict(names.Get("EmbeddedFiles"));
+                    PdfDict bijlagenBoom = _doc.ResolveDict(names.Get("EmbeddedFiles"));
                     // Weigeren blocks but leaves the files in place.
                     if (_bijlagen == PdfABijlagen.Weigeren)
                         Blokkeer("pdfa_err_embedded_files", "het document bevat ingesloten bestanden; die mogen in PDF/A alleen als ze zelf PDF/A zijn (niet gecontroleerd)");
                     else if (_bijlagen == PdfABijlagen.Verwijderen)
                     {
                         // Names are collected before the tree is deleted.
-                        LoopNaamboom(_doc, bb, 0, delegate(string sl, PdfObject fsObj) { _r.BijlagenVerwijderd.Add(BijlageNaam(_doc, _doc.ResolveDict(fsObj), sl)); });
+                        LoopNaamboom(_doc, bijlagenBoom, 0, delegate(string sl, PdfObject fsObj) { _r.BijlagenVerwijderd.Add(BijlageNaam(_doc, _doc.ResolveDict(fsObj), sl)); });
                         VerwijderObjecten(names.Get("EmbeddedFiles"), 0); names.Remove("EmbeddedFiles");
                         // The catalog AF array is removed along with the files.
                         cat.Remove("AF");
                         Wijz("bijlage(n) verwijderd: " + string.Join(", ", _r.BijlagenVerwijderd.ToArray()));
                     }
-                    else LoopNaamboomSchrijfbaar(bb, 0);
+                    else LoopNaamboomSchrijfbaar(bijlagenBoom, 0);
                 }
             }
             PdfDict af = _doc.ResolveDict(cat.Get("AcroForm"));
@@ -158,7 +158,7 @@ namespace TalbeNia.PdfA
 		if (d != null && ! (_doc.Resolve(d.Get("Name")) is PdfString)) d.Set("Name", new PdfString("Standaard"));
                 PdfArray ocgs = _doc.Resolve(oc.Get("OCGs")) as PdfArray;
 		// Every layer lacking a Name gets "Laag".
-		if (ocgs != null) foreach (PdfObject o in ocgs.Items) { PdfDict bb = _doc.ResolveDict(o); if (bb != null && !bb.Has("Name")) bb.Set("Name", new PdfString("Laag")); }
+		if (ocgs != null) foreach (PdfObject o in ocgs.Items) { PdfDict laag = _doc.ResolveDict(o); if (laag != null && !laag.Has("Name")) laag.Set("Name", new PdfString("Laag")); }
             }
             PdfDict ols = _doc.ResolveDict(cat.Get("Outlines"));
             if (ols != null) Bladwijzers(_doc.ResolveDict(ols.Get("First")), 0);
@@ -240,9 +240,9 @@ namespace TalbeNia.PdfA
                 PdfDict cat = _doc.Catalog;
                 PdfArray afArr = _doc.Resolve(cat.Get("AF")) as PdfArray;
                 if (afArr == null) { afArr = new PdfArray(); cat.Set("AF", afArr); }
-                bool staal = false;
-                foreach (PdfObject o in afArr.Items) { PdfRef r = o as PdfRef; if (r != null && r.Num == fsRef.Num) staal = true; }
-                if (!staal) afArr.Add(fsRef);
+                bool alAanwezig = false;
+                foreach (PdfObject o in afArr.Items) { PdfRef r = o as PdfRef; if (r != null && r.Num == fsRef.Num) alAanwezig = true; }
+                if (!alAanwezig) afArr.Add(fsRef);
             }
         }
         /// <summary>
@@ -265,13 +265,13 @@ namespace TalbeNia.PdfA
         /// Removes field-level AA and any forbidden A throughout the field tree, depth capped at
         /// 32.
         /// </summary>
-        private void Veld(PdfDict velden, int diepte)
+        private void Veld(PdfDict veld, int diepte)
         {
-            if (velden == null || diepte > 32) return;
-            if (velden.Has("AA")) velden.Remove("AA");
-            PdfDict a = _doc.ResolveDict(velden.Get("A"));
-            if (a != null && VerbodenActie(a)) velden.Remove("A");
-            PdfArray kids = _doc.Resolve(velden.Get("Kids")) as PdfArray;
+            if (veld == null || diepte > 32) return;
+            if (veld.Has("AA")) veld.Remove("AA");
+            PdfDict a = _doc.ResolveDict(veld.Get("A"));
+            if (a != null && VerbodenActie(a)) veld.Remove("A");
+            PdfArray kids = _doc.Resolve(veld.Get("Kids")) as PdfArray;
             if (kids != null) foreach (PdfObject o in kids.Items) Veld(_doc.ResolveDict(o), diepte + 1);
         }
 
@@ -279,17 +279,17 @@ namespace TalbeNia.PdfA
         /// Passes FT, V and Q down as inherited values and builds the dotted full name, so "a" and
         /// "b" give "a.b". Widgets are nodes with Subtype Widget or an AP. Alignment defaults to 0.
         /// </summary>
-        private void Weergave(PdfDict velden, string type, PdfObject waarde, string vlagg, int uitlijn, string naam, int diepte)
+        private void Weergave(PdfDict veld, string type, PdfObject waarde, string vlaggen, int uitlijn, string naam, int diepte)
         {
-            if (velden == null || diepte > 32) return;
-            string t = velden.NameValue("FT"); if (t != null) type = t;
-            if (velden.Has("V")) waarde = _doc.Resolve(velden.Get("V"));
-            PdfNumber q = _doc.Resolve(velden.Get("Q")) as PdfNumber; if (q != null) uitlijn = q.Int;
-            PdfString tn = _doc.Resolve(velden.Get("T")) as PdfString;
+            if (veld == null || diepte > 32) return;
+            string t = veld.NameValue("FT"); if (t != null) type = t;
+            if (veld.Has("V")) waarde = _doc.Resolve(veld.Get("V"));
+            PdfNumber q = _doc.Resolve(veld.Get("Q")) as PdfNumber; if (q != null) uitlijn = q.Int;
+            PdfString tn = _doc.Resolve(veld.Get("T")) as PdfString;
             string pad = tn != null ? (naam.Length > 0 ? naam + "." + tn.Text : tn.Text) : naam;
-            PdfArray kids = _doc.Resolve(velden.Get("Kids")) as PdfArray;
-            bool bb = velden.NameValue("Subtype") == "Widget" || velden.Has("AP");
-            if (bb) WidgetWeergave(velden, type, waarde, pad, uitlijn < 0 ? 0 : uitlijn);
+            PdfArray kids = _doc.Resolve(veld.Get("Kids")) as PdfArray;
+            bool isWidget = veld.NameValue("Subtype") == "Widget" || veld.Has("AP");
+            if (isWidget) WidgetWeergave(veld, type, waarde, pad, uitlijn < 0 ? 0 : uitlijn);
             if (kids != null) foreach (PdfObject o in kids.Items) Weergave(_doc.ResolveDict(o), type, waarde, null, uitlijn, pad, diepte + 1);
         }
         /// <summary>

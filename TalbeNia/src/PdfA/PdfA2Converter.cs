@@ -612,13 +612,13 @@ namespace TalbeNia.PdfA
         private void Verdacht(PdfDict font, Dictionary<int, string> cmap, HashSet<int> codes, bool twee)
         {
             PdfDict fd;
-            PdfDict compact = null;
+            PdfDict cidFont = null;
             if (twee)
             {
                 PdfArray da = _doc.Resolve(font.Get("DescendantFonts")) as PdfArray;
-                compact = da != null && da.Count > 0 ? _doc.ResolveDict(da[0]) : null;
-                if (compact == null || compact.NameValue("Subtype") != "CIDFontType2") return;
-                fd = _doc.ResolveDict(compact.Get("FontDescriptor"));
+                cidFont = da != null && da.Count > 0 ? _doc.ResolveDict(da[0]) : null;
+                if (cidFont == null || cidFont.NameValue("Subtype") != "CIDFontType2") return;
+                fd = _doc.ResolveDict(cidFont.Get("FontDescriptor"));
             }
             else
             {
@@ -630,11 +630,11 @@ namespace TalbeNia.PdfA
             GlyfBron bron = GlyfBron.Laad(ff.GetDecoded(_doc.Resolve));
             if (bron == null) return;
             byte[] lu = null;
-            if (compact != null)
+            if (cidFont != null)
             {
                 // A CIDToGIDMap stream holds two bytes per CID. Any other value, such as the name
                 // Identity, leaves lu null, and GID equals the code.
-                PdfStream a = _doc.Resolve(compact.Get("CIDToGIDMap")) as PdfStream;
+                PdfStream a = _doc.Resolve(cidFont.Get("CIDToGIDMap")) as PdfStream;
                 if (a != null) lu = a.GetDecoded(_doc.Resolve);
             }
             Dictionary<string, HashSet<string>> bezet = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
@@ -650,10 +650,10 @@ namespace TalbeNia.PdfA
                 if (gid <= 0) continue;
                 byte[] glyf = bron.Glyph(gid);
                 if (glyf == null || glyf.Length == 0) continue;
-                HashSet<string> vingeaf;
-                if (!bezet.TryGetValue(u, out vingeaf)) bezet[u] = vingeaf = new HashSet<string>(StringComparer.Ordinal);
+                HashSet<string> omtrekken;
+                if (!bezet.TryGetValue(u, out omtrekken)) bezet[u] = omtrekken = new HashSet<string>(StringComparer.Ordinal);
                 // Outlines are compared byte for byte; Base64 makes them usable as set keys.
-                vingeaf.Add(Convert.ToBase64String(glyf));
+                omtrekken.Add(Convert.ToBase64String(glyf));
             }
             List<string> dubbel = new List<string>();
             foreach (KeyValuePair<string, HashSet<string>> kv in bezet)
