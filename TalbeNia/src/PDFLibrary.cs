@@ -1292,13 +1292,13 @@ namespace TalbeNia
                 int nieuwNum;
                 if (map.TryGetValue(objRef.Num, out nieuwNum))
                     return new PdfRef(nieuwNum, 0);
-                PdfObject doelObj;
+                PdfObject bronObj;
                 // References to objects missing in the source become null instead of failing.
-                if (!bron.Objects.TryGetValue(objRef.Num, out doelObj))
+                if (!bron.Objects.TryGetValue(objRef.Num, out bronObj))
                     return PdfNull.Instance;
                 int num = doel.AddObject(PdfNull.Instance);
                 map[objRef.Num] = num;
-                doel.Objects[num] = CopyGraph(bron, doelObj, doel, map);
+                doel.Objects[num] = CopyGraph(bron, bronObj, doel, map);
                 return new PdfRef(num, 0);
             }
             PdfDict dict = obj as PdfDict;
@@ -1331,8 +1331,8 @@ namespace TalbeNia
                 // page into the copy.
                 if (item.Key == "P" && item.Value is PdfRef)
                 {
-                    PdfDict doelDict = bron.ResolveDict(item.Value);
-                    if (doelDict != null && doelDict.NameValue("Type") == "Page")
+                    PdfDict verwezenDict = bron.ResolveDict(item.Value);
+                    if (verwezenDict != null && verwezenDict.NameValue("Type") == "Page")
                         continue;
                 }
                 kopie.Set(item.Key, CopyGraph(bron, item.Value, doel, map));
@@ -1416,8 +1416,7 @@ namespace TalbeNia
             byte[] data = TrueTypeFont.FindByName(fontName);
             if (data == null)
             {
-                int standaard = GuessStandard(fontName);
-                return AddStandardFont(standaard);
+                return AddStandardFont(GuessStandard(fontName));
             }
             return EmbedTrueType(TrueTypeFont.Load(data), embed != 0);
         }

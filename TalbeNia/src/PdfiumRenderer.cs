@@ -92,8 +92,8 @@ namespace TalbeNia
                 if (_loadError != null) { fout = _loadError; return false; }
                 // The subfolders of the process architecture are searched for the architecture-specific layouts.
                 string bouw = RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
-                string manifest = Path.GetDirectoryName(typeof(PdfiumRenderer).Assembly.Location);
-                if (string.IsNullOrEmpty(manifest)) manifest = AppContext.BaseDirectory ?? ".";
+                string assemblyMap = Path.GetDirectoryName(typeof(PdfiumRenderer).Assembly.Location);
+                if (string.IsNullOrEmpty(assemblyMap)) assemblyMap = AppContext.BaseDirectory ?? ".";
                 // kandidaatpaden voor de bibliotheek
                 var kandidaten = new List<string>();
                 // An environment variable path is tried before every path next to the assembly; an
@@ -101,12 +101,12 @@ namespace TalbeNia
                 kandidaten.Add(Environment.GetEnvironmentVariable("TALBENIAIUM"));
                 foreach (var naam in Bibliotheeknamen())
                 {
-                    kandidaten.Add(Path.Combine(manifest, naam));
-                    kandidaten.Add(Path.Combine(manifest, bouw, naam));
-                    kandidaten.Add(Path.Combine(manifest, "pdfium", bouw, "bin", naam));
-                    kandidaten.Add(Path.Combine(manifest, "..", "pdfium", bouw, "bin", naam));
-                    kandidaten.Add(Path.Combine(manifest, "..", "..", "pdfium", bouw, "bin", naam));
-                    kandidaten.Add(Path.Combine(manifest, "..", "Frameworks", naam));
+                    kandidaten.Add(Path.Combine(assemblyMap, naam));
+                    kandidaten.Add(Path.Combine(assemblyMap, bouw, naam));
+                    kandidaten.Add(Path.Combine(assemblyMap, "pdfium", bouw, "bin", naam));
+                    kandidaten.Add(Path.Combine(assemblyMap, "..", "pdfium", bouw, "bin", naam));
+                    kandidaten.Add(Path.Combine(assemblyMap, "..", "..", "pdfium", bouw, "bin", naam));
+                    kandidaten.Add(Path.Combine(assemblyMap, "..", "Frameworks", naam));
                 }
                 foreach (string k in kandidaten)
                 {

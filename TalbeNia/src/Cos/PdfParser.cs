@@ -77,10 +77,8 @@ public sealed class PdfParser
             _encryptObjNum = er.Num;
             if (!_xref.TryGetValue(er.Num, out XEntry e) || e.Type != 1)
                 throw new PdfException("/Encrypt-object niet vindbaar");
-            long p0 = SeekObjectStart(e.A);
-            P = (int)p0;
-            int _, __;
-            encDict = (ParseIndirectHere(out _, out __) as PdfDict)!;
+            P = (int)SeekObjectStart(e.A);
+            encDict = (ParseIndirectHere(out _, out _) as PdfDict)!;
         }
         else encDict = (encObj as PdfDict)!;
 
@@ -136,8 +134,7 @@ public sealed class PdfParser
     private void ReadXrefChain(long offset, HashSet<long> visited)
     {
         if (!visited.Add(offset)) return;
-        long pos = SeekObjectStart(offset);
-        P = (int)pos;
+        P = (int)SeekObjectStart(offset);
         SkipWs();
         if (Match(P, "xref")) ReadClassicXref(visited);
         else ReadXrefStream(visited);
@@ -203,8 +200,7 @@ public sealed class PdfParser
 
     private void ReadXrefStream(HashSet<long> visited)
     {
-        int _, __;
-        if (ParseIndirectHere(out _, out __) is not PdfStream s)
+        if (ParseIndirectHere(out _, out _) is not PdfStream s)
             throw new PdfException("xref-stream verwacht op deze positie");
         byte[] data = s.GetDecoded(DirectResolve);
         if (s.Dict.Get("W") is not PdfArray w || w.Count < 3) throw new PdfException("xref-stream zonder /W");
@@ -295,8 +291,7 @@ public sealed class PdfParser
             if (kv.Value.Type != 1) continue;
             try
             {
-                long p = SeekObjectStart(kv.Value.A);
-                P = (int)p;
+                P = (int)SeekObjectStart(kv.Value.A);
                 PdfObject val = ParseIndirectHere(out int num, out int gen);
                 if (num != kv.Key) R.Warnings.Add("objectnummer op offset wijkt af: verwacht "
                     + kv.Key + ", gevonden " + num);
@@ -454,13 +449,13 @@ public sealed class PdfParser
             long len = ln.Long;
             if (len >= 0 && start + len <= D.Length)
             {
-                int hop = (int)(start + len);
-                while (hop < D.Length && Lexing.IsWs(D[hop])) hop++;
-                if (Match(hop, "endstream"))
+                int endstreamPos = (int)(start + len);
+                while (endstreamPos < D.Length && Lexing.IsWs(D[endstreamPos])) endstreamPos++;
+                if (Match(endstreamPos, "endstream"))
                 {
                     byte[] raw = new byte[len];
                     Array.Copy(D, start, raw, 0, (int)len);
-                    P = hop + 9;
+                    P = endstreamPos + 9;
                     return raw;
                 }
             }
@@ -512,9 +507,9 @@ public sealed class PdfParser
             SkipWs();
             if (P < D.Length && Lexing.IsDigit(D[P]))
             {
-                bool _;
-                double g = ReadNumber(out _);
-                if (!_)
+                bool genReal;
+                double g = ReadNumber(out genReal);
+                if (!genReal)
                 {
                     SkipWs();
                     if (P < D.Length && D[P] == 'R' && (P + 1 >= D.Length || Lexing.IsWs(D[P + 1]) || Lexing.IsDelim(D[P + 1])))

@@ -55,9 +55,9 @@ public static class Pkcs11Cms
             new DerSet(scv2)));
         var attrs = new AttributeTable(vec);
         var gen = new CmsSignedDataGenerator();
-        var siger = new SignerInfoGeneratorBuilder().WithSignedAttributeGenerator(
+        var signerBuilder = new SignerInfoGeneratorBuilder().WithSignedAttributeGenerator(
             new DefaultSignedAttributeTableGenerator(attrs));
-        gen.AddSignerInfoGenerator(siger.Build(new KaartFabriek(sessie, cert), signercert));
+        gen.AddSignerInfoGenerator(signerBuilder.Build(new KaartFabriek(sessie, cert), signercert));
         var certs = new List<X509Certificate> { signercert };
         foreach (X509Certificate x in Keten(cert)) certs.Add(x);
         gen.AddCertificates(CollectionUtilities.CreateStore(certs));

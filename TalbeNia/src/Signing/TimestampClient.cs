@@ -90,9 +90,9 @@ namespace TalbeNia.Signing
                 primary, new AttributeTable(uv));
 
             // nieuwe SignerInfo-collectie — alleen het eerste record
-            List<SignerInformation> pats = new List<SignerInformation>();
-            pats.Add(newSig);
-            SignerInformationStore newStore = new SignerInformationStore(pats);
+            List<SignerInformation> signers = new List<SignerInformation>();
+            signers.Add(newSig);
+            SignerInformationStore newStore = new SignerInformationStore(signers);
 
             // vervang de ondertekenaars
             CmsSignedData newSd = CmsSignedData.ReplaceSigners(sd, newStore);

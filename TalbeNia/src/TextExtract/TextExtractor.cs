@@ -173,7 +173,7 @@ namespace TalbeNia.TextExtract
                             // sc/scn with three or more numbers is taken as RGB and with fewer as
                             // grey; a pattern name without numbers leaves the colour unchanged.
                             if (nums >= 3) SetFill(ops, 3);
-                            else if (nums >= 1) { double v = ops[ops.Count - 1].Num; _fr = _fg = _fb = v; }
+                            else if (nums >= 1) { _fr = _fg = _fb = ops[ops.Count - 1].Num; }
                             break;
                         }
                     case "Do":
@@ -238,8 +238,8 @@ namespace TalbeNia.TextExtract
             foreach (var item in items)
             {
                 double adv = 0;
-                byte[] mark = item as byte[];
-                if (mark == null)
+                byte[] blok = item as byte[];
+                if (blok == null)
                 {
                     adv = (double)item;
                     // TJ numbers are in thousandths of text space and move backwards: -250 at 12
@@ -249,26 +249,26 @@ namespace TalbeNia.TextExtract
                 else if (_font.Type0)
                 {
                     // Type0 strings are read as two-byte codes; an odd trailing byte is dropped.
-                    for (int i = 0; i + 1 < mark.Length; i += 2)
+                    for (int i = 0; i + 1 < blok.Length; i += 2)
                     {
-                        int code = (mark[i] << 8) | mark[i + 1];
+                        int code = (blok[i] << 8) | blok[i + 1];
                         string s = Decode(code);
                         double w = CidWidth(code) / 1000.0 * _tfs;
                         // One source entry is added per decoded char, not per code, so Bron stays
                         // index-aligned with Text even when a code maps to several chars or to
                         // none.
-                        if (bron != null) for (int k = 0; k < s.Length; k++) bron.Add(new TekenBron { Blok = mark, Offset = i, Lengte = 2 });
+                        if (bron != null) for (int k = 0; k < s.Length; k++) bron.Add(new TekenBron { Blok = blok, Offset = i, Lengte = 2 });
                         Verwerk(s, w, code == 32, ref x, text, pieces, pieceX, piece, ref pieceStart);
                     }
                 }
                 else
                 {
-                    for (int i = 0; i < mark.Length; i++)
+                    for (int i = 0; i < blok.Length; i++)
                     {
-                        int code = mark[i];
+                        int code = blok[i];
                         string s = Decode(code);
                         double w = SimpleWidth(code) / 1000.0 * _tfs;
-                        if (bron != null) for (int k = 0; k < s.Length; k++) bron.Add(new TekenBron { Blok = mark, Offset = i, Lengte = 1 });
+                        if (bron != null) for (int k = 0; k < s.Length; k++) bron.Add(new TekenBron { Blok = blok, Offset = i, Lengte = 1 });
                         Verwerk(s, w, code == 32, ref x, text, pieces, pieceX, piece, ref pieceStart);
                     }
                 }
@@ -423,8 +423,7 @@ namespace TalbeNia.TextExtract
                     if (dw != null) f.DefaultWidth = dw.Value;
                     var w = _doc.Resolve(cid.Get("W")) as PdfArray;
                     if (w != null) f.CidW = ParseW(w);
-                    PdfDict fd2 = _doc.ResolveDict(cid.Get("FontDescriptor"));
-                    LeesDescriptor(fd2, f);
+                    LeesDescriptor(_doc.ResolveDict(cid.Get("FontDescriptor")), f);
                 }
                 return f;
             }
@@ -559,14 +558,14 @@ namespace TalbeNia.TextExtract
                 }
                 else
                 {
-                    string hi = VolgendeHex(body, ref pos);
-                    if (hi == null) break;
-                    int lo = System.Convert.ToInt32(a, 16), hi2 = System.Convert.ToInt32(b, 16);
+                    string doelHex = VolgendeHex(body, ref pos);
+                    if (doelHex == null) break;
+                    int lo = System.Convert.ToInt32(a, 16), hi = System.Convert.ToInt32(b, 16);
                     // Otherwise the destination is incremented per code and reformatted at its
                     // original hex width: <0041> over codes 10 to 12 gives 0041, 0042, 0043.
-                    long basis = System.Convert.ToInt64(hi, 16);
-                    int breedte = hi.Length;
-                    for (int c = lo; c <= hi2 && c - lo < 65536; c++)
+                    long basis = System.Convert.ToInt64(doelHex, 16);
+                    int breedte = doelHex.Length;
+                    for (int c = lo; c <= hi && c - lo < 65536; c++)
                         map[c] = HexNaarTekst((basis + (c - lo)).ToString("X" + breedte));
                 }
             }
