@@ -352,14 +352,14 @@ public static class Bewaking
     {
         Directory.CreateDirectory(map);
         string naam = Path.GetFileNameWithoutExtension(pad);
-        string uit = Path.GetExtension(pad);
-        string doel = Path.Combine(map, naam + uit);
+        string extensie = Path.GetExtension(pad);
+        string doel = Path.Combine(map, naam + extensie);
         int nr = 2;
         // Numbering starts at 2: "a.pdf", then "a (2).pdf", "a (3).pdf", the same pattern
         // LijktResultaat accepts.
         while (File.Exists(doel))
         {
-            doel = Path.Combine(map, naam + " (" + (nr++) + ")" + uit);
+            doel = Path.Combine(map, naam + " (" + (nr++) + ")" + extensie);
         }
         // Throws if the move fails; in Ronde that aborts the rest of the round and lands in the
         // crash log.
@@ -416,14 +416,14 @@ public static class Bibliotheek
             }
             Directory.CreateDirectory(Map);
             string naam = Path.GetFileNameWithoutExtension(pad);
-            string uit = Path.GetExtension(pad);
+            string extensie = Path.GetExtension(pad);
             // A file without an extension still gets ".pdf", so Alles, which lists only *.pdf,
             // will show it.
-            if (string.IsNullOrEmpty(uit))
+            if (string.IsNullOrEmpty(extensie))
             {
-                uit = ".pdf";
+                extensie = ".pdf";
             }
-            string bestand = naam + uit;
+            string bestand = naam + extensie;
             int nr = 2;
             while (File.Exists(Path.Combine(Map, bestand)))
             {
@@ -433,7 +433,7 @@ public static class Bibliotheek
                 {
                     return bestand;
                 }
-                bestand = naam + " (" + (nr++) + ")" + uit;
+                bestand = naam + " (" + (nr++) + ")" + extensie;
             }
             File.Copy(pad, Path.Combine(Map, bestand));
             return bestand;
@@ -473,23 +473,23 @@ public static class Bibliotheek
         }
         foreach (BriefpapierSet s in sets)
         {
-            bool van = false;
+            bool gebruikt = false;
             foreach (Overlay o in s.Overlays)
             {
                 // Case-insensitive, matching how the library names are compared on macOS.
                 if (string.Equals(o.Bestand, naam, StringComparison.OrdinalIgnoreCase))
                 {
-                    van = true;
+                    gebruikt = true;
                 }
             }
             foreach (Omslag o in s.Omslagen)
             {
                 if (string.Equals(o.Bestand, naam, StringComparison.OrdinalIgnoreCase))
                 {
-                    van = true;
+                    gebruikt = true;
                 }
             }
-            if (van)
+            if (gebruikt)
             {
                 uit.Add(s.Naam);
             }

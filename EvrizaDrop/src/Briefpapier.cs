@@ -77,14 +77,14 @@ namespace Evriza.Drop
 
                     // The mask is indexed from 1 to paginas; index 0 is never read.
                     bool[] masker = BriefpapierSet.Masker(ov, paginas);
-                    var paginaVelden = new List<int>();
-                    for (int n = 1; n <= paginas; n++) if (masker[n]) paginaVelden.Add(n);
+                    var paginaNummers = new List<int>();
+                    for (int n = 1; n <= paginas; n++) if (masker[n]) paginaNummers.Add(n);
                     // An overlay whose mask selects no page is skipped and not counted in Bladen.
-                    if (paginaVelden.Count == 0) continue;
-                    LegOver(lib, doc, Bibliotheek.VolledigPad(ov.Bestand), paginaVelden, set.Achtergrond, set.WitVlakWeg, wegGemaakt);
+                    if (paginaNummers.Count == 0) continue;
+                    LegOver(lib, doc, Bibliotheek.VolledigPad(ov.Bestand), paginaNummers, set.Achtergrond, set.WitVlakWeg, wegGemaakt);
                     uit.Bladen++;
                     Logboek.Detail("briefpapier.blad", "bestand", ov.Bestand, "optie", ov.Optie,
-                        "paginas", string.Join(",", paginaVelden), "achtergrond", set.Achtergrond);
+                        "paginas", string.Join(",", paginaNummers), "achtergrond", set.Achtergrond);
                 }
 
                 // stempels (datum, handtekening) na het briefpapier
@@ -171,7 +171,7 @@ namespace Evriza.Drop
 
         // ── overlays onderleggen ────────────────────────────────────────
 
-        static void LegOver(PDFLibrary doel, int doelDoc, string overlayPad, List<int> paginaVelden,
+        static void LegOver(PDFLibrary doel, int doelDoc, string overlayPad, List<int> paginaNummers,
                             bool achtergrond, bool witVlakWeg, HashSet<int> wegGemaakt)
         {
             // A letterhead that cannot be loaded is skipped silently; Leg still counts it in
@@ -187,7 +187,7 @@ namespace Evriza.Drop
             int capture = doel.CapturePage(doel.PageCount());
             if (capture == 0) return;
 
-            foreach (int dp in paginaVelden)
+            foreach (int dp in paginaNummers)
             {
                 doel.SelectPage(dp);
                 // Normalising first makes the full-page draw at origin 0,0 land correctly on

@@ -128,11 +128,10 @@ public sealed class HoofdVenster : Window
             ColumnDefinitions = new ColumnDefinitions("*,*,*"),
             Height = 176,
         };
-        var vakken = rij;
-        MaakVak(vakken, 0, Bestemming.Map, Taal.T("Save"),
+        MaakVak(rij, 0, Bestemming.Map, Taal.T("Save"),
             Distributie.Sandbox ? Taal.T("in the chosen folder") : Taal.T("next to the original"));
-        MaakVak(vakken, 1, Bestemming.Mail, Taal.T("Email"), Taal.T("as an attachment in a new message"));
-        MaakVak(vakken, 2, Bestemming.Printen, Taal.T("Print"), Taal.T("to the selected printer"));
+        MaakVak(rij, 1, Bestemming.Mail, Taal.T("Email"), Taal.T("as an attachment in a new message"));
+        MaakVak(rij, 2, Bestemming.Printen, Taal.T("Print"), Taal.T("to the selected printer"));
 
         // Selection changes during VulSets are ignored through _bezigMetVullen, so only the user's
         // choice is saved.
@@ -363,7 +362,7 @@ public sealed class HoofdVenster : Window
     private static Control SendReadyIcoon()
     {
         var paneel = new Avalonia.Controls.Canvas { Width = 22, Height = 20 };
-        var pagina = new Avalonia.Controls.Shapes.Path
+        var figuur = new Avalonia.Controls.Shapes.Path
         {
             Data = Geometry.Parse("M3,13 a5,5 0 0 1 5,-5 h3 a4,4 0 0 1 4,4 v2 M6,8 a2.6,2.6 0 1 1 3.6,-2.4 M11.5,14 v3 a1.6,1.6 0 0 0 3,0"),
             Stroke = new SolidColorBrush(Color.Parse("#5A6577"), 1.0),
@@ -372,9 +371,9 @@ public sealed class HoofdVenster : Window
             StrokeJoin = PenLineJoin.Round,
             Fill = null,
         };
-        Avalonia.Controls.Canvas.SetLeft(pagina, 0);
-        Avalonia.Controls.Canvas.SetTop(pagina, 0);
-        paneel.Children.Add(pagina);
+        Avalonia.Controls.Canvas.SetLeft(figuur, 0);
+        Avalonia.Controls.Canvas.SetTop(figuur, 0);
+        paneel.Children.Add(figuur);
 
         var roze = new Avalonia.Controls.Shapes.Path
         {
@@ -444,14 +443,14 @@ public sealed class HoofdVenster : Window
     private static Button Snelknop(Snelkleur b, string uitleg, Action doe)
     {
         bool papier = b == Snelkleur.Papier;
-        var groen = papier ? Stijl.Groen : Stijl.Roze;
+        var kleur = papier ? Stijl.Groen : Stijl.Roze;
         string geo = papier
             ? "M8 3h9a2 2 0 0 1 2 2v11a2 2 0 0 1-2 2H8a2 2 0 0 1-2-2V5a2 2 0 0 1 2-2zM4 6v12a2 2 0 0 0 2 2h9"
             : "M4 4h16v16H4zM7 15c2-4 4-5 5-3s1 4 3 3 2-2 3-2"; // a square with a signature squiggle
-        var pijl = new Avalonia.Controls.Shapes.Path
+        var icoon = new Avalonia.Controls.Shapes.Path
         {
             Data = Geometry.Parse(geo),
-            Stroke = groen,
+            Stroke = kleur,
             StrokeThickness = 1.6,
             StrokeLineCap = PenLineCap.Round,
             StrokeJoin = PenLineJoin.Round,
@@ -460,10 +459,10 @@ public sealed class HoofdVenster : Window
             Width = 17,
             Height = 17,
         };
-        var b2 = new Button { Content = pijl, Width = 30, Height = 30, Padding = new Thickness(0),
+        var b2 = new Button { Content = icoon, Width = 30, Height = 30, Padding = new Thickness(0),
             HorizontalContentAlignment = HorizontalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,   // vertically centered, like the rest of the row
-            BorderBrush = groen, BorderThickness = new Thickness(1) };
+            BorderBrush = kleur, BorderThickness = new Thickness(1) };
         ToolTip.SetTip(b2, uitleg);
         b2.Click += (_, _) => doe();
         return b2;
@@ -1333,10 +1332,10 @@ public sealed class HoofdVenster : Window
             _stand.Text = Taal.F("Watched folder “{0}”: that's Pro; nothing from the folder is processed.", naam);
             return null;
         }
-        var maploopKeuze = KeuzeVoor(map, out var kz);
-        if (maploopKeuze != null)
+        var probleem = KeuzeVoor(map, out var kz);
+        if (probleem != null)
         {
-            _stand.Text = Taal.F("Watched folder “{0}”: {1}", naam, maploopKeuze);
+            _stand.Text = Taal.F("Watched folder “{0}”: {1}", naam, probleem);
             return null;
         }
 
@@ -1498,12 +1497,12 @@ public sealed class HoofdVenster : Window
         {
             u = VerwerkEenKern(bron, b, waarheen, htkSet, htkAlles, contacten, sets, doelmapWerk);
         }
-        catch (Exception ouwees)
+        catch (Exception ex)
         {
             // Any unexpected exception becomes a failed outcome with kind "onverwacht", so the
             // batch continues with the next file.
-            Logboek.Uitzondering("verwerk.onverwacht", ouwees, "bron", vingerafdruk);
-            u = new Uitkomst { Bron = bron, Gelukt = false, Fout = ouwees.Message, FoutSoort = "onverwacht" };
+            Logboek.Uitzondering("verwerk.onverwacht", ex, "bron", vingerafdruk);
+            u = new Uitkomst { Bron = bron, Gelukt = false, Fout = ex.Message, FoutSoort = "onverwacht" };
         }
 
         if (u.Gelukt)
@@ -1531,10 +1530,10 @@ public sealed class HoofdVenster : Window
         string? doelmapWerk)
     {
         bool naarMap = waarheen == Bestemming.Map;
-        string? magAf = !string.IsNullOrEmpty(doelmapWerk) ? doelmapWerk
+        string? doelmap = !string.IsNullOrEmpty(doelmapWerk) ? doelmapWerk
             : (Distributie.Sandbox ? Uitvoermap.Pad : null);
         // A file from a watched folder or from the print menu is never overwritten: a new file is written.
-        if (b.Overschrijven && (magAf != null && doelmapWerk != null || Afdrukmenu.InTijdelijkeMap(bron)))
+        if (b.Overschrijven && (doelmap != null && doelmapWerk != null || Afdrukmenu.InTijdelijkeMap(bron)))
         {
             b = b.Kopie(); b.Overschrijven = false;
         }
@@ -1544,30 +1543,30 @@ public sealed class HoofdVenster : Window
         {
             if (naarMap)
                 // Save: next to the original or in the chosen folder.
-                return Briefpapier.Leg(bron, b, Briefpapier.BedenkDoel(bron, b, magAf), htkSet, htkAlles, contacten, sets);
+                return Briefpapier.Leg(bron, b, Briefpapier.BedenkDoel(bron, b, doelmap), htkSet, htkAlles, contacten, sets);
             // Email and Print work on a copy in the work folder; overwriting makes no sense there.
-            var bEnveloppe = b;
-            if (b.Overschrijven) { bEnveloppe = b.Kopie(); bEnveloppe.Overschrijven = false; }
-            return Briefpapier.Leg(bron, bEnveloppe, Werkmap.Doel(bron, bEnveloppe), htkSet, htkAlles, contacten, sets);
+            var bZonderOverschrijven = b;
+            if (b.Overschrijven) { bZonderOverschrijven = b.Kopie(); bZonderOverschrijven.Overschrijven = false; }
+            return Briefpapier.Leg(bron, bZonderOverschrijven, Werkmap.Doel(bron, bZonderOverschrijven), htkSet, htkAlles, contacten, sets);
         }
 
         // Not a PDF: convert it first.
-        string? tijdperkKerker = Omzetten.NaarPdf(bron, out var mislukt);
+        string? tijdelijkePdf = Omzetten.NaarPdf(bron, out var mislukt);
         // A failed conversion ends this file with error kind "omzetten"; no temp file exists, so
         // there is nothing to clean up.
-        if (tijdperkKerker == null) return new Uitkomst { Bron = bron, Gelukt = false, Fout = mislukt, FoutSoort = "omzetten" };
+        if (tijdelijkePdf == null) return new Uitkomst { Bron = bron, Gelukt = false, Fout = mislukt, FoutSoort = "omzetten" };
         try
         {
-            var bKorter = b;
-            if (b.Overschrijven) { bKorter = b.Kopie(); bKorter.Overschrijven = false; }
-            string doel = naarMap ? Briefpapier.BedenkDoel(bron, bKorter, magAf)   // Save: next to the original
-                                : Werkmap.Doel(bron, bKorter);
-            var u = Briefpapier.Leg(tijdperkKerker, bKorter, doel, htkSet, htkAlles, contacten, sets);
+            var bZonderOverschrijven = b;
+            if (b.Overschrijven) { bZonderOverschrijven = b.Kopie(); bZonderOverschrijven.Overschrijven = false; }
+            string doel = naarMap ? Briefpapier.BedenkDoel(bron, bZonderOverschrijven, doelmap)   // Save: next to the original
+                                : Werkmap.Doel(bron, bZonderOverschrijven);
+            var u = Briefpapier.Leg(tijdelijkePdf, bZonderOverschrijven, doel, htkSet, htkAlles, contacten, sets);
             // Set after Leg because Leg was given the temp file as its source.
             u.Bron = bron;   // the name in the report is that of what was dropped in, not of the temp file
             return u;
         }
-        finally { Omzetten.Opruimen(tijdperkKerker); }
+        finally { Omzetten.Opruimen(tijdelijkePdf); }
     }
 
     private async Task Verwerk(List<string> bestanden, BriefpapierSet? set, Bestemming waarheen,
@@ -1606,11 +1605,11 @@ public sealed class HoofdVenster : Window
             // The certificate lookup runs off the UI thread before any file is processed; a
             // non-null text means it failed, and the round stops with _bezig reset so new drops
             // are accepted again.
-            string? wegOnderteken = await Task.Run(() => Ondertekening.Vooraf(gebruikt, out cert));
-            if (wegOnderteken != null)
+            string? ondertekenFout = await Task.Run(() => Ondertekening.Vooraf(gebruikt, out cert));
+            if (ondertekenFout != null)
             {
-                _bezig = false; Werkbij(); Meld(wegOnderteken, false);
-                await Melding.Toon(this, Taal.T("Can't Sign"), wegOnderteken);
+                _bezig = false; Werkbij(); Meld(ondertekenFout, false);
+                await Melding.Toon(this, Taal.T("Can't Sign"), ondertekenFout);
                 return;
             }
         }
@@ -1709,13 +1708,13 @@ public sealed class HoofdVenster : Window
         Telemetrie.Tel("docs_processed", gelukt);
         if (uitkomsten.Count > gelukt) Telemetrie.Tel("failed", uitkomsten.Count - gelukt);
         if (waarheen == Bestemming.Map) Telemetrie.Tel("saved", 1);
-        int bladen = 0, onderteknd = 0, pagdocsom = 0;
+        int bladen = 0, handtekeningen = 0, paginas = 0;
         // Sheets and signatures count for every outcome, pages only for successful ones. Example:
         // one result with 3 pages and 1 cover page, and one failure, gives pages = 4.
-        foreach (var u in uitkomsten) { bladen += u.Bladen; onderteknd += u.Handtekeningen; if (u.Gelukt) pagdocsom += u.Paginas + u.OmslagPaginas; }
-        if (pagdocsom > 0) Telemetrie.Tel("pages", pagdocsom);
+        foreach (var u in uitkomsten) { bladen += u.Bladen; handtekeningen += u.Handtekeningen; if (u.Gelukt) paginas += u.Paginas + u.OmslagPaginas; }
+        if (paginas > 0) Telemetrie.Tel("pages", paginas);
         if (bladen > 0) Telemetrie.Tel("letterhead_applied", bladen);
-        if (onderteknd > 0) Telemetrie.Tel("signatures_placed", onderteknd);
+        if (handtekeningen > 0) Telemetrie.Tel("signatures_placed", handtekeningen);
         if (waarheen == Bestemming.Mail) Telemetrie.Tel("mailed", 1);
         if (waarheen == Bestemming.Printen) Telemetrie.Tel("printed", 1);
         Telemetrie.Stuur(_inst);
@@ -1747,8 +1746,8 @@ public sealed class HoofdVenster : Window
                 string? kies = SendReady.KiesSet(sr, _adressen);
                 // The set is matched by name, case-insensitive; when no set has that name, the set
                 // from the round stays.
-                var wnaam = _sets.Find(x => string.Equals(x.Naam, kies, StringComparison.OrdinalIgnoreCase));
-                if (wnaam != null) set = wnaam;
+                var gevonden = _sets.Find(x => string.Equals(x.Naam, kies, StringComparison.OrdinalIgnoreCase));
+                if (gevonden != null) set = gevonden;
             }
             string berichtSjabloon = set.Sjabloon ? Sjabloon.Lees(set.Naam) : "";
             if (set.Sjabloon && string.IsNullOrEmpty(berichtSjabloon))
@@ -1830,7 +1829,7 @@ public sealed class HoofdVenster : Window
             Background = Stijl.KaartBg,
             BorderBrush = Stijl.Kader,
             BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(6),
+            CornerRadius = Stijl.HoekKlein,
             Padding = new Thickness(10, 8, 10, 8),
             Margin = new Thickness(0, 0, 0, 6),
         };

@@ -160,9 +160,9 @@ namespace Evriza.Drop
             if (args.Length > 1 && args[0] == "--proefopstelling")
             {
                 Instellingen inst = Instellingen.Lees();
-                string zip = Proefdocument.ZetKlaar(args[1], HandtekeningOpslag.Lees(), inst);
-                System.Console.WriteLine(zip.Length > 0 ? "klaar: " + zip : "mislukt");
-                return zip.Length > 0 ? 0 : 1;
+                string pad = Proefdocument.ZetKlaar(args[1], HandtekeningOpslag.Lees(), inst);
+                System.Console.WriteLine(pad.Length > 0 ? "klaar: " + pad : "mislukt");
+                return pad.Length > 0 ? 0 : 1;
             }
             if (args.Length > 1 && args[0] == "--briefpapier")
             {
@@ -186,20 +186,20 @@ namespace Evriza.Drop
                 // the next run uses it.
                 sets.Add(nieuw);
                 SetOpslag.Bewaar(sets);
-                Instellingen instB = Instellingen.Lees();
-                instB.GekozenSet = nieuw.Naam;
-                instB.BriefpapierAan = true;
-                instB.Bewaar();
+                Instellingen inst = Instellingen.Lees();
+                inst.GekozenSet = nieuw.Naam;
+                inst.BriefpapierAan = true;
+                inst.Bewaar();
                 foreach (Overlay o in nieuw.Overlays) System.Console.WriteLine("blad: " + o.Bestand + " (" + o.Optie + ")");
                 System.Console.WriteLine("set: " + nieuw.Naam);
                 return 0;
             }
             if (args.Length > 1 && args[0] == "--proefdocument")
             {
-                string zip = Proefdocument.Maak(args[1], "Sanne Verlinde",
+                string pad = Proefdocument.Maak(args[1], "Sanne Verlinde",
                     Kennismaking.SetNaam, ">#>handtekening-8%", ">#>paraaf-7%", true);
-                System.Console.WriteLine(zip.Length > 0 ? "klaar: " + zip : "mislukt");
-                return zip.Length > 0 ? 0 : 1;
+                System.Console.WriteLine(pad.Length > 0 ? "klaar: " + pad : "mislukt");
+                return pad.Length > 0 ? 0 : 1;
             }
 
             // The settings are read before the subscription starts. The result is not kept here.
@@ -229,11 +229,11 @@ namespace Evriza.Drop
                         .LogToTrace()
                         .StartWithClassicDesktopLifetime(args);
                 }
-                catch (Exception kom)
+                catch (Exception ex)
                 {
                     // A start failure is written to standard error and gives exit code 1 instead
                     // of an unhandled crash.
-                    Console.Error.WriteLine("Evriza Drag & Drop kon niet starten: " + kom);
+                    Console.Error.WriteLine("Evriza Drag & Drop kon niet starten: " + ex);
                     return 1;
                 }
             }

@@ -70,9 +70,9 @@ namespace Evriza.Drop
 			// A null document gives an empty result, so callers need no null check.
 			if (pdf == null) return vondst;
 
-			int seconde = pdf.PageCount();
+			int paginas = pdf.PageCount();
 			// Pages are numbered from 1 up to and including PageCount.
-			for (int pagina = 1; pagina <= seconde; pagina++)
+			for (int pagina = 1; pagina <= paginas; pagina++)
 			{
 				pdf.SelectPage(pagina);
 				int blokken = pdf.ExtractPageTextBlocks(0);
@@ -278,12 +278,12 @@ namespace Evriza.Drop
 		{
 				if (pdf == null || vondst == null) return 0;
 				int n = 0;
-			int seconde = pdf.PageCount();
+			int paginas = pdf.PageCount();
 			// Each piece is removed on every page, since the page it came from is not kept.
 			foreach (string tekst in vondst.Weghalen)
 			{
 					if (string.IsNullOrEmpty(tekst)) continue;
-				for (int pagina = 1; pagina <= seconde; pagina++)
+				for (int pagina = 1; pagina <= paginas; pagina++)
 				{
 						pdf.SelectPage(pagina);
 						// The count is the sum of what RemovePageText reports over all pieces and
