@@ -119,15 +119,15 @@ public static class Afdrukmenu
             string tekst = bestaat
                 ? Taal.T("Click Choose to put Evriza Drag & Drop in the print menu of every app. This is the “PDF Services” folder in your Library; the App Store version may only write there with your permission. Needed only once.")
                 : Taal.T("Select the folder “PDF Services” and click Choose. Not there? Click New Folder, name it exactly “PDF Services” and click Choose. That puts Evriza Drag & Drop in the print menu of every app. Needed only once.");
-            // Outside a real macOS window no picker can be shown, so kap stays null and the call
+            // Outside a real macOS window no picker can be shown, so gekozenMap stays null and the call
             // reports that no folder was chosen.
-            string? kap = MacSysteem.Echt(venster)
+            string? gekozenMap = MacSysteem.Echt(venster)
                 ? MacSysteem.KiesMap(tekst, bestaat ? map : System.IO.Path.GetDirectoryName(map), Taal.T("Choose"))
                 : null;
             // The picker grants access only to the folder the user chose, so from here on the
             // chosen path is used.
-            if (string.IsNullOrEmpty(kap)) return (false, Taal.T("No folder was chosen."));
-            map = kap;
+            if (string.IsNullOrEmpty(gekozenMap)) return (false, Taal.T("No folder was chosen."));
+            map = gekozenMap;
             // Een andere map gekozen - niet doorgaan alsof het goed is.
             if (!string.Equals(System.IO.Path.GetFileName(map.TrimEnd('/')), "PDF Services",
                                StringComparison.Ordinal))

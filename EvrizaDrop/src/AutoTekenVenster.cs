@@ -414,17 +414,17 @@ public sealed class AutoTekenVenster : Window
                 // line in the list. Each file gets its own PDFLibrary, so a failed load never
                 // affects the next file.
                 if (doc.LoadFromFile(f, "") != 1) { regels.Add(Taal.F("✗  {0} — can't be read", Path.GetFileName(f))); continue; }
-                var tekens = new List<Treffer>();
-                tekens.AddRange(Stempelen.ZoekRegels(doc, _opslag.Regels));
-                tekens.AddRange(Stempelen.ZoekTags(doc, _opslag));
+                var treffers = new List<Treffer>();
+                treffers.AddRange(Stempelen.ZoekRegels(doc, _opslag.Regels));
+                treffers.AddRange(Stempelen.ZoekTags(doc, _opslag));
                 // Matches from every file are collected, in both modes, for the counts after the run.
-                foreach (var t in tekens) alle.Add(t);
-                if (tekens.Count == 0) { regels.Add(Taal.F("–  {0} — nothing found", Path.GetFileName(f))); continue; }
+                foreach (var t in treffers) alle.Add(t);
+                if (treffers.Count == 0) { regels.Add(Taal.F("–  {0} — nothing found", Path.GetFileName(f))); continue; }
 
                 if (!echt)
                 {
                     // In het overzicht staan de onbekende codes ook, zodat een typefout te zien is.
-                    foreach (var t in tekens)
+                    foreach (var t in treffers)
                     {
                         perRegel[regels.Count] = t;
                         regels.Add(t.Onbekend
@@ -433,7 +433,7 @@ public sealed class AutoTekenVenster : Window
                     }
                     continue;
                 }
-                foreach (var t in tekens)
+                foreach (var t in treffers)
                     if (t.Onbekend)
                     {
                         perRegel[regels.Count] = t;
@@ -442,7 +442,7 @@ public sealed class AutoTekenVenster : Window
 
                 // TagTekstWeg decides whether the tag text is taken out when stamping. Unknown
                 // codes are reported above and stay in the document.
-                int geplaatst = Stempelen.Plaats(doc, tekens, _opslag.TagTekstWeg);
+                int geplaatst = Stempelen.Plaats(doc, treffers, _opslag.TagTekstWeg);
                 string uit = Path.Combine(Path.GetDirectoryName(f) ?? ".", Taal.F("{0} - signed.pdf", Path.GetFileNameWithoutExtension(f)));
                 // Het origineel blijft; een bestaande uitgang krijgt een nummer erbij i.p.v. overschreven te worden.
                 int teller = 2;
@@ -473,13 +473,13 @@ public sealed class AutoTekenVenster : Window
         else
         {
             // Echte treffers en onbekende tag-codes apart tellen.
-            int echteTekens = 0, onbekend = 0;
-            foreach (var t in alle) { if (t.Onbekend) onbekend++; else echteTekens++; }
+            int echteTreffers = 0, onbekend = 0;
+            foreach (var t in alle) { if (t.Onbekend) onbekend++; else echteTreffers++; }
             // Unknown tag codes are counted apart from real matches, so a preview with only typos
             // still says something was found and warns about them.
-            _voorbeeld.Text = echteTekens == 0 && onbekend == 0
+            _voorbeeld.Text = echteTreffers == 0 && onbekend == 0
                 ? Taal.T("Nothing found. Is the search text correct, and is that text really in the PDF?")
-                : Taal.F("{0} match(es) found in {1} file(s).", echteTekens, bestanden.Count)
+                : Taal.F("{0} match(es) found in {1} file(s).", echteTreffers, bestanden.Count)
                     + (onbekend > 0 ? "\n\n" + Taal.F("⚠ {0} tag code(s) without a known name — probably a typo. Nothing will be placed there.", onbekend) : "")
                     + "\n\n" + Taal.T("Choose a line on the left to see where the signature goes.");
         }

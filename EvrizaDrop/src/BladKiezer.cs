@@ -128,8 +128,7 @@ public sealed class BladKiezer : Window
     }
     private async Task VoegToe()
     {
-        IStorageProvider sp = StorageProvider;
-        IReadOnlyList<IStorageFile> gekozen = await sp.OpenFilePickerAsync(new FilePickerOpenOptions
+        IReadOnlyList<IStorageFile> gekozen = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = Taal.T("Add Letterhead to the Library"),
             AllowMultiple = true,

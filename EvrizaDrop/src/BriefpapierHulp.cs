@@ -65,7 +65,7 @@ namespace Evriza.Drop
             var annuleer = new Button { Content = Taal.T("Cancel"), IsCancel = true };
             annuleer.Click += (s, e) => { Resultaat = null; Close(); };
 
-            string bureau = Distributie.Sandbox
+            string wordUitleg = Distributie.Sandbox
                 ? Taal.T("Do you have it as a Word or Pages template? Open it there, choose File › Export To › PDF (or Save As › PDF), and choose that PDF here.")
                 : Taal.T("Do you have it as a Word or Pages template? Just choose it: Evriza converts it to PDF.");
 
@@ -74,7 +74,7 @@ namespace Evriza.Drop
             inhoud.Children.Add(new TextBlock
             {
                 TextWrapping = TextWrapping.Wrap,
-                Text = Taal.F("Choose a blank sheet with only your logo and details, no letter text. {0} Two pages? Then page 1 becomes the first sheet and page 2 the continuation sheet.", bureau)
+                Text = Taal.F("Choose a blank sheet with only your logo and details, no letter text. {0} Two pages? Then page 1 becomes the first sheet and page 2 the continuation sheet.", wordUitleg)
             });
 
             inhoud.Children.Add(kies);
@@ -189,8 +189,8 @@ namespace Evriza.Drop
         {
             // A second sheet is used only when the file has at least two pages and the box is
             // ticked.
-            BriefpapierSet set = MaakSet(_pdf, _naam.Text, _paginas >= 2 && (_vervolg.IsChecked ?? false), _sets, out string onderdeel);
-            if (set == null) { Toon(onderdeel, Stijl.Fout); return; }
+            BriefpapierSet set = MaakSet(_pdf, _naam.Text, _paginas >= 2 && (_vervolg.IsChecked ?? false), _sets, out string fout);
+            if (set == null) { Toon(fout, Stijl.Fout); return; }
             Resultaat = set;
             Telemetrie.Tel("eigen_briefpapier", 1);
             Close();
@@ -246,11 +246,11 @@ namespace Evriza.Drop
             // extractions.
             string map = System.IO.Path.Combine(Werkmap.Map, ".briefpapier-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             System.IO.Directory.CreateDirectory(map);
-            string doel = System.IO.Path.Combine(map, BriefpapierSetNaam(naam) + ".pdf");
+            string doel = System.IO.Path.Combine(map, VeiligeBestandsnaam(naam) + ".pdf");
             return lib.SaveToFile(doel) == 1 ? doel : "";
         }
 
-        static string BriefpapierSetNaam(string s)
+        static string VeiligeBestandsnaam(string s)
         {
             foreach (char c in System.IO.Path.GetInvalidFileNameChars()) s = s.Replace(c, '-');
             // '/' and ':' are replaced explicitly as well, because GetInvalidFileNameChars differs

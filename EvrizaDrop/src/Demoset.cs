@@ -33,10 +33,9 @@ namespace Evriza.Drop
 
         private static bool Is(string waarde, params string[] namen)
         {
-            var naam = waarde;
             // The comparison is case-insensitive against the current translated name and the older
             // fixed names. A renamed set in any of these spellings is still recognised.
-            return Array.Exists(namen, delegate (string x) { return string.Equals(naam, x, StringComparison.OrdinalIgnoreCase); });
+            return Array.Exists(namen, delegate (string x) { return string.Equals(waarde, x, StringComparison.OrdinalIgnoreCase); });
         }
 
         public static bool BriefpapierBestaat(List<BriefpapierSet> sets)
@@ -249,15 +248,15 @@ namespace Evriza.Drop
             catch (Exception) { return false; }
         }
 
-        internal static void Letter(Pen p, int vet, double pt, double grijs, double r, double b, double spatie)
+        internal static void Letter(Pen p, int font, double pt, double rood, double groen, double blauw, double spatie)
         {
-            p.D.SelectFont(vet);
+            p.D.SelectFont(font);
             p.D.SetTextSize(pt);
-            p.D.SetTextColor(grijs, r, b);
+            p.D.SetTextColor(rood, groen, blauw);
             p.D.SetTextSpacing(spatie);
         }
 
-        internal static void Grijs(Pen p, int vet, double pt, double g, double spatie) { Letter(p, vet, pt, g, g, g, spatie); }
+        internal static void Grijs(Pen p, int font, double pt, double g, double spatie) { Letter(p, font, pt, g, g, g, spatie); }
 
         /// <summary>
         /// The text is right-aligned by starting at the right edge minus the text width. The width

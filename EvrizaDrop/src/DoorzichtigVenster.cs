@@ -125,11 +125,11 @@ public sealed class DoorzichtigVenster : Window
             if (MinWidth < gewenst) MinWidth = gewenst;
             if (Width >= gewenst) return;
 
-            var teveel = gewenst - Width;
+            var verbreding = gewenst - Width;
             Width = gewenst;
             var sx = scherm?.Scaling ?? 1.0;
             // De halve verbreding schuift het raam naar links, zodat het gecentreerd blijft.
-            var links = Position.X - (int)Math.Round(teveel / 2 * sx);
+            var links = Position.X - (int)Math.Round(verbreding / 2 * sx);
             // This clamps the window so that shifting left never pushes it past the left edge of
             // the working area.
             if (scherm is not null) links = Math.Max(scherm.WorkingArea.X, links);
@@ -160,8 +160,8 @@ public sealed class DoorzichtigVenster : Window
         };
 
         // 2. bijsnijden
-        var aan = new Button { Content = Taal.T("Crop") };
-        aan.Click += (_, _) => Bijsnijden();
+        var knippen = new Button { Content = Taal.T("Crop") };
+        knippen.Click += (_, _) => Bijsnijden();
         var draaiLinks = new Button { Content = "↶" };
         ToolTip.SetTip(draaiLinks, Taal.T("Rotate left"));
         // The rotated or mirrored image is made from the original photo, and Zet makes it the new
@@ -188,7 +188,7 @@ public sealed class DoorzichtigVenster : Window
                 {
                     Orientation = Orientation.Horizontal,
                     Spacing = 6,
-                    Children = { aan, draaiLinks, draaiRechts, spiegel }
+                    Children = { knippen, draaiLinks, draaiRechts, spiegel }
                 },
                 overslaan
             }
@@ -276,13 +276,13 @@ public sealed class DoorzichtigVenster : Window
         // Resultaat stays null on cancel, which tells the caller that nothing was saved.
         sluitknop.Click += (_, _) => { Resultaat = null; Close(); };
 
-        var balk = new DockPanel();
+        var wortel = new DockPanel();
         DockPanel.SetDock(koptekst, Dock.Top);
         DockPanel.SetDock(sluitknop, Dock.Bottom);
-        balk.Children.Add(koptekst);
-        balk.Children.Add(sluitknop);
-        balk.Children.Add(doekRand);
-        return balk;
+        wortel.Children.Add(koptekst);
+        wortel.Children.Add(sluitknop);
+        wortel.Children.Add(doekRand);
+        return wortel;
     }
 
     private static Control Regel(string naam, Control regelaar)
@@ -379,18 +379,18 @@ public sealed class DoorzichtigVenster : Window
         string[] namen = [Taal.T("Open Photo"), Taal.T("Crop"), Taal.T("Clean Up"), Taal.T("Save")];
         for (var i = 0; i < namen.Length; i++)
         {
-            var bolletje = i + 1 == stap;
+            var huidig = i + 1 == stap;
             var klaar = i + 1 < stap;
 
             var rondje = new Avalonia.Controls.Border
             {
                 Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
-                Background = new SolidColorBrush(Color.Parse(bolletje ? "#8A1B52" : (klaar ? "#C9A0B8" : "#D8DAD4"))),
+                Background = new SolidColorBrush(Color.Parse(huidig ? "#8A1B52" : (klaar ? "#C9A0B8" : "#D8DAD4"))),
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = new TextBlock
                 {
                     Text = (i + 1).ToString(), FontSize = 11,
-                    Foreground = bolletje || klaar ? new SolidColorBrush(Colors.White) : Stijl.Gedempt,
+                    Foreground = huidig || klaar ? new SolidColorBrush(Colors.White) : Stijl.Gedempt,
                     HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
                 }
             };
@@ -401,7 +401,7 @@ public sealed class DoorzichtigVenster : Window
                 Children =
                 {
                     rondje,
-                    new TextBlock { Text = namen[i], FontWeight = bolletje ? FontWeight.SemiBold : FontWeight.Normal, Opacity = bolletje ? 1 : 0.6, VerticalAlignment = VerticalAlignment.Center }
+                    new TextBlock { Text = namen[i], FontWeight = huidig ? FontWeight.SemiBold : FontWeight.Normal, Opacity = huidig ? 1 : 0.6, VerticalAlignment = VerticalAlignment.Center }
                 }
             };
             _stappenBalk.Children.Add(kolom);
@@ -444,14 +444,14 @@ public sealed class DoorzichtigVenster : Window
 
         // The webcam bitmap is disposed only after the background conversion has finished reading
         // it. This happens whether or not a usable image came out.
-        var wit = await Task.Run(() => Doorzichtig.NaarWerkmaat(venster.Resultaat!));
+        var werkkopie = await Task.Run(() => Doorzichtig.NaarWerkmaat(venster.Resultaat!));
         venster.Resultaat.Dispose();
-        if (wit is null)
+        if (werkkopie is null)
         {
             await Melding.Toon(this, Taal.T("No Usable Image"), Taal.T("The photo could not be processed. Try again, or choose a file with “Select Photo”."));
             return;
         }
-        Zet(wit);
+        Zet(werkkopie);
         ZetStap(2);
     }
 

@@ -87,15 +87,15 @@ public sealed class HandtekeningKiezen : Window
         knoprij.Children.Add(sluiten);
         knoprij.Margin = new Thickness(0, 14, 0, 0);
 
-        var voet = new DockPanel { Margin = new Thickness(20) };
+        var paneel = new DockPanel { Margin = new Thickness(20) };
         DockPanel.SetDock(uitleg, Dock.Top);
         DockPanel.SetDock(knoprij, Dock.Bottom);
-        voet.Children.Add(uitleg);
-        voet.Children.Add(knoprij);
+        paneel.Children.Add(uitleg);
+        paneel.Children.Add(knoprij);
         // This must stay the last child, because DockPanel gives the remaining space only to the
         // last child.
-        voet.Children.Add(raster); // vult de rest
-        return voet;
+        paneel.Children.Add(raster); // vult de rest
+        return paneel;
     }
 
     private void Vul()
@@ -134,7 +134,7 @@ public sealed class HandtekeningKiezen : Window
             beeld.Child = new Image { Source = img, Stretch = Stretch.Uniform, Margin = new Thickness(6) };
 
         // Kaartje in het midden; het kruisje overlayt de rechterbovenhoek (Panel, niet Grid).
-        var wat = new Button
+        var kruisje = new Button
         {
             Content = "×",
             Width = 24,
@@ -144,16 +144,16 @@ public sealed class HandtekeningKiezen : Window
             Margin = new Thickness(0, 4, 4, 0),
             Background = Stijl.KnopWaas
         };
-        ToolTip.SetTip(wat, Taal.T("Remove this signature"));
-        wat.Click += async (_, _) => await Weghalen(naam);
+        ToolTip.SetTip(kruisje, Taal.T("Remove this signature"));
+        kruisje.Click += async (_, _) => await Weghalen(naam);
 
-        var mark = new Panel { Children = { beeld, wat } };
+        var beeldMetKruisje = new Panel { Children = { beeld, kruisje } };
         var stapel = new StackPanel
         {
             Spacing = 5,
             Children =
             {
-                mark,
+                beeldMetKruisje,
                 new TextBlock { Text = naam, FontSize = 12, TextAlignment = TextAlignment.Center,
                     TextTrimming = TextTrimming.CharacterEllipsis }
             }
@@ -205,7 +205,7 @@ public sealed class HandtekeningKiezen : Window
         });
         if (gepakt == null) return 0;
         var aantal = 0;
-        var doorzichtig = false;
+        var nietDoorzichtig = false;
         foreach (var f in gepakt)
         {
             var pad = f.TryGetLocalPath();
@@ -218,14 +218,14 @@ public sealed class HandtekeningKiezen : Window
             Functies.NaNieuweHandtekening(naam, opslag);
             // Set when at least one added image has no transparent corner. Only that case leads to
             // the warning below.
-            if (!Doorzichtigheid(Handtekeningbieb.VolledigPad(naam))) doorzichtig = true;
+            if (!Doorzichtigheid(Handtekeningbieb.VolledigPad(naam))) nietDoorzichtig = true;
         }
         // This is called after every change to the library. The instance callers then rebuild the
         // cards with Vul.
         Handtekeningbeeld.Vergeet();
         // If nothing was added, only "Nothing Added" is shown. The transparency note appears only
         // when at least one file came in.
-        if (aantal > 0 && doorzichtig)
+        if (aantal > 0 && nietDoorzichtig)
             await Melding.Toon(ouder,
                 Taal.T("Note: No Transparent Background"),
                 Taal.T("At least one image has no transparent background. In the document it will then have a white box around it.\n\nWith “Create Signature” you can turn a photo into a signature with a transparent background."));

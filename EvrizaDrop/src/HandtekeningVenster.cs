@@ -290,10 +290,9 @@ public sealed class HandtekeningVenster : Window
 
     private Control Kaartje(string naam)
     {
-        var achtergrond = Ruitjes();
         var vak = new Border
         {
-            Width = 108, Height = 108, Background = achtergrond,
+            Width = 108, Height = 108, Background = Ruitjes(),
             BorderThickness = new Thickness(1), BorderBrush = Stijl.VakjeRand,
             CornerRadius = new CornerRadius(4), ClipToBounds = true
         };
@@ -310,13 +309,13 @@ public sealed class HandtekeningVenster : Window
             TextAlignment = TextAlignment.Center
         });
         // Telt de handtekening niet mee, dan wordt ze gedempt en krijgt ze een kenmerk.
-        bool inGebruik = !Functies.HandtekeningTelt(naam, _opslag);
-        if (inGebruik)
+        bool teltNiet = !Functies.HandtekeningTelt(naam, _opslag);
+        if (teltNiet)
         {
             vak.Opacity = 0.45;
-            Control gedachte = Functies.ProKenmerk(Taal.T("A second signature"));
-            gedachte.HorizontalAlignment = HorizontalAlignment.Center;
-            kindje.Children.Add(gedachte);
+            Control kenmerk = Functies.ProKenmerk(Taal.T("A second signature"));
+            kenmerk.HorizontalAlignment = HorizontalAlignment.Center;
+            kindje.Children.Add(kenmerk);
         }
 
         bool gekozen = naam == _gekozen;
@@ -402,8 +401,8 @@ public sealed class HandtekeningVenster : Window
             return;
         }
         // TagVenster receives no settings, unlike the set and auto windows.
-        var svenster = new TagVenster(_opslag);
-        await svenster.ShowDialog(this);
+        var venster = new TagVenster(_opslag);
+        await venster.ShowDialog(this);
         _opslag = HandtekeningOpslag.Lees();
         VulMijne();
     }

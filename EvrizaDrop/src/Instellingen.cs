@@ -22,11 +22,11 @@ public sealed class Instellingen
             string thuis = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) && !string.IsNullOrEmpty(thuis))
                 return Path.Combine(thuis, "Library", "Application Support", "Evriza");
-            string documenten = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string gegevens = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // When no application data folder is reported, this falls back to a hidden folder in
             // the home directory, so the result still ends in Evriza.
-            if (string.IsNullOrEmpty(documenten)) documenten = Path.Combine(thuis, ".evriza");
-            return Path.Combine(documenten, "Evriza");
+            if (string.IsNullOrEmpty(gegevens)) gegevens = Path.Combine(thuis, ".evriza");
+            return Path.Combine(gegevens, "Evriza");
         }
     }
 
@@ -110,7 +110,7 @@ public sealed class Instellingen
         bool bewaking = false;
         // The single-folder keys bewaking, bewaaktemap and bewaaktemapbw are collected here and
         // used only when no numbered folder survives.
-        string map = "", boekje = "";
+        string map = "", bladwijzer = "";
         try
         {
             if (!File.Exists(Bestand)) return i;
@@ -136,7 +136,7 @@ public sealed class Instellingen
                     // DateTimeKind; an empty or invalid value leaves the field null.
                     case "uitgebreidtot": if (DateTime.TryParse(waarde, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out DateTime t)) i.UitgebreidTot = t; break;
                     case "bewaaktemap": map = waarde; break;
-                    case "bewaaktemapbw": boekje = waarde; break;
+                    case "bewaaktemapbw": bladwijzer = waarde; break;
                     case "mailonderwerp": i.MailOnderwerp = waarde; break;
                     // Unlike the other flags this defaults to on: anything but "0", including an
                     // empty value, counts as true.
@@ -180,7 +180,7 @@ public sealed class Instellingen
         // Bewaar never writes the single-folder keys, so once saved, a file keeps only the
         // numbered form.
         if (i.BewaakteMappen.Count == 0 && map.Length > 0)
-            i.BewaakteMappen.Add(new BewaakteMap { Aan = bewaking, Pad = map, Bladwijzer = boekje });
+            i.BewaakteMappen.Add(new BewaakteMap { Aan = bewaking, Pad = map, Bladwijzer = bladwijzer });
         // Every read also pushes the date into Logboek, so it stays in step with the file.
         Logboek.UitgebreidTot = i.UitgebreidTot;
         return i;
@@ -190,13 +190,13 @@ public sealed class Instellingen
     static void LeesBewaakt(SortedDictionary<int, BewaakteMap> bewaakt, string sleutel, string waarde)
     {
         if (!sleutel.StartsWith("bewaakt", StringComparison.Ordinal)) return;
-        int isteken = sleutel.IndexOf('.');
+        int punt = sleutel.IndexOf('.');
         // sleutel[7..] skips "bewaakt"; "bewaakt2.pad" gives number 2 and field "pad".
-        if (isteken < 0 || !int.TryParse(sleutel[7..isteken], out int nummer)) return;
+        if (punt < 0 || !int.TryParse(sleutel[7..punt], out int nummer)) return;
         // The first line seen for a number creates its entry; later fields for that number fill
         // the same object.
         if (!bewaakt.TryGetValue(nummer, out BewaakteMap? bewaakte)) bewaakt[nummer] = bewaakte = new BewaakteMap();
-        switch (sleutel[(isteken + 1)..])
+        switch (sleutel[(punt + 1)..])
         {
             case "pad": bewaakte.Pad = waarde; break;
             case "aan": bewaakte.Aan = waarde == "1"; break;

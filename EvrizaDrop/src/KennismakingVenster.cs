@@ -407,7 +407,7 @@ namespace Evriza.Drop
             int ronde = ++_ronde;
             // All inputs are copied into locals on the UI thread before Task.Run, so the
             // background trial never reads controls and sees one consistent set of values.
-            bool autoSet = _soort == Proefsoort.Automatisch;
+            bool automatisch = _soort == Proefsoort.Automatisch;
             string naam = (_naam.Text ?? "").Trim();
             string tagnaam = _tagnaam.Text;
             int grootte = Grootte;
@@ -416,7 +416,7 @@ namespace Evriza.Drop
 
             // Auto-sign with an empty name has nothing to search for, so no trial runs and the
             // previous images stay as they were.
-            if (autoSet && naam.Length == 0)
+            if (automatisch && naam.Length == 0)
             {
                 Toon(Taal.T("Enter your name: that's what the rule looks for."), Stijl.Waarschuwing);
                 return;
@@ -647,8 +647,8 @@ namespace Evriza.Drop
                     var regel = Kennismaking.Regel(naam, _bestand);
                     // One rule per search text: an existing rule for the same name, ignoring case,
                     // is replaced so no duplicate rules build up.
-                    int er = _opslag.Regels.FindIndex(r => string.Equals(r.Zoek, naam, StringComparison.CurrentCultureIgnoreCase));
-                    if (er >= 0) _opslag.Regels[er] = regel; else _opslag.Regels.Add(regel);
+                    int nr = _opslag.Regels.FindIndex(r => string.Equals(r.Zoek, naam, StringComparison.CurrentCultureIgnoreCase));
+                    if (nr >= 0) _opslag.Regels[nr] = regel; else _opslag.Regels.Add(regel);
                     _opslag.Bewaar();
 
                     Toon(Taal.F("✓ The rule is on. Every PDF that contains “{0}” will be signed from now on — including what you drag onto the boxes or print. If your name also appears in a footer or on an invoice, choose a search text in Auto-sign that only appears below your letters. You can also turn it off there.", naam), Stijl.Goed);

@@ -151,20 +151,20 @@ namespace Evriza.Drop
 				}
 
 				// Tekstregel voor "Hello World", links uitgelijnd.
-				bool regel = false;
+				bool regelBestaat = false;
 				// A line for "Hello World" in any casing counts as present, and its settings stay
 				// untouched.
-				foreach (TekstRegel r in hk.Regels) { if (string.Equals(r.Zoek, "Hello World", StringComparison.OrdinalIgnoreCase)) regel = true; }
-				if (!regel)
+				foreach (TekstRegel r in hk.Regels) { if (string.Equals(r.Zoek, "Hello World", StringComparison.OrdinalIgnoreCase)) regelBestaat = true; }
+				if (!regelBestaat)
 				{
 					hk.Regels.Add(new TekstRegel { Zoek = "Hello World", Bestand = pad, Grootte = 15, OffsetH = 0, OffsetV = 4, Aan = true, Uitlijnen = Uitlijning.Links });
 					nieuw = true;
 				}
 
 				// Tag "helloworld" met de handtekening.
-				bool tag = false;
-				foreach (Tag t in hk.Tags) { if (string.Equals(t.Naam, "helloworld", StringComparison.OrdinalIgnoreCase)) tag = true; }
-				if (!tag)
+				bool tagBestaat = false;
+				foreach (Tag t in hk.Tags) { if (string.Equals(t.Naam, "helloworld", StringComparison.OrdinalIgnoreCase)) tagBestaat = true; }
+				if (!tagBestaat)
 				{
 					hk.Tags.Add(new Tag { Naam = "helloworld", Bestand = pad, Grootte = 5 });
 					nieuw = true;

@@ -125,15 +125,15 @@ public sealed class SendReadyVenster : Window
         ToolTip.SetTip(vraag, "Uitleg over de tags");
         vraag.Click += async (_, _) => await ToonWelkom(true);
 
-        StackPanel knd = new StackPanel
+        StackPanel knoppen = new StackPanel
         {
             Orientation = Orientation.Horizontal,
             Spacing = 8,
             HorizontalAlignment = HorizontalAlignment.Right,
         };
-        knd.Children.Add(uitleg);
-        knd.Children.Add(sluiten);
-        knd.Children.Add(vraag);
+        knoppen.Children.Add(uitleg);
+        knoppen.Children.Add(sluiten);
+        knoppen.Children.Add(vraag);
 
         Grid stappen = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*,*") };
         Kolom(stappen, 0, Stap1());
@@ -141,7 +141,7 @@ public sealed class SendReadyVenster : Window
         Kolom(stappen, 2, Stap3());
 
         StackPanel inhoud = new StackPanel { Spacing = 12 };
-        inhoud.Children.Add(knd);
+        inhoud.Children.Add(knoppen);
         inhoud.Children.Add(stappen);
         inhoud.Children.Add(Sjabloonvak());
 

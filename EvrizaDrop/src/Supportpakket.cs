@@ -303,12 +303,12 @@ public static class Supportpakket
             if (Distributie.InfoPlist is { } plist)
             {
                 var t = File.ReadAllText(plist);
-                var halen = System.Text.RegularExpressions.Regex.Match(t,
+                var korteVersie = System.Text.RegularExpressions.Regex.Match(t,
                     "<key>CFBundleShortVersionString</key>\\s*<string>([^<]*)</string>");
                 var bouw = System.Text.RegularExpressions.Regex.Match(t,
                     "<key>CFBundleVersion</key>\\s*<string>([^<]*)</string>");
-                if (halen.Success)
-                    return halen.Groups[1].Value + (bouw.Success && bouw.Groups[1].Value != halen.Groups[1].Value
+                if (korteVersie.Success)
+                    return korteVersie.Groups[1].Value + (bouw.Success && bouw.Groups[1].Value != korteVersie.Groups[1].Value
                            ? " (bouw " + bouw.Groups[1].Value + ")" : "");
             }
         }

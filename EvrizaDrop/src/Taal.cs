@@ -74,10 +74,10 @@ namespace Evriza.Drop
       if (!InApp()) return null;                      // buiten een .app-pakket heeft NSBundle geen pakket
       try
       {
-        IntPtr pakket = Stuur(Stuur(objc_getClass("NSBundle"), sel_registerName("mainBundle")),
+        IntPtr talen = Stuur(Stuur(objc_getClass("NSBundle"), sel_registerName("mainBundle")),
                               sel_registerName("preferredLocalizations"));
-        if (pakket == IntPtr.Zero) return null;
-        return Tekst(Stuur(pakket, sel_registerName("firstObject")));
+        if (talen == IntPtr.Zero) return null;
+        return Tekst(Stuur(talen, sel_registerName("firstObject")));
       }
       catch (Exception) { return null; }              // iets onverwachts → Drop volgt de gewone taal
     }
@@ -144,8 +144,8 @@ namespace Evriza.Drop
       {
         // Each code maps to one fixed region. Every other code, including the "en" fallback, gets
         // en-US.
-        string c = Code; string plaats = c == "nl" ? "nl-NL" : c == "de" ? "de-DE" : c == "fr" ? "fr-FR" : c == "es" ? "es-ES" : "en-US";
-        try { return CultureInfo.GetCultureInfo(plaats); } catch (Exception) { return CultureInfo.InvariantCulture; }
+        string c = Code; string cultuurnaam = c == "nl" ? "nl-NL" : c == "de" ? "de-DE" : c == "fr" ? "fr-FR" : c == "es" ? "es-ES" : "en-US";
+        try { return CultureInfo.GetCultureInfo(cultuurnaam); } catch (Exception) { return CultureInfo.InvariantCulture; }
       }
     }
 

@@ -78,8 +78,8 @@ namespace Evriza.Drop
                     HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled
                 }
             };
-            var toeveg = new Avalonia.Controls.Button { Content = Taal.T("+ Add Tag"), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, Margin = new Avalonia.Thickness(0, 8, 0, 0) };
-            toeveg.Click += async (s, e) => await VoegToe();
+            var toevoegen = new Avalonia.Controls.Button { Content = Taal.T("+ Add Tag"), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left, Margin = new Avalonia.Thickness(0, 8, 0, 0) };
+            toevoegen.Click += async (s, e) => await VoegToe();
             // This hint text is built once, when the window is constructed. A prefix changed later
             // in the field does not show up here.
             var wat = new Avalonia.Controls.TextBlock { Margin = new Avalonia.Thickness(0, 16, 0, 6), Text = Taal.F("Put this in your Word or Excel document:     {0}[tagname]-[size]%", _opslag.TagVoorvoegsel) };
@@ -94,9 +94,9 @@ namespace Evriza.Drop
                 }
                 Telemetrie.Tel("tags_used", 1);
             };
-            var tijl = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10 };
-            tijl.Children.Add(_code);
-            tijl.Children.Add(kopieer);
+            var codeRij = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 10 };
+            codeRij.Children.Add(_code);
+            codeRij.Children.Add(kopieer);
 
             var sluit = new Avalonia.Controls.Button
             {
@@ -119,15 +119,15 @@ namespace Evriza.Drop
             bool pro = Functies.Pro;
             _tekstWeg.IsEnabled = pro;
             vpaneel.IsEnabled = pro;
-            toeveg.IsEnabled = pro;
+            toevoegen.IsEnabled = pro;
             inhoud.Children.Add(uitleg);
             inhoud.Children.Add(_tekstWeg);
             inhoud.Children.Add(vpaneel);
             inhoud.Children.Add(lijstkop);
             inhoud.Children.Add(kader);
-            inhoud.Children.Add(toeveg);
+            inhoud.Children.Add(toevoegen);
             inhoud.Children.Add(wat);
-            inhoud.Children.Add(tijl);
+            inhoud.Children.Add(codeRij);
             inhoud.Children.Add(_maten);
 
             var wrap = new Avalonia.Controls.DockPanel();

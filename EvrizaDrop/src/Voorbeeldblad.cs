@@ -77,7 +77,7 @@ namespace Evriza.Drop
 
                 // A4 width in points is the fallback when the page cannot be read or reports a
                 // width of 1 or less.
-                double paginaoppt = 595; // A4, pt
+                double paginabreedtePt = 595; // A4, pt
                 try
                 {
                     PDFLibrary lees = new PDFLibrary();
@@ -85,7 +85,7 @@ namespace Evriza.Drop
                     {
                         lees.SelectPage(pagina);
                         double b = lees.PageWidth();
-                        if (b > 1) paginaoppt = b;
+                        if (b > 1) paginabreedtePt = b;
                     }
                 }
                 catch (Exception)
@@ -95,14 +95,13 @@ namespace Evriza.Drop
 
                 // Scale is pixels per point times 72, so a 595 pt A4 page at 800 px gives
                 // 800*72/595 ≈ 96.8. It is clamped to 4..150 before rendering.
-                double schaal = breedtePx * 72.0 / paginaoppt;
+                double schaal = breedtePx * 72.0 / paginabreedtePt;
                 if (schaal < 4) schaal = 4;
                 if (schaal > 150) schaal = 150;
 
                 byte[] pdf = File.ReadAllBytes(pad);
-                PdfiumRenderer.RauwBeeld beeld = PdfiumRenderer.RenderPageRaw(pdf, pagina, schaal);
 
-                return new Rauw { Beeld = beeld };
+                return new Rauw { Beeld = PdfiumRenderer.RenderPageRaw(pdf, pagina, schaal) };
             }
             catch (Exception)
             {

@@ -251,11 +251,10 @@ public sealed class VoorkeurVenster : Window
         // Save, so Cancel does not undo it.
         uitgebreid.IsCheckedChanged += (_, _) =>
         {
-            var inst = huidig;
             // Turning it on sets the end to 24 hours from now, e.g. switched on at 09:00 UTC it
             // lasts until 09:00 UTC the next day; off clears it.
-            inst.UitgebreidTot = uitgebreid.IsChecked == true ? DateTime.UtcNow.AddHours(24) : null;
-            Logboek.UitgebreidTot = inst.UitgebreidTot;
+            huidig.UitgebreidTot = uitgebreid.IsChecked == true ? DateTime.UtcNow.AddHours(24) : null;
+            Logboek.UitgebreidTot = huidig.UitgebreidTot;
             Logboek.Info("logboek.uitgebreid", "aan", uitgebreid.IsChecked == true);
         };
         inhoud.Children.Add(uitgebreid);
@@ -591,12 +590,12 @@ public sealed class VoorkeurVenster : Window
             waarden.Add(kies);
             labels.Add(Taal.F("{0} (no longer exists)", kies));
         }
-        var keuz = new ComboBox { Width = 280, ItemsSource = labels, SelectedIndex = waarden.IndexOf(kies) };
-        keuz.SelectionChanged += (_, _) => {
+        var lijst = new ComboBox { Width = 280, ItemsSource = labels, SelectedIndex = waarden.IndexOf(kies) };
+        lijst.SelectionChanged += (_, _) => {
             // SelectedIndex -1 is ignored so clearing the selection never writes a value.
-            if (keuz.SelectedIndex >= 0) zet(waarden[keuz.SelectedIndex]);
+            if (lijst.SelectedIndex >= 0) zet(waarden[lijst.SelectedIndex]);
         };
-        return keuz;
+        return lijst;
     }
 
     private async Task VoegMapToe()

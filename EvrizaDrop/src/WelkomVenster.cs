@@ -107,10 +107,10 @@ namespace Evriza.Drop
                     ? Keuze(_cijfers, Taal.T("Only counts, version and type of Mac; never names, addresses or content. You can change this in Settings › License."))
                     : null));
 
-            var beginnetjeNu = new Button { Content = Taal.T("Skip"), Background = null, BorderThickness = new Thickness(0), Padding = new Thickness(0), Foreground = Stijl.Link, VerticalAlignment = VerticalAlignment.Center };
+            var overslaan = new Button { Content = Taal.T("Skip"), Background = null, BorderThickness = new Thickness(0), Padding = new Thickness(0), Foreground = Stijl.Link, VerticalAlignment = VerticalAlignment.Center };
             // Skipping leaves Afgemaakt false, so the caller can tell a skipped tour from a
             // finished one.
-            beginnetjeNu.Click += (_, _) => { Telemetrie.Tel("tour_skipped"); Close(); };
+            overslaan.Click += (_, _) => { Telemetrie.Tel("tour_skipped"); Close(); };
             _vorige.Click += (_, _) => Toon(_stap - 1);
             _volgende.Classes.Add("accent");
             _volgende.IsDefault = true;
@@ -127,7 +127,7 @@ namespace Evriza.Drop
             /* Onder: overslaan links, de bolletjes in het midden, de knoppen rechts. */
             var onder = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto,Auto") };
             // No column is set, so this button sits in column 0.
-            onder.Children.Add(beginnetjeNu);
+            onder.Children.Add(overslaan);
             Grid.SetColumn(_bolletjes, 1);
             _bolletjes.HorizontalAlignment = HorizontalAlignment.Center;
             onder.Children.Add(_bolletjes);

@@ -42,12 +42,12 @@ namespace Evriza.Drop
 
         /// <summary>Een tijdelijk bestand waarnaar de bewerking schrijft
         /// voordat die af is.</summary>
-        public static string Tijdelijk(string bestaande)
+        public static string Tijdelijk(string achtervoegsel)
         {
             Directory.CreateDirectory(Map);
             // The leading dot hides the file on macOS and Linux, and twelve hex digits of a fresh
             // GUID keep parallel runs apart. It lies in Map, so RuimNu and Leeg remove it too.
-            return Path.Combine(Map, ".evriza-" + Guid.NewGuid().ToString("N")[..12] + bestaande);
+            return Path.Combine(Map, ".evriza-" + Guid.NewGuid().ToString("N")[..12] + achtervoegsel);
         }
 
         /// <summary>Het doelbestand in de map; bestaat er al een bestand met
