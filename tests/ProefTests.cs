@@ -63,6 +63,12 @@ public class ProefTests : IDisposable
         Assert.Contains(opslag.Tags, t => t.Naam == Kennismaking.HandtekeningTag);
         Assert.Contains(opslag.Tags, t => t.Naam == Kennismaking.VoorbeeldTag);
         Assert.True(Instellingen.Lees().HandtekeningAan);
+
+        // Kan de opslag niet geschreven worden, dan meldt de opstelling dat en niet "klaar".
+        string conf = Path.Combine(Instellingen.Map, "handtekeningen.conf");
+        File.Delete(conf);
+        Directory.CreateDirectory(conf);
+        Assert.Equal(1, Hulp.Start("--proefopstelling", Path.Combine(_map, "uit2")));
     }
 
     [Fact]

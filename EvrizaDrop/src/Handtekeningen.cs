@@ -344,8 +344,9 @@ namespace Evriza.Drop
         {
             try
             {
-                // A store whose file could not be read is never written back over that file.
-                if (nietGelezen) { return; }
+                // A store whose file could not be read is never written back over that file; the
+                // caller is told.
+                if (nietGelezen) { throw new IOException("handtekeningen.conf kon niet gelezen worden en wordt niet overschreven"); }
                 Directory.CreateDirectory(Instellingen.Map);
                 List<string> regels = new List<string>();
                 // The header line starts with '#', so Lees skips it.
@@ -392,12 +393,13 @@ namespace Evriza.Drop
                     regels.Add("grootte=" + tag.Grootte);
                     regels.Add("");
                 }
-                // Overwrites the whole file; if writing fails, the error is swallowed and the
-                // caller is not told.
+                // Overwrites the whole file; if writing fails, the error is passed on to the
+                // caller.
                 File.WriteAllLines(Bestand, regels);
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
